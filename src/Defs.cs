@@ -72,7 +72,7 @@ namespace CWRepoMonsters
         public float StalkSpeed;
         public string SpawnWith;
         public List<string> RagdollNodes = new List<string>();
-        public List<(string, string, string, string, string)> Ik = new List<(string, string, string, string, string)>();
+        public List<(string root, string mid, string tip, string target, string hint)> Ik = new List<(string root, string mid, string tip, string target, string hint)>();
         public HashSet<int> IkReach = new HashSet<int>();
         public HashSet<int> IkExact = new HashSet<int>();
         public string RagdollMode = "jointed";
@@ -114,7 +114,7 @@ namespace CWRepoMonsters
         /// <summary>
         /// Uses the fallback when Stats or the key is missing.
         /// </summary>
-        public float Stat(string key, float fallback) => ((float?)Stats?[key]) ?? fallback;
+        public float Stat(string key, float fallback = 0f) => ((float?)Stats?[key]) ?? fallback;
         public float NestRadius = 7f, WebWidth = 2.6f, WebHeight = 1.7f, Leash = 14f, ClimbHeight = 2.2f;
         public float SpoolTime = 3.5f, CocoonValue = 180f;
         public int WebsCount = 5;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CWRepoMonsters.Content;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

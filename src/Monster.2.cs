@@ -115,7 +115,7 @@ namespace CWRepoMonsters
 
         private void BaboonExtras(float speed)
         {
-            bool hand = HopAir && (State == MState.Idle || State == MState.Fetch || State == MState.Investigate || State == MState.Call);
+            bool hand = HopAir && (State == MState.Roam || State == MState.Fetch || State == MState.Investigate || State == MState.Call);
             Body.SetOverlay(hand ? Def.ClipFor("hold") : null);
             Body.ArmsFree = hand;
 
@@ -483,7 +483,7 @@ namespace CWRepoMonsters
             // past the jaw or out of patience, the next pin catches the drag wherever it is
             if (arrived || _stateTime > 4f)
             {
-                Pins.Instance.MasterPin(_bVictim, this, "tongue_hang", "tongue_hang", Pins.Mode.Hang,
+                Pins.Instance.MasterPin(_bVictim, this, "tongue_hang", "tongue_hang", Pins.Mode.Held,
                     new Vector3(0f, 0.35f, 1.25f * Def.Scale), 180f, default, 0f);
                 if (_bVictim.Dummy != null) { var me = this; _bVictim.Dummy.HeldAt = () => me.transform.position + me.transform.forward * 1.25f * me.Def.Scale + Vector3.up * 1.35f * me.Def.Scale; }
                 _bTick = 0f;

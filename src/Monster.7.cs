@@ -159,7 +159,7 @@ namespace CWRepoMonsters
                 else if (State == MState.Latched && Def.Behaviour == "l4d_smoker") { PlayOnce("choke", 0.8f); _l4dChatter = now + UnityEngine.Random.Range(1.5f, 2.5f); }
                 else if (State == MState.Kill) { PlayOnce("pummel"); _l4dChatter = now + UnityEngine.Random.Range(1f, 1.6f); }
                 else if (State == MState.Posture) { PlayOnce("growl", 0.8f); _l4dChatter = now + UnityEngine.Random.Range(2f, 4f); }
-                else if (State == MState.Idle || State == MState.Stalk || State == MState.Chase)
+                else if (State == MState.Roam || State == MState.Stalk || State == MState.Chase)
                 { PlayOnce(Def.Behaviour == "l4d_smoker" && UnityEngine.Random.value < 0.5f ? "cough" : (Def.Behaviour == "l4d_tank" && State == MState.Chase ? "growl" : "idle"), 0.7f); _l4dChatter = now + UnityEngine.Random.Range(3f, 7f); }
                 else _l4dChatter = now + 1f;
             }

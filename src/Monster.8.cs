@@ -88,7 +88,7 @@ public partial class Monster : MonoBehaviour
     // (SetState(Idle) → next call here).
     private void SpiderIdle(float dt)
     {
-        if (State != MState.Idle) SetState(MState.Roam);
+        if (State != MState.Roam) SetState(MState.Roam);
 
         if (_websMade < _webSpots.Count)
         {
@@ -391,7 +391,7 @@ public partial class Monster : MonoBehaviour
                     // The target is dropped if the gnome stopped idling or the item moves faster
                     // than 1 m/s (squared speed over 1), because someone has grabbed or knocked
                     // it.
-                    if (at == null || (_fetchGnome != null && _fetchGnome.State != MState.Idle)
+                    if (at == null || (_fetchGnome != null && _fetchGnome.State != MState.Roam)
                         || (_fetchPickup != null && _fetchPickup.Rigidbody.linearVelocity.sqrMagnitude > 1f))
                     {
                         // gone / tumbled / taken: forget it and roam again
@@ -453,7 +453,7 @@ public partial class Monster : MonoBehaviour
         {
             // best starts at SearchRadius, so only things strictly inside it count. A nearer item
             // replaces a gnome, and the next line clears bestG.
-            if (g == null || g.State != MState.Idle || _claimed.Contains(g)) continue;
+            if (g == null || g.State != MState.Roam || _claimed.Contains(g)) continue;
             float d = Vector3.Distance(transform.position, g.transform.position);
             if (d < best) { best = d; bestG = g; }
         }
@@ -719,7 +719,7 @@ public partial class Monster : MonoBehaviour
 
     // Only an idle or wandering gnome can be picked up.
     public bool CanBeGrabbed => Def.Behaviour == "gnome"
-                                && (State == MState.Idle || State == MState.Investigate);
+                                && (State == MState.Roam || State == MState.Investigate);
 
     // ---- gnome ------------------------------------------------------------
     private void ThinkGnome(float dt)

@@ -296,7 +296,7 @@ namespace CWRepoMonsters
             transform.position = t.Ground;
             StickToGround();
             // For a target with no Player, HunterPin deals the first hit at once.
-            Pins.Instance.MasterPin(t, this, "pounced_fall", "pounced", Pins.Mode.Host, Vector3.zero, 180f, default, 0f);
+            Pins.Instance.MasterPin(t, this, "pounced_fall", "pounced", Pins.Mode.Held, Vector3.zero, 180f, default, 0f);
             // The first periodic hit after the pin lands 0.4 s later.
             _l4dTick = 0.4f;
             if (t.Player == null) t.Hit(S("pin_damage", 5f), Vector3.zero, 0f);
@@ -375,7 +375,7 @@ namespace CWRepoMonsters
                             _l4dVictim = v;
                             Acquire(v);
                             PlayOnce("smash", 1.0f);
-                            Pins.Instance.MasterPin(v, this, "charger_carried", "charger_carried", Pins.Mode.Host, Vector3.zero, 180f, default, 0f);
+                            Pins.Instance.MasterPin(v, this, "charger_carried", "charger_carried", Pins.Mode.Held, Vector3.zero, 180f, default, 0f);
                             if (v.Player == null) v.Hit(Def.Damage, Vector3.zero, 0f);
                         }
                         else
@@ -394,7 +394,7 @@ namespace CWRepoMonsters
                         _l4dCd = Def.Cooldown;
                         if (_l4dCarry && _l4dVictim != null && _l4dVictim.Valid)
                         {
-                            Pins.Instance.MasterPin(_l4dVictim, this, "charger_pounded", "charger_pounded", Pins.Mode.Host, Vector3.zero, 180f, default, 0f);
+                            Pins.Instance.MasterPin(_l4dVictim, this, "charger_pounded", "charger_pounded", Pins.Mode.Held, Vector3.zero, 180f, default, 0f);
                             // The first pound lands 1.2 s after the charge stops.
                             _l4dTick = 1.2f;
                             SetState(MState.Kill);
@@ -529,7 +529,7 @@ namespace CWRepoMonsters
                     if (_l4dDown && !_l4dFlag && arrived && (Time.time - _l4dSince) > 1.9f)
                     {
                         _l4dFlag = true;
-                        Pins.Instance.MasterPin(_l4dVictim, this, "tongue_choke", "tongue_choke", Pins.Mode.Host, new Vector3(0f, 0f, 0.9f), 180f, default, 0f);
+                        Pins.Instance.MasterPin(_l4dVictim, this, "tongue_choke", "tongue_choke", Pins.Mode.Held, new Vector3(0f, 0f, 0.9f), 180f, default, 0f);
                     }
                     // The victim takes half damage while being dragged, and full damage once
                     // choked or excused.

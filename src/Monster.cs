@@ -54,7 +54,7 @@ namespace CWRepoMonsters
         static Material _tracerMat;
         bool _thinking;
 
-        private MState _lastState = (MState)(-1);
+        private MState _lastState = (MState)255;
         private bool _netHop;
         private float _spawnAnimUntil;
         private float _airT, _hopY;

@@ -313,12 +313,12 @@ public class MonsterBody : MonoBehaviour
         {
             var f = def.Nodes[i].Follow;
             if (f < 0 || f >= made.Count) continue;
-            var parent = made[f];
+            var leader = made[f];
             // Their offset from the parent, carried into the parent's frame —
             // the same relationship is kept every frame after
-            body._follow.Add((made[i], parent,
-                Quaternion.Inverse(parent.rotation) * (made[i].position - parent.position),
-                Quaternion.Inverse(parent.rotation) * made[i].rotation));
+            body._follow.Add((made[i], leader,
+                Quaternion.Inverse(leader.rotation) * (made[i].position - leader.position),
+                Quaternion.Inverse(leader.rotation) * made[i].rotation));
         }
         // Scale the root nodes after the follow offsets are taken
         if (!Mathf.Approximately(def.Scale, 1f))

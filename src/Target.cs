@@ -60,7 +60,7 @@ namespace CWRepoMonsters
             }
         }
 
-        public void Hit(float damage, Vector3 force, float ragdoll)
+        public void Hit(float damage, Vector3 force, float ragdoll = 0f)
         {
             if (Player != null)
                 Player.CallTakeDamageAndAddForceAndFall(damage, force, ragdoll);

@@ -1,0 +1,67 @@
+using System.IO;
+using System.Linq;
+using CWRepoMonsters.Example;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CWRepoMonsters.Tests
+{
+    /// <summary>J1-J3: the plug-in's start, scene setup and splash, through the example's host steps.</summary>
+    public class StartTests
+    {
+        [Fact]
+        public void PluginStartsAndIsReady()
+        {
+            Game.LoadPlugin();
+            var log = File.ReadAllText(Path.Combine(Plugin.Dir, "ContentRepo.log"));
+            Assert.Contains($"Ready: {Plugin.Cache.Monsters.Count} REPO monsters", log);
+            Assert.NotEmpty(Plugin.Cache.Monsters);
+            foreach (var t in new[] { typeof(MonsterNet), typeof(Mashup), typeof(Splash), typeof(WebSlow),
+                         typeof(FleaBlind), typeof(GiantHold), typeof(Pins) })
+                Assert.NotNull(Plugin.Root.GetComponent(t));
+        }
+
+        [Fact]
+        public void MissingManifestIsTheStartsError()
+        {
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var e = Assert.ThrowsAny<System.Exception>(() => RepoCache.Load(dir));
+            Assert.Contains("repo_cache missing", e.Message);
+        }
+
+        [Fact]
+        public void LevelSceneRunsSetupAndNextSceneClears()
+        {
+            Game.LoadPlugin();
+            Game.LoadMenu();
+            Host.Step(0.5f);
+            Game.LoadLevel(Plugin.Cache.World.OldWorldScenes[0]);
+            Host.Step(4f);
+            Assert.NotEmpty(MonsterNet.Instance.Monsters);
+            var monster = MonsterNet.Instance.Monsters.Values.First();
+            Game.LoadLevel("Unlisted");
+            Host.Step(4f);
+            Assert.Empty(MonsterNet.Instance.Monsters);
+            Assert.True(monster == null);
+        }
+
+        [Fact]
+        public void SplashShowsLogosAndEscSkips()
+        {
+            Game.LoadPlugin();
+            typeof(Splash).GetField("_shown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            Game.LoadMenu();
+            Host.Step(0.1f);
+            var logo = GameObject.Find("CWRM Splash/Logo").GetComponent<RawImage>();
+            Assert.Equal(8, logo.texture.width);
+            Input.SetKey(KeyCode.Escape, true);
+            Host.Step(0.6f);
+            Input.SetKey(KeyCode.Escape, false);
+            Assert.Null(GameObject.Find("CWRM Splash"));
+        }
+    }
+}
