@@ -1,0 +1,31 @@
+using System.Linq;
+using CWRepoMonsters.Example;
+using Photon.Pun;
+using UnityEngine;
+
+namespace CWRepoMonsters.Tests
+{
+    /// <summary>The host's part that the tests share: a fresh level with the local player, and
+    /// a monster spawned through MonsterNet as the master.</summary>
+    static class World
+    {
+        static bool _menu;
+
+        public static Player Level(string scene = "TestLevel")
+        {
+            Game.LoadPlugin();
+            PhotonNetwork.IsMasterClient = true;
+            if (!_menu) { Game.LoadMenu(); Host.Step(0.1f); _menu = true; }
+            var player = Game.LoadLevel(scene);
+            Host.Step(0.5f);
+            return player;
+        }
+
+        public static Monster Spawn(string id, Vector3 pos, float yaw = 0f)
+        {
+            var def = Plugin.Cache.Get(id);
+            MonsterNet.Instance.RequestSpawn(def.Index, pos, yaw);
+            return MonsterNet.Instance.Monsters.Values.Last(m => m != null && m.Def == def);
+        }
+    }
+}
