@@ -287,7 +287,7 @@ namespace CWRepoMonsters
                 case MState.Chase: BossHunt(dt); break;
                 case MState.Kill:
                 case MState.Attack:
-                    if (IsSecond) SecondBurn(dt); else BossSwing(dt);
+                    if (IsSecond && State == MState.Kill) SecondBurn(dt); else BossSwing(dt);
                     break;
                 case MState.Pickup: SecondAim(dt); break;
                 case MState.Windup:

@@ -278,6 +278,12 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
 
     private void Update()
     {
+        if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt))
+        {
+            if (Input.GetKeyDown(KeyCode.E)) RequestPullOff();
+            if (Input.GetKeyDown(KeyCode.Alpha0)) RequestRunaway();
+        }
+
         if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
             Monster.TickFlyingItems();
 

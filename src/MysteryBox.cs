@@ -373,7 +373,7 @@ public class MysteryBox : MonoBehaviour, IOnEventCallback
     void Broadcast(object[] d)
     {
         if (PhotonNetwork.InRoom)
-            PhotonNetwork.RaiseEvent(_evState, d, new RaiseEventOptions { Receivers = ReceiverGroup.All }, SendOptions.SendReliable);
+            PhotonNetwork.RaiseEvent(_evState, d, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         OnState(d);
     }
 

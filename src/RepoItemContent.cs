@@ -27,10 +27,10 @@ public class RepoItemContentEvent : ContentEvent
     public int ItemIndex;
 
     /// <summary>
-    /// Ids 2680 to 2711 belong to items. They start above the 64-id monster block that ends at
-    /// 2663.
+    /// Ids 2680 to 2699 belong to items. They start above the 64-id monster block that ends at
+    /// 2663 and end below the cocoons' block that starts at 2700.
     /// </summary>
-    public static bool Owns(ushort id) => id >= BaseId && id < BaseId + 32;
+    public static bool Owns(ushort id) => id >= BaseId && id < BaseId + 20;
 
     ItemDef Def => ItemIndex >= 0 && ItemIndex < Plugin.Cache.Items.Count ? Plugin.Cache.Items[ItemIndex] : null;
 
