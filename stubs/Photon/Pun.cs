@@ -44,8 +44,8 @@ namespace Photon.Pun
 
         static PhotonNetwork() => Reset();
 
-        /// <summary>Test hook: a fresh offline room with this client as the only player and master.</summary>
-        public static void Reset()
+        /// <summary>A fresh offline room with this client as the only player and master.</summary>
+        static void Reset()
         {
             Targets.Clear();
             Raised.Clear();

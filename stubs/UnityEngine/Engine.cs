@@ -75,7 +75,5 @@ namespace UnityEngine.SceneManagement
                     Object.DestroyImmediate(g);
             sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
-
-        internal static void ResetState() => sceneLoaded = null;
     }
 }

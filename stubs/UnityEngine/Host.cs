@@ -162,23 +162,6 @@ namespace UnityEngine
                 return;
             }
         }
-
-        /// <summary>Destroys every object (kept ones too) and clears the engine's static state, for tests.</summary>
-        public static void Reset()
-        {
-            foreach (var g in GameObject.All.ToList()) if (g.transform._parent == null) Object.DestroyImmediate(g);
-            GameObject.All.Clear();
-            Object.Assets.Clear();
-            Object.DestroyQueue.Clear();
-            _coroutines.Clear();
-            _timers.Clear();
-            Errors.Clear();
-            Time.ResetState();
-            Random.InitState(0);
-            Physics.ResetState();
-            PlayerPrefs.Ints.Clear();
-            SceneManagement.SceneManager.ResetState();
-        }
     }
 
     /// <summary>Frame time; advanced by Host.Step. Inside FixedUpdate, time and deltaTime are the fixed ones.</summary>
@@ -195,12 +178,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-
-        internal static void ResetState()
-        {
-            inFixed = false; _dt = 0f; timeAsDouble = 0; unscaledDeltaTime = fixedTime = 0f;
-            fixedDeltaTime = 0.02f; timeScale = 1f; frameCount = 0;
-        }
     }
 
     /// <summary>Base of what a coroutine may yield.</summary>

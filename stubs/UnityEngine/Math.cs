@@ -596,7 +596,7 @@ namespace UnityEngine
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     }
 
-    /// <summary>Engine random numbers; reseeded by Host.Reset so runs repeat.</summary>
+    /// <summary>Engine random numbers, from a fixed seed so runs repeat.</summary>
     public static class Random
     {
         static System.Random _rng = new System.Random(0);

@@ -30,13 +30,6 @@ namespace UnityEngine
             else if (!_down.ContainsKey(key)) _down[key] = Time.frameCount + 1;
         }
 
-        /// <summary>Releases every key and unplugs the gamepad (for Host.Reset).</summary>
-        internal static void ResetState()
-        {
-            _down.Clear();
-            InputSystem.Gamepad.current = null;
-        }
-
         public static bool GetKey(KeyCode key) => _down.ContainsKey(key);
         public static bool GetKeyDown(KeyCode key) => _down.TryGetValue(key, out var f) && f == Time.frameCount;
     }

@@ -17,6 +17,7 @@ namespace CWRepoMonsters.Tests
             PhotonNetwork.IsMasterClient = true;
             if (!_menu) { Game.LoadMenu(); Host.Step(0.1f); _menu = true; }
             var player = Game.LoadLevel(scene);
+            Random.InitState(0);
             Host.Step(0.5f);
             return player;
         }
