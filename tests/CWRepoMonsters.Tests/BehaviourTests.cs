@@ -10,25 +10,6 @@ namespace CWRepoMonsters.Tests
     /// spawned on the master near the local player and run to its result.</summary>
     public class BehaviourTests
     {
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 0.1f)
-            {
-                if (done()) return true;
-                Host.Step(0.1f);
-            }
-            return done();
-        }
-
-        static GameObject Wall(Vector3 center, Vector3 size)
-        {
-            var w = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            w.layer = LayerMask.NameToLayer("Terrain");
-            w.transform.position = center;
-            w.transform.localScale = size;
-            return w;
-        }
-
         [Fact]
         public void ThrowerLobsAGnomeThatHurtsAndShatters_PlayerPicksOneUp()
         {
@@ -37,8 +18,8 @@ namespace CWRepoMonsters.Tests
             World.Spawn("rugrat", new Vector3(0f, 0f, 8f));
             var gnomes = MonsterNet.Instance.Monsters.Values.Where(m => m.Def.Id == "gnome").ToList();
             Assert.InRange(gnomes.Count, 2, 3);
-            Assert.True(Until(() => player.data.health < 100f, 15f));
-            Assert.True(Until(() => gnomes.Any(g => g == null), 1f));
+            Assert.True(World.Until(() => player.data.health < 100f, 15f));
+            Assert.True(World.Until(() => gnomes.Any(g => g == null), 1f));
             var left = gnomes.First(g => g != null && g.CanBeGrabbed);
             var grab = left.GetComponentInChildren<GnomeGrab>();
             Assert.Equal("Pick up gnome", grab.hoverText);
@@ -56,13 +37,13 @@ namespace CWRepoMonsters.Tests
             var bug = World.Spawn("hoarding_bug", new Vector3(10f, 0f, 10f));
             var bone = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects.First(i => i.itemType == Item.ItemType.Artifact);
             var loot = PickupHandler.CreatePickup(bone.id, new ItemInstanceData(Guid.NewGuid()), new Vector3(14f, 0.3f, 12f), Quaternion.identity);
-            Assert.True(Until(() => bug.State == MState.Fetch, 4f));
-            Assert.True(Until(() => Vector3.Distance(loot.transform.position, new Vector3(10f, 0.3f, 10f)) < 1.5f && bug.State == MState.Roam, 8f));
+            Assert.True(World.Until(() => bug.State == MState.Fetch, 4f));
+            Assert.True(World.Until(() => Vector3.Distance(loot.transform.position, new Vector3(10f, 0.3f, 10f)) < 1.5f && bug.State == MState.Roam, 8f));
             // The player carries the loot off, more than 3 m from the nest.
             player.Teleport(new Vector3(5f, 0.1f, 5f), Vector3.forward);
             loot.Rigidbody.position = loot.transform.position = new Vector3(5f, 0.5f, 6f);
-            Assert.True(Until(() => bug.State == MState.Chase, 1f));
-            Assert.True(Until(() => player.data.health < 100f, 8f));
+            Assert.True(World.Until(() => bug.State == MState.Chase, 1f));
+            Assert.True(World.Until(() => player.data.health < 100f, 8f));
         }
 
         [Fact]
@@ -74,13 +55,13 @@ namespace CWRepoMonsters.Tests
             Assert.Equal(MState.Frozen, coil.State);
             Assert.Equal(6f, coil.transform.position.z, 2);
             player.data.lookDirection = Vector3.back;
-            Assert.True(Until(() => player.data.health < 100f, 3f));
-            Assert.True(Until(() => coil.State == MState.Recover, 5f));
+            Assert.True(World.Until(() => player.data.health < 100f, 3f));
+            Assert.True(World.Until(() => coil.State == MState.Recover, 5f));
             MonsterNet.Instance.RequestRunaway();
             Host.Step(0.2f);
             Assert.Equal(MState.Flee, coil.State);
             player.Teleport(new Vector3(-95f, 0.1f, -95f), Vector3.forward);   // out of sight
-            Assert.True(Until(() => coil == null, 2f));
+            Assert.True(World.Until(() => coil == null, 2f));
         }
 
         [Fact]
@@ -88,10 +69,10 @@ namespace CWRepoMonsters.Tests
         {
             var player = World.Level();
             UnityEngine.Random.InitState(3);
-            Wall(new Vector3(-41.2f, 1.5f, 46f), new Vector3(0.2f, 3f, 4f));
-            Wall(new Vector3(-38.8f, 1.5f, 46f), new Vector3(0.2f, 3f, 4f));
+            World.Wall(new Vector3(-41.2f, 1.5f, 46f), new Vector3(0.2f, 3f, 4f));
+            World.Wall(new Vector3(-38.8f, 1.5f, 46f), new Vector3(0.2f, 3f, 4f));
             World.Spawn("bunker_spider", new Vector3(-40f, 0f, 40f));
-            Assert.True(Until(() => SpiderWeb.All.Count == 1, 8f));
+            Assert.True(World.Until(() => SpiderWeb.All.Count == 1, 8f));
             var web = SpiderWeb.All[0];
             Assert.Equal(-40f, web.transform.position.x, 0);
             var body = GameObject.CreatePrimitive(PrimitiveType.Sphere).GetComponent<MeshRenderer>();
@@ -99,11 +80,11 @@ namespace CWRepoMonsters.Tests
             body.transform.SetParent(player.transform, false);
             // A visible body, then the player walks into the web.
             player.Teleport(web.transform.position, Vector3.forward);
-            Assert.True(Until(() => player.data.movementSlowFactor < 1f, 1f));
+            Assert.True(World.Until(() => player.data.movementSlowFactor < 1f, 1f));
             Assert.Equal(0.3f, player.data.movementSlowFactor, 3);
             Assert.True(web.GetComponent<AudioSource>().isPlaying);
-            Assert.True(Until(() => player.data.dead, 4f));
-            Assert.True(Until(() => Cocoon.All.Count == 1, 5f));
+            Assert.True(World.Until(() => player.data.dead, 4f));
+            Assert.True(World.Until(() => Cocoon.All.Count == 1, 5f));
             Assert.False(body.enabled);
         }
 
@@ -112,16 +93,16 @@ namespace CWRepoMonsters.Tests
         {
             var player = World.Level();
             UnityEngine.Random.InitState(2);
-            Wall(new Vector3(0f, 3.25f, -3f), new Vector3(6f, 0.5f, 6f));
+            World.Wall(new Vector3(0f, 3.25f, -3f), new Vector3(6f, 0.5f, 6f));
             var flea = World.Spawn("snare_flea", new Vector3(1f, 0f, -2f));
-            Assert.True(Until(() => flea.State == MState.Cling, 4f));
-            Assert.True(Until(() => flea.State == MState.Latched, 4f));
+            Assert.True(World.Until(() => flea.State == MState.Cling, 4f));
+            Assert.True(World.Until(() => flea.State == MState.Latched, 4f));
             Host.Step(1.1f);
             Assert.True(player.data.health < 100f);
             Assert.True(GameObject.Find("CWRM FleaBlind").GetComponent<CanvasGroup>().alpha > 0.9f);
             MonsterNet.Instance.RequestPullOff();
             Assert.Equal(MState.Dazed, flea.State);
-            Assert.True(Until(() => flea.State == MState.Flee, 3f));
+            Assert.True(World.Until(() => flea.State == MState.Flee, 3f));
         }
 
         [Fact]
@@ -145,13 +126,13 @@ namespace CWRepoMonsters.Tests
             World.Level();
             UnityEngine.Random.InitState(4);
             var rugrat = World.Spawn("rugrat", new Vector3(-30f, 0f, -30f));
-            Assert.True(Until(() => rugrat.HopAir, 12f));
+            Assert.True(World.Until(() => rugrat.HopAir, 12f));
             var bone = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects.First(i => i.itemType == Item.ItemType.Artifact);
             var rock = PickupHandler.CreatePickup(bone.id, new ItemInstanceData(Guid.NewGuid()), new Vector3(-60f, 0.5f, -60f), Quaternion.identity);
             Host.Step(0.6f);
             rock.Rigidbody.position = rugrat.transform.position + Vector3.up * 1.85f;
             rock.Rigidbody.linearVelocity = Vector3.down * 5f;
-            Assert.True(Until(() => rugrat.State == MState.Flee, 1f));
+            Assert.True(World.Until(() => rugrat.State == MState.Flee, 1f));
             Assert.False(rugrat.HopAir);
         }
 
@@ -159,10 +140,10 @@ namespace CWRepoMonsters.Tests
         public void ThumperChargesFasterAndFasterAndIsStunnedByAWall()
         {
             World.Level();
-            Wall(new Vector3(0f, 0.5f, 5f), new Vector3(10f, 1f, 0.4f));
+            World.Wall(new Vector3(0f, 0.5f, 5f), new Vector3(10f, 1f, 0.4f));
             var thumper = World.Spawn("thumper", new Vector3(0f, 0f, 20f), 180f);
             float t0 = Time.time;
-            Assert.True(Until(() => thumper.State == MState.Dazed, 5f));
+            Assert.True(World.Until(() => thumper.State == MState.Dazed, 5f));
             // 14.5 m to the wall; at its chase speed alone that takes over 3.6 s.
             Assert.True(Time.time - t0 < 3.4f);
             Assert.InRange(thumper.transform.position.z, 5f, 6.5f);

@@ -10,12 +10,6 @@ namespace CWRepoMonsters.Tests
     /// <summary>J20-J23: the L4D four and the tank, the two bosses, and pins, on the master.</summary>
     public class L4dBossPinTests
     {
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.1f) Host.Step(0.1f);
-            return done();
-        }
-
         static Player Second(Vector3 at)
         {
             var go = new GameObject("P2");
@@ -36,7 +30,7 @@ namespace CWRepoMonsters.Tests
             var p = World.Level();
             var m = World.Spawn(id, new Vector3(0f, 0f, 5f), 180f);
             int actor = p.refs.view.OwnerActorNr;
-            Assert.True(Until(() => Pins.Instance.ClipOf(actor) == clip && p.data.health < 100f, 9f));
+            Assert.True(World.Until(() => Pins.Instance.ClipOf(actor) == clip && p.data.health < 100f, 9f));
             Assert.True(m.L4DHolding);
             float before = p.data.health;
             Host.Step(2f);
@@ -51,10 +45,10 @@ namespace CWRepoMonsters.Tests
             var w = World.Spawn("l4d_witch", Vector3.zero, 180f);
             Host.Step(0.1f);
             Assert.Equal(MState.Sit, w.State);
-            Assert.True(Until(() => w.State == MState.Attack, 5f));
+            Assert.True(World.Until(() => w.State == MState.Attack, 5f));
             Assert.Equal(100f - w.Def.Damage, p.data.health);
-            Assert.True(Until(() => w.State == MState.Flee, 3f));
-            Assert.True(Until(() => w == null, 5f));
+            Assert.True(World.Until(() => w.State == MState.Flee, 3f));
+            Assert.True(World.Until(() => w == null, 5f));
         }
 
         [Fact]
@@ -77,7 +71,7 @@ namespace CWRepoMonsters.Tests
                     lamp.m_light.transform.rotation = Quaternion.LookRotation(w.Body.Slot("head").position - p.HeadPosition());
                 }
                 else p.data.microphoneValue = 1f;
-                Assert.True(Until(() => w.State == MState.Notice, 3f));
+                Assert.True(World.Until(() => w.State == MState.Notice, 3f));
                 p.data.microphoneValue = 0f;
             }
         }
@@ -87,11 +81,11 @@ namespace CWRepoMonsters.Tests
         {
             var p = World.Level();
             var m = World.Spawn("l4d_tank", new Vector3(0f, 0f, 8f), 180f);
-            Assert.True(Until(() => UnityEngine.Object.FindObjectsOfType<TankRock>().Length == 1, 6f));
-            Assert.True(Until(() => p.data.health < 100f, 2f));
+            Assert.True(World.Until(() => UnityEngine.Object.FindObjectsOfType<TankRock>().Length == 1, 6f));
+            Assert.True(World.Until(() => p.data.health < 100f, 2f));
             Assert.Equal(100f - m.Def.Stat("rock_damage"), p.data.health);
             Assert.Contains($"Tank #{m.NetId}'s rock hits Player", Log());
-            Assert.True(Until(() => p.data.health < 100f - m.Def.Stat("rock_damage"), 8f));
+            Assert.True(World.Until(() => p.data.health < 100f - m.Def.Stat("rock_damage"), 8f));
             Assert.Equal(100f - m.Def.Stat("rock_damage") - m.Def.Damage, p.data.health);
             Assert.Contains($"Tank #{m.NetId} punches Player flying", Log());
         }
@@ -106,14 +100,14 @@ namespace CWRepoMonsters.Tests
             Host.Step(0.1f);
             Assert.True(m.Hidden);
             Assert.False(m.GetComponent<CapsuleCollider>().enabled);
-            Assert.True(Until(() => m.State == MState.Chase, 4f));
+            Assert.True(World.Until(() => m.State == MState.Chase, 4f));
             Assert.True(m.GetComponent<CapsuleCollider>().enabled);
-            Assert.True(Until(() => m.State == MState.Kill, 8f));
-            Assert.True(Until(() => m.State == MState.Chase, 2f));
+            Assert.True(World.Until(() => m.State == MState.Kill, 8f));
+            Assert.True(World.Until(() => m.State == MState.Chase, 2f));
             Assert.Contains($"Secret One #{m.NetId} hits Player for {m.Def.Damage * 1.5f}", Log());
             p.Teleport(new Vector3(0f, 0.1f, 2f), Vector3.forward);
             p2.Teleport(new Vector3(2f, 0.1f, 2f), Vector3.forward);
-            Assert.True(Until(() => m.State == MState.Flee, 1f));
+            Assert.True(World.Until(() => m.State == MState.Flee, 1f));
         }
 
         [Fact]
@@ -123,9 +117,9 @@ namespace CWRepoMonsters.Tests
             p.Teleport(new Vector3(0f, 0.1f, -20f), Vector3.forward);
             var p2 = Second(new Vector3(3f, 0.1f, -20f));
             var m = World.Spawn("secret_2", new Vector3(0f, 0f, -8f), 180f);
-            Assert.True(Until(() => m.State == MState.Latched, 6f));
+            Assert.True(World.Until(() => m.State == MState.Latched, 6f));
             Assert.Equal("tongue_drag", Pins.Instance.ClipOf(1));
-            Assert.True(Until(() => m.State == MState.Kill && p.data.health < 100f, 3f));
+            Assert.True(World.Until(() => m.State == MState.Kill && p.data.health < 100f, 3f));
             Assert.Equal("tongue_hang", Pins.Instance.ClipOf(1));
             Assert.True(m.ClawWeakSpot(out var spot, out _));
             var item = new GameObject("Thrown").AddComponent<Rigidbody>();
@@ -134,11 +128,11 @@ namespace CWRepoMonsters.Tests
             item.position = spot - Vector3.forward * 0.3f;
             Host.Step(0.5f);
             item.linearVelocity = Vector3.forward * 4f;
-            Assert.True(Until(() => m.State == MState.Dazed, 1f));
+            Assert.True(World.Until(() => m.State == MState.Dazed, 1f));
             Assert.False(Pins.Instance.IsPinned(1));
             float hp = p.data.health + p2.data.health;
-            Assert.True(Until(() => m.State == MState.Spool, 6f));
-            Assert.True(Until(() => p.data.health + p2.data.health <= hp - m.Def.Stat("flame_damage"), 1f));
+            Assert.True(World.Until(() => m.State == MState.Spool, 6f));
+            Assert.True(World.Until(() => p.data.health + p2.data.health <= hp - m.Def.Stat("flame_damage"), 1f));
         }
 
         [Fact]
@@ -150,7 +144,7 @@ namespace CWRepoMonsters.Tests
             var m = World.Spawn("secret_1", new Vector3(0f, 0f, -8f), 180f);
             Host.Step(m.Def.Stat("wake_after") - 1f);
             Assert.Equal(MState.Sleep, m.State);
-            Assert.True(Until(() => m.State == MState.Posture, 1.5f));
+            Assert.True(World.Until(() => m.State == MState.Posture, 1.5f));
         }
 
         [Fact]
@@ -187,7 +181,7 @@ namespace CWRepoMonsters.Tests
                 var p = World.Level();
                 Second(new Vector3(0f, 0.1f, 2f));
                 var m = World.Spawn("l4d_hunter", new Vector3(0f, 0f, 8f), 180f);
-                Assert.True(Until(() => Pins.Instance.IsPinned(2) && m.State == MState.Latched, 4f));
+                Assert.True(World.Until(() => Pins.Instance.IsPinned(2) && m.State == MState.Latched, 4f));
                 Interactable shove = free ? UnityEngine.Object.FindObjectsOfType<ShoveFree>().Single() : m.GetComponentInChildren<ShoveOff>();
                 Assert.True(shove.IsValid(p));
                 shove.Interact(p);

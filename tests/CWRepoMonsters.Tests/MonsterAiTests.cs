@@ -9,21 +9,6 @@ namespace CWRepoMonsters.Tests
     /// <summary>J8-J10: the generic monster AI, hearing and the monster body, on the level's player.</summary>
     public class MonsterAiTests
     {
-        static bool Until(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 1f / 60f) { if (done()) return true; Host.Step(1f / 60f); }
-            return done();
-        }
-
-        static GameObject Block(Vector3 at, Vector3 size)
-        {
-            var b = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            b.layer = LayerMask.NameToLayer("Terrain");
-            b.transform.position = at;
-            b.transform.localScale = size;
-            return b;
-        }
-
         [Theory]
         [InlineData("husk", "Roam Notice Chase Windup Attack Recover Flee")]   // runner: lunges, hits and runs
         [InlineData("tumbler", "Roam Notice Windup Attack Recover Roam")]      // tumbler: leaps from where it noticed
@@ -34,7 +19,7 @@ namespace CWRepoMonsters.Tests
             var m = World.Spawn(id, new Vector3(0f, 0f, 4f), 180f);
             var want = states.Split(' ').Select(Enum.Parse<MState>).ToList();
             var seen = new System.Collections.Generic.List<MState> { m.State };
-            Until(() => { if (m.State != seen[^1]) seen.Add(m.State); return seen.Count >= want.Count; }, 8f);
+            World.Until(() => { if (m.State != seen[^1]) seen.Add(m.State); return seen.Count >= want.Count; }, 8f);
             Assert.Equal(want, seen);
             Assert.True(p.data.dead);
         }
@@ -50,17 +35,17 @@ namespace CWRepoMonsters.Tests
             rock.AddComponent<Rigidbody>();
             rock.AddComponent<PhysicsSound>();
             rock.transform.position = new Vector3(8f, 3f, 5f);
-            Assert.True(Until(() => m.State == MState.Investigate, 2f));
+            Assert.True(World.Until(() => m.State == MState.Investigate, 2f));
             Host.Step(1f);
             Assert.True(m.transform.position.x > 0.5f);             // walks to the spot
             int errors = Host.Errors.Count;
             p.data.microphoneValue = 1f;
-            Assert.True(Until(() => m.State == MState.Windup, 2f));
+            Assert.True(World.Until(() => m.State == MState.Windup, 2f));
             p.data.microphoneValue = 0f;
             Assert.True(m.Body.transform.Find("Root/Body/ArmR/GunTip/Flash").gameObject.activeSelf);  // aim pose
-            Assert.True(Until(() => p.data.health < 100f, 1f));
+            Assert.True(World.Until(() => p.data.health < 100f, 1f));
             // The reload sound's file is missing: warned at load, skipped in Recover.
-            Assert.True(Until(() => m.State == MState.Investigate, 2f));
+            Assert.True(World.Until(() => m.State == MState.Investigate, 2f));
             Assert.Null(m.Def.Sound("reload"));
             Assert.Contains("missing sound hunter_reload.wav", File.ReadAllText(Path.Combine(Plugin.Dir, "ContentRepo.log")));
             Assert.Equal(errors, Host.Errors.Count);
@@ -96,13 +81,13 @@ namespace CWRepoMonsters.Tests
         public void WalkingOffAnEdgeTumblesAsARagdollAndGetsUp(string id)
         {
             World.Level();
-            Block(new Vector3(60f, 0.5f, 0f), new Vector3(4f, 1f, 4f));
+            World.Wall(new Vector3(60f, 0.5f, 0f), new Vector3(4f, 1f, 4f));
             var m = World.Spawn(id, new Vector3(60f, 1f, 0f));
             m.DebugWalkTo(new Vector3(60f, 0f, 8f));
-            Assert.True(Until(() => m.State == MState.Tumble, 4f));
+            Assert.True(World.Until(() => m.State == MState.Tumble, 4f));
             Assert.True(m.Body.Ragdoll.Active);
             Assert.Null(m.Body.transform.parent);
-            Assert.True(Until(() => m.State == MState.GetUp, 8f));
+            Assert.True(World.Until(() => m.State == MState.GetUp, 8f));
             Assert.False(m.Body.Ragdoll.Active);
             Assert.Same(m.transform, m.Body.transform.parent);
             Assert.True(m.transform.position.y < 0.1f);
@@ -112,12 +97,12 @@ namespace CWRepoMonsters.Tests
         public void WallsBlockSightAndALostTargetIsSearchedFor()
         {
             var p = World.Level();
-            var wall = Block(new Vector3(0f, 1.5f, 2f), new Vector3(8f, 3f, 0.3f));
+            var wall = World.Wall(new Vector3(0f, 1.5f, 2f), new Vector3(8f, 3f, 0.3f));
             var m = World.Spawn("husk", new Vector3(0f, 0f, 6f), 180f);
             Host.Step(2f);
             Assert.Equal(MState.Roam, m.State);
             UnityEngine.Object.Destroy(wall);
-            Assert.True(Until(() => m.State == MState.Chase, 2f));
+            Assert.True(World.Until(() => m.State == MState.Chase, 2f));
             p.Teleport(new Vector3(0f, 0f, -40f), Vector3.forward);  // out of sight range
             Host.Step(4f);
             Assert.Equal(MState.Chase, m.State);
@@ -130,10 +115,10 @@ namespace CWRepoMonsters.Tests
         {
             var p = World.Level();
             World.Spawn("floater", new Vector3(0f, 0f, 3f), 180f);
-            Assert.True(Until(() => p.data.health < 100f, 5f));
+            Assert.True(World.Until(() => p.data.health < 100f, 5f));
             Host.Step(1.2f);
             Assert.Equal(90f, p.data.health);                        // holds off for its cooldown
-            Assert.True(Until(() => p.data.health < 90f, 3f));
+            Assert.True(World.Until(() => p.data.health < 90f, 3f));
         }
 
         [Fact]
@@ -142,17 +127,17 @@ namespace CWRepoMonsters.Tests
             var p = World.Level();
             p.data.lookDirection = Vector3.back;
             var m = World.Spawn("stalker", new Vector3(0f, 0f, 6f), 180f);
-            Assert.True(Until(() => m.State == MState.Stalk, 3f));
+            Assert.True(World.Until(() => m.State == MState.Stalk, 3f));
             Host.Step(2f);
             Assert.Equal(MState.Stalk, m.State);                     // keeps its distance unseen
             var head = m.Body.Slot("head");
             var light = new GameObject("Torch").AddComponent<Light>();
             light.gameObject.AddComponent<Flashlight>().m_light = light;
             light.transform.SetPositionAndRotation(p.HeadPosition(), Quaternion.LookRotation(head.position - p.HeadPosition()));
-            Assert.True(Until(() => m.State == MState.Dazed, 1f));
+            Assert.True(World.Until(() => m.State == MState.Dazed, 1f));
             UnityEngine.Object.Destroy(light.gameObject);
-            Assert.True(Until(() => m.State == MState.Flee, 1f));
-            Assert.True(Until(() => { p.data.lookDirection = head.position - p.HeadPosition(); return p.data.health < 100f; }, 5f));
+            Assert.True(World.Until(() => m.State == MState.Flee, 1f));
+            Assert.True(World.Until(() => { p.data.lookDirection = head.position - p.HeadPosition(); return p.data.health < 100f; }, 5f));
             p.data.lookDirection = Vector3.forward;
         }
     }

@@ -163,10 +163,7 @@ namespace CWRepoMonsters.Tests
         {
             World.Level();
             Random.InitState(2);
-            var ceiling = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            ceiling.layer = LayerMask.NameToLayer("Terrain");
-            ceiling.transform.position = new Vector3(0f, 3.25f, -3f);
-            ceiling.transform.localScale = new Vector3(6f, 0.5f, 6f);
+            World.Wall(new Vector3(0f, 3.25f, -3f), new Vector3(6f, 0.5f, 6f));
             var flea = World.Spawn("snare_flea", new Vector3(1f, 0f, -2f));
             for (float t = 0f; t < 8f && flea.State != MState.Latched; t += 0.1f) Host.Step(0.1f);
             Assert.Equal(MState.Latched, flea.State);

@@ -94,10 +94,7 @@ namespace CWRepoMonsters.Tests
             World.Level();
             var dog = World.Spawn("dog", new Vector3(-30f, 0f, 30f));
             Host.Step(0.6f);
-            var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            wall.layer = LayerMask.NameToLayer("Terrain");
-            wall.transform.position = new Vector3(-30f, 1.5f, 37f);
-            wall.transform.localScale = new Vector3(6f, 3f, 0.5f);
+            World.Wall(new Vector3(-30f, 1.5f, 37f), new Vector3(6f, 3f, 0.5f));
             Hearing.Emit(new Vector3(-30f, 0f, 45f), 0.4f);
             Host.Step(0.6f);
             Assert.Equal(MState.Roam, dog.State);
@@ -135,10 +132,7 @@ namespace CWRepoMonsters.Tests
         {
             World.Level();
             var def = Plugin.Cache.Get("giant");
-            var roof = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            roof.layer = LayerMask.NameToLayer("Terrain");
-            roof.transform.position = new Vector3(-60f, 3f, -60f);
-            roof.transform.localScale = new Vector3(40f, 0.5f, 40f);
+            World.Wall(new Vector3(-60f, 3f, -60f), new Vector3(40f, 0.5f, 40f));
             Assert.False(Monster.TallSpawnSpot(def, new List<Vector3> { new(-60f, 0f, -60f), new(-50f, 0f, -70f) }, out _));
             Assert.True(Monster.TallSpawnSpot(def, new List<Vector3> { new(-60f, 0f, -60f), new(60f, 0f, 60f) }, out var spot));
             Assert.Equal(new Vector3(60f, 0f, 60f), spot);

@@ -22,6 +22,23 @@ namespace CWRepoMonsters.Tests
             return player;
         }
 
+        /// <summary>Runs frames until done holds or the seconds are up.</summary>
+        public static bool Until(System.Func<bool> done, float seconds)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 0.1f) Host.Step(0.1f);
+            return done();
+        }
+
+        /// <summary>A solid block on the Terrain layer.</summary>
+        public static GameObject Wall(Vector3 center, Vector3 size)
+        {
+            var w = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            w.layer = LayerMask.NameToLayer("Terrain");
+            w.transform.position = center;
+            w.transform.localScale = size;
+            return w;
+        }
+
         public static Monster Spawn(string id, Vector3 pos, float yaw = 0f)
         {
             var def = Plugin.Cache.Get(id);
