@@ -39,6 +39,9 @@ namespace CWRepoMonsters.Tests
             Game.LoadPlugin();
             Game.LoadMenu();
             Host.Step(0.5f);
+            Assert.Equal(Plugin.Cache.Items.Count, RepoItems.Registered.Count);
+            Assert.Contains(SkateItem.Item, Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects);
+            Assert.Equal(1 + Plugin.Cache.Hats.Count, HatDatabase.instance.hats.Length);
             Game.LoadLevel(Plugin.Cache.World.OldWorldScenes[0]);
             Host.Step(4f);
             Assert.NotEmpty(MonsterNet.Instance.Monsters);
