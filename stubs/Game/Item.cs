@@ -10,7 +10,7 @@ using Zorro.Core;
 /// <summary>An item asset: what it is, what it costs and the prefab (itemObject) spawned for it.</summary>
 public class Item : ScriptableObject
 {
-    public enum ItemType { Tool, Consumable, Artifact, Camera }
+    public enum ItemType { Tool, Consumable, Artifact }
 
     /// <summary>Localised texts by key (the host fills it).</summary>
     public static readonly Dictionary<string, string> localizedNames = new Dictionary<string, string>();

@@ -12,7 +12,7 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
-    public enum AudioType { UNKNOWN = 0, ACC = 1, AIFF = 2, IT = 10, MOD = 12, MPEG = 13, OGGVORBIS = 14, S3M = 17, WAV = 20, XM = 21 }
+    public enum AudioType { MPEG = 13, WAV = 20 }
 
     /// <summary>Interleaved float samples with their channel count and rate.</summary>
     public class AudioClip : Object

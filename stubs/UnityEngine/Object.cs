@@ -10,15 +10,14 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61,
+        None = 0, DontSave = 52, HideAndDontSave = 61,
     }
 
     public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public enum Space { World, Self }
+    public enum Space { Self = 1 }
 
     /// <summary>Adds the named component types first when a component is added.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -59,7 +58,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !(o is null) && !o.destroyed;
         public override bool Equals(object o) => o is null ? destroyed : ReferenceEquals(this, o);
         public override int GetHashCode() => _id;
 
@@ -79,8 +77,6 @@ namespace UnityEngine
         });
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, t => t.SetPositionAndRotation(position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Clone(original, t => { t.SetParent(parent, false); t.SetPositionAndRotation(position, rotation); });
 
         static Transform Tr(Object o) => o is GameObject g ? g.transform : ((Component)o).transform;
 
@@ -232,7 +228,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _active;
@@ -294,13 +289,11 @@ namespace UnityEngine
         }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             transform.Walk(includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
@@ -393,7 +386,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => _go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _go.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => _go.GetComponentInParent<T>(includeInactive);
         public bool CompareTag(string tag) => _go.CompareTag(tag);
 
         internal void DestroyComponent()

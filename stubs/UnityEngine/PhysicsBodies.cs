@@ -2,8 +2,8 @@
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic = 2, ContinuousSpeculative }
 
     /// <summary>A collision shape; queries and the simulation use its world box.</summary>
     public class Collider : Component
@@ -118,8 +118,6 @@ namespace UnityEngine
         public Rigidbody rigidbody { get; }
         public Vector3 relativeVelocity { get; }
         public ContactPoint[] contacts { get; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     /// <summary>Joints only hold their values; bodies are not held together.</summary>

@@ -5,29 +5,27 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public enum IndexFormat { UInt16, UInt32 }
 
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum BlendMode { One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
 
 namespace UnityEngine
 {
     [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4, AnyEmissive = 3 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, EmissiveIsBlack = 4 }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum LightType { Point = 2 }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None }
 
-    public enum LightShadows { None, Hard, Soft }
-
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     /// <summary>A shader is only its name here.</summary>
     public class Shader : Object
@@ -74,14 +72,11 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _props[name] = value;
         public Color GetColor(string name) => Get<Color>(name);
         public void SetFloat(string name, float value) => _props[name] = value;
-        public float GetFloat(string name) => Get<float>(name);
         public void SetInt(string name, int value) => _props[name] = (float)value;
         public void SetTexture(string name, Texture value) => _props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetTextureScale(string name, Vector2 value) => _props[name + "_ST"] = value;
-        public Vector2 GetTextureScale(string name) => _props.TryGetValue(name + "_ST", out var v) ? (Vector2)v : Vector2.one;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     /// <summary>Base of textures: size and sampling settings.</summary>
@@ -90,7 +85,6 @@ namespace UnityEngine
         public virtual int width { get; set; }
         public virtual int height { get; set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public int anisoLevel { get; set; } = 1;
     }
 
@@ -130,7 +124,6 @@ namespace UnityEngine
         internal void Resize(int w, int h) { width = w; height = h; _pixels = null; }
 
         public void SetPixel(int x, int y, Color color) => Pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => Pixels[y * width + x];
 
         public void SetPixels32(Color32[] colors)
         {
@@ -221,7 +214,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     /// <summary>A polyline with widths.</summary>
@@ -239,7 +231,6 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) { _points = (Vector3[])_points.Clone(); _points[index] = position; }
-        public Vector3 GetPosition(int index) => _points[index];
 
         public override Bounds bounds
         {
@@ -265,7 +256,7 @@ namespace UnityEngine
         }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, LowerCenter = 7 }
 
     /// <summary>3D text; holds its settings.</summary>
     [RequireComponent(typeof(MeshRenderer))]
@@ -331,7 +322,7 @@ namespace UnityEngine
         }
     }
 
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
+    public enum EventType { Repaint = 7 }
 
     /// <summary>The GUI event being handled; a repaint unless a test says otherwise.</summary>
     public class Event

@@ -31,7 +31,6 @@ namespace UnityEngine
 
         public IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
-        public int vertexCount => _vertices.Length;
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 
@@ -65,8 +64,6 @@ namespace UnityEngine
         }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
-
-        public int[] GetTriangles(int submesh) => Copy(_subs[submesh]);
 
         public void RecalculateBounds()
         {

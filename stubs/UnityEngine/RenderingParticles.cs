@@ -3,9 +3,9 @@ namespace UnityEngine
 {
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local, World }
 
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
+    public enum ParticleSystemShapeType { Hemisphere = 2, Cone = 4 }
 
     public struct Keyframe
     {
@@ -22,16 +22,6 @@ namespace UnityEngine
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0) return 0f;
-            if (time <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (time <= keys[i].time)
-                    return Mathf.Lerp(keys[i - 1].value, keys[i].value, Mathf.InverseLerp(keys[i - 1].time, keys[i].time, time));
-            return keys[keys.Length - 1].value;
-        }
     }
 
     public struct GradientColorKey

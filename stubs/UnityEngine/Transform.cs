@@ -78,7 +78,6 @@ namespace UnityEngine
         public Transform root { get { var t = this; while (t._parent != null) t = t._parent; return t; } }
         public int childCount => _children.Count;
 
-        public void SetParent(Transform p) => SetParent(p, true);
         /// <summary>Moves under <paramref name="p"/>; keeps the world place when <paramref name="worldPositionStays"/>.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {

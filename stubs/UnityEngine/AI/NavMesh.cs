@@ -11,7 +11,7 @@ namespace UnityEngine.AI
         public bool hit { get; set; }
     }
 
-    public enum NavMeshPathStatus { PathComplete, PathPartial, PathInvalid }
+    public enum NavMeshPathStatus { PathComplete, PathInvalid = 2 }
 
     public sealed class NavMeshPath
     {
@@ -19,7 +19,7 @@ namespace UnityEngine.AI
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
     }
 
-    public enum NavMeshCollectGeometry { RenderMeshes, PhysicsColliders }
+    public enum NavMeshCollectGeometry { PhysicsColliders = 1 }
 
     public struct NavMeshBuildSettings
     {

@@ -35,23 +35,15 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonNorth { get; } = new ButtonControl();
         public ButtonControl buttonEast { get; } = new ButtonControl();
         public ButtonControl buttonWest { get; } = new ButtonControl();
-        public ButtonControl leftShoulder { get; } = new ButtonControl();
         public ButtonControl rightShoulder { get; } = new ButtonControl();
         public ButtonControl leftTrigger { get; } = new ButtonControl();
         public ButtonControl rightTrigger { get; } = new ButtonControl();
     }
 
-    /// <summary>An input action whose value the stand-in's SetValue gives.</summary>
+    /// <summary>An input action (the stand-in gives it no value: ReadValue returns the default).</summary>
     public class InputAction
     {
         object _value;
-
-        public string name { get; }
-
-        public InputAction(string name = null) { this.name = name; }
-
-        /// <summary>Stand-in only: the value ReadValue returns from now on.</summary>
-        public void SetValue(object value) => _value = value;
 
         public TValue ReadValue<TValue>() where TValue : struct => _value is TValue v ? v : default;
     }
@@ -60,7 +52,5 @@ namespace UnityEngine.InputSystem
     public class InputActionReference : Object
     {
         public InputAction action { get; private set; }
-
-        public static InputActionReference Create(InputAction action) => new InputActionReference { action = action };
     }
 }

@@ -11,7 +11,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : YieldInstruction
     {
         public UnityWebRequest webRequest { get; internal set; }
-        public bool isDone => true;
     }
 
     /// <summary>Receives a request's data.</summary>
@@ -85,13 +84,12 @@ namespace UnityEngine.Networking
     /// <summary>A request for a local file (a file:// uri or a plain path); anything else fails to connect.</summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError = 4 }
 
         public string url { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public bool isDone => result != Result.InProgress;
 
         public UnityWebRequest(string url) { this.url = url; }
 

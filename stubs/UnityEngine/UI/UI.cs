@@ -10,10 +10,7 @@ namespace UnityEngine.UI
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : Graphic { }
 
     public class RawImage : Graphic
     {
@@ -23,7 +20,7 @@ namespace UnityEngine.UI
     /// <summary>How a canvas scales with the screen; holds the mode.</summary>
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize }
 
         public ScaleMode uiScaleMode { get; set; }
     }
