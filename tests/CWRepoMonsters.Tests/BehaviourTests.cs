@@ -139,7 +139,7 @@ namespace CWRepoMonsters.Tests
         [Fact]
         public void ThumperChargesFasterAndFasterAndIsStunnedByAWall()
         {
-            World.Level();
+            var player = World.Level();
             World.Wall(new Vector3(0f, 0.5f, 5f), new Vector3(10f, 1f, 0.4f));
             var thumper = World.Spawn("thumper", new Vector3(0f, 0f, 20f), 180f);
             float t0 = Time.time;
@@ -147,6 +147,16 @@ namespace CWRepoMonsters.Tests
             // 14.5 m to the wall; at its chase speed alone that takes over 3.6 s.
             Assert.True(Time.time - t0 < 3.4f);
             Assert.InRange(thumper.transform.position.z, 5f, 6.5f);
+            // The stomp: once up again it turns on a player behind it and hurts them.
+            player.Teleport(new Vector3(0f, 0.1f, 11f), Vector3.forward);
+            Assert.True(World.Until(() => player.data.health < 100f, 6f));
+            // Like a car: at speed it turns slowly towards a player off to the side.
+            player.Teleport(new Vector3(0f, 0.1f, 38f), Vector3.forward);
+            Assert.True(World.Until(() => thumper.transform.position.z > 24f, 8f));
+            player.Teleport(thumper.transform.position + new Vector3(20f, 0.1f, 0f), Vector3.forward);
+            float yaw = thumper.Yaw;
+            Host.Step(0.2f);
+            Assert.InRange(Mathf.DeltaAngle(yaw, thumper.Yaw), 1f, 15f);   // 48 degrees at chase speed
         }
     }
 }

@@ -107,6 +107,27 @@ namespace CWRepoMonsters.Tests
         }
 
         [Fact]
+        public void DroppingOntoARailFoldsTheFallIntoGrindSpeedThatSlamsIntoAWall()
+        {
+            // Pushing tops out at 8.5 m/s; a 5 m drop into a grind carries over 11 m/s into the wall.
+            var p = World.Level();
+            int mark = LogText.Length;
+            World.Wall(new Vector3(0f, 2.5f, 10f), new Vector3(3f, 5f, 20f));     // the deck
+            World.Wall(new Vector3(0f, 0.25f, 28f), new Vector3(0.1f, 0.1f, 6f));  // a rail below
+            World.Wall(new Vector3(0f, 1.5f, 36f), new Vector3(6f, 3f, 0.4f));
+            p.Teleport(new Vector3(0f, 5.1f, 1f), Vector3.forward);
+            Host.Step(0.1f);
+            GetOn(p);
+            Input.SetKey(KeyCode.W, true);
+            World.Until(() => p.GetRig(BodypartType.Hip).position.y < 3f, 6f);
+            Input.SetKey(KeyCode.W, false);
+            for (int i = 0; i < 20 && !LogText.Substring(mark).Contains("grind ("); i++) Hold(KeyCode.K, 0.05f);
+            Host.Step(1f);
+            Assert.Contains("bail (slammed a wall at", LogText.Substring(mark));
+            Assert.False(Skater.LocalRiding);
+        }
+
+        [Fact]
         public void DevFieldBuildsTheParkWhoseRailIsGroundUntilBalanceIsLost()
         {
             World.Level();
