@@ -103,12 +103,8 @@ public class Pickup : MonoBehaviour
 
     private void Awake()
     {
-        itemInstance = GetComponent<ItemInstance>();
-        if (itemInstance == null)
-            itemInstance = gameObject.AddComponent<ItemInstance>();
-        m_photonView = GetComponent<PhotonView>();
-        if (m_photonView == null)
-            m_photonView = gameObject.AddComponent<PhotonView>();
+        itemInstance = gameObject.Need<ItemInstance>();
+        m_photonView = gameObject.Need<PhotonView>();
     }
 
     /// <summary>Sends where the body is to the other clients at once.</summary>
@@ -136,9 +132,7 @@ public static class PickupHandler
             return null;
         GameObject go = UnityEngine.Object.Instantiate(item.itemObject, pos, rot);
         go.SetActive(true);
-        Pickup pickup = go.GetComponent<Pickup>();
-        if (pickup == null)
-            pickup = go.AddComponent<Pickup>();
+        Pickup pickup = go.Need<Pickup>();
         pickup.itemInstance.item = item;
         pickup.itemInstance.instanceData = data;
         if (go.GetComponent<Rigidbody>() == null)

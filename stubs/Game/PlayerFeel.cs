@@ -37,9 +37,7 @@ public class GamefeelHandler : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        perlin = GetComponent<PerlinShake>();
-        if (perlin == null)
-            perlin = gameObject.AddComponent<PerlinShake>();
+        perlin = gameObject.Need<PerlinShake>();
     }
 }
 

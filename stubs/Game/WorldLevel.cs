@@ -89,7 +89,7 @@ public static class HelperFunctions
         : LayerMask.GetMask("Default", "Terrain", "Map", "Prop", "Player");
 }
 
-/// <summary>A scene-wide single component, found once and then kept.</summary>
+/// <summary>A scene-wide single component, found on first use and again once it is gone.</summary>
 public class RetrievableSingleton<T> : MonoBehaviour where T : Object
 {
     private static T instance;

@@ -42,14 +42,9 @@ namespace Photon.Pun
             set => LocalPlayer = Join(value ? 1 : 2);
         }
 
-        static PhotonNetwork() => Reset();
-
-        /// <summary>A fresh offline room with this client as the only player and master.</summary>
-        static void Reset()
+        /// <summary>Starts in an offline room with this client as the only player and master.</summary>
+        static PhotonNetwork()
         {
-            Targets.Clear();
-            Raised.Clear();
-            Rpcs.Clear();
             InRoom = true;
             CurrentRoom = new Room();
             LocalPlayer = Join(1);

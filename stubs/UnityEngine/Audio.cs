@@ -34,7 +34,7 @@ namespace UnityEngine
         /// <summary>Copies data in from frame offsetSamples; what does not fit is dropped.</summary>
         public bool SetData(float[] data, int offsetSamples)
         {
-            int o = offsetSamples * channels, n = Math.Max(0, Math.Min(data.Length, _data.Length - o));
+            int n = Fit(data, offsetSamples, out int o);
             Array.Copy(data, 0, _data, o, n);
             return true;
         }
@@ -42,9 +42,16 @@ namespace UnityEngine
         /// <summary>Fills data from frame offsetSamples; what runs past the end is left as it was.</summary>
         public bool GetData(float[] data, int offsetSamples)
         {
-            int o = offsetSamples * channels, n = Math.Max(0, Math.Min(data.Length, _data.Length - o));
+            int n = Fit(data, offsetSamples, out int o);
             Array.Copy(_data, o, data, 0, n);
             return true;
+        }
+
+        /// <summary>How many of data's values fit from frame offsetSamples on, which starts at value o.</summary>
+        int Fit(float[] data, int offsetSamples, out int o)
+        {
+            o = offsetSamples * channels;
+            return Math.Max(0, Math.Min(data.Length, _data.Length - o));
         }
     }
 

@@ -78,13 +78,13 @@ namespace UnityEngine
             Object.DestroyQueue.Clear();
         }
 
-        static List<MonoBehaviour> Live() =>
-            GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>())
-                .Where(m => m.live).ToList();
-
+        /// <summary>The components of active objects, Behaviours only when enabled.</summary>
         static List<Component> LiveComponents() =>
             GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components)
                 .Where(c => !(c is Behaviour b) || b.enabled).ToList();
+
+        /// <summary>The enabled MonoBehaviours (live ones are always enabled).</summary>
+        static List<MonoBehaviour> Live() => LiveComponents().OfType<MonoBehaviour>().Where(m => m.live).ToList();
 
         static void StartPending()
         {

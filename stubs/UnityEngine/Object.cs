@@ -134,20 +134,27 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var v = f.GetValue(o);
-                    if (v is Object ov) { if (map != null && map.TryGetValue(ov, out var m)) f.SetValue(o, m); }
+                    if (v is Object) { if (Mapped(v, map, out var m)) f.SetValue(o, m); }
                     else if (v is Array a)
                     {
                         var na = (Array)a.Clone();
-                        if (map != null) for (int i = 0; i < na.Length; i++) if (na.GetValue(i) is Object e && map.TryGetValue(e, out var m)) na.SetValue(m, i);
+                        for (int i = 0; i < na.Length; i++) if (Mapped(na.GetValue(i), map, out var m)) na.SetValue(m, i);
                         f.SetValue(o, na);
                     }
                     else if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
                     {
                         var nl = (IList)Activator.CreateInstance(v.GetType());
-                        foreach (var e in l) nl.Add(map != null && e is Object eo && map.TryGetValue(eo, out var m) ? m : e);
+                        foreach (var e in l) nl.Add(Mapped(e, map, out var m) ? m : e);
                         f.SetValue(o, nl);
                     }
                 }
+        }
+
+        /// <summary>The clone standing for <paramref name="v"/> when it is an object of the cloned hierarchy.</summary>
+        static bool Mapped(object v, Dictionary<Object, Object> map, out Object m)
+        {
+            m = null;
+            return map != null && v is Object o && map.TryGetValue(o, out m);
         }
 
         // ---- destruction ----
@@ -243,9 +250,15 @@ namespace UnityEngine
         /// <summary>Brings Awake/OnEnable/OnDisable of the behaviours below <paramref name="root"/> up to date.</summary>
         internal static void Refresh(GameObject root)
         {
-            foreach (var t in root.transform.Walk().ToList())
+            foreach (var mb in Behaviours(root.transform.Walk().ToList())) mb.UpdateState();
+        }
+
+        /// <summary>The MonoBehaviours of these objects, each object's list read when it is reached.</summary>
+        static IEnumerable<MonoBehaviour> Behaviours(List<Transform> objects)
+        {
+            foreach (var t in objects)
                 foreach (var c in t.gameObject.components.ToArray())
-                    if (c is MonoBehaviour mb) mb.UpdateState();
+                    if (c is MonoBehaviour mb) yield return mb;
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -281,26 +294,33 @@ namespace UnityEngine
             old.destroyed = true;
         }
 
+        /// <summary>Not part of the engine's API: the component of type T, added when there is none.</summary>
+        internal T Need<T>() where T : Component => GetComponent<T>() ?? AddComponent<T>();
+
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type)
         {
             foreach (var c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+        public T[] GetComponents<T>() => Undestroyed<T>().ToArray();
+        IEnumerable<T> Undestroyed<T>() => components.Where(c => !c.destroyed).OfType<T>();
 
-        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) =>
-            transform.Walk(includeInactive).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).ToArray();
+        IEnumerable<T> InChildren<T>(bool includeInactive) => transform.Walk(includeInactive).SelectMany(t => t.gameObject.Undestroyed<T>());
 
-        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>(bool includeInactive) => InParents<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => InParents<T>(includeInactive).ToArray();
+
+        /// <summary>The components of type T on this object and up its parents, nearest first (lazily, so
+        /// the single lookups stop at the first).</summary>
+        IEnumerable<T> InParents<T>(bool includeInactive)
         {
-            var r = new List<T>();
             for (var t = transform; t != null; t = t._parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents<T>());
-            return r.ToArray();
+                if (includeInactive || t.gameObject.activeInHierarchy)
+                    foreach (var c in t.gameObject.Undestroyed<T>()) yield return c;
         }
 
         public bool CompareTag(string tag) => this.tag == tag;
@@ -353,12 +373,8 @@ namespace UnityEngine
         {
             if (g.destroyed) return;
             var all = g.transform.Walk().ToList();
-            foreach (var t in all)
-                foreach (var c in t.gameObject.components.ToArray())
-                    if (c is MonoBehaviour mb && mb.live) { mb.live = false; mb.Call("OnDisable", null, false); }
-            foreach (var t in all)
-                foreach (var c in t.gameObject.components.ToArray())
-                    if (c is MonoBehaviour mb) { mb.StopAllCoroutines(); if (mb.awoken) mb.Call("OnDestroy", null, false); }
+            foreach (var mb in Behaviours(all)) mb.Disable();
+            foreach (var mb in Behaviours(all)) mb.Release();
             foreach (var t in all)
             {
                 t.gameObject.destroyed = true;
@@ -393,9 +409,8 @@ namespace UnityEngine
             if (destroyed) return;
             if (this is MonoBehaviour mb)
             {
-                if (mb.live) { mb.live = false; mb.Call("OnDisable", null, false); }
-                mb.StopAllCoroutines();
-                if (mb.awoken) mb.Call("OnDestroy", null, false);
+                mb.Disable();
+                mb.Release();
             }
             destroyed = true;
             _go.components.Remove(this);
@@ -426,20 +441,33 @@ namespace UnityEngine
 
         internal void ResetState() { awoken = live = started = false; }
 
+        /// <summary>OnDisable, if it is enabled now.</summary>
+        internal void Disable()
+        {
+            if (live) { live = false; Call("OnDisable", null, false); }
+        }
+
+        /// <summary>Stops its coroutines and sends OnDestroy (if it ever woke).</summary>
+        internal void Release()
+        {
+            StopAllCoroutines();
+            if (awoken) Call("OnDestroy", null, false);
+        }
+
         /// <summary>Awake on first activation, then OnEnable/OnDisable as the enabled+active state changes.</summary>
         internal void UpdateState()
         {
             if (destroyed) return;
             if (!gameObject.activeInHierarchy)
             {
-                if (live) { live = false; Call("OnDisable", null, false); }
+                Disable();
                 StopAllCoroutines();
                 return;
             }
             if (!awoken) { awoken = true; Call("Awake", null, false); if (destroyed) return; }
             bool want = enabled && gameObject.activeInHierarchy;
             if (want && !live) { live = true; Call("OnEnable", null, false); }
-            else if (!want && live) { live = false; Call("OnDisable", null, false); }
+            else if (!want) Disable();
         }
 
         static readonly Dictionary<(Type, string, bool), MethodInfo> _methods = new Dictionary<(Type, string, bool), MethodInfo>();

@@ -188,7 +188,7 @@ namespace UnityEngine
             var m = transform.localToWorldMatrix;
             var w = new Bounds(m.MultiplyPoint3x4(b.center), Vector3.zero);
             for (int i = 0; i < 8; i++)
-                w.Encapsulate(m.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))));
+                w.Encapsulate(m.MultiplyPoint3x4(b.center + Vector3.Scale(b.extents, Mesh.Corner(i))));
             return w;
         }
     }

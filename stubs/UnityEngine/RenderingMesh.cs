@@ -123,11 +123,14 @@ namespace UnityEngine
                 _ => Vector3.one,
             } * 0.5f;
             var m = new Mesh { name = type.ToString() };
-            m._vertices = Enumerable.Range(0, 8).Select(i => Vector3.Scale(s, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))).ToArray();
+            m._vertices = Enumerable.Range(0, 8).Select(i => Vector3.Scale(s, Corner(i))).ToArray();
             m._subs[0] = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
             m.RecalculateNormals();
             m.RecalculateBounds();
             return m;
         }
+
+        /// <summary>Corner i (0-7) of the box from -1 to 1: bit 0 picks x, bit 1 y, bit 2 z.</summary>
+        internal static Vector3 Corner(int i) => new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1);
     }
 }

@@ -81,7 +81,7 @@ namespace UnityEngine
         /// <summary>Moves under <paramref name="p"/>; keeps the world place when <paramref name="worldPositionStays"/>.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == null) p = null;
+            if (p == null) p = null;   // a destroyed parent counts as none
             if (p == _parent) return;
             for (var a = p; a != null; a = a._parent)
                 if (a == this) { Debug.LogError("A transform cannot be parented to itself or its children."); return; }

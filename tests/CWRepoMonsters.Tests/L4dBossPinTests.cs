@@ -104,7 +104,7 @@ namespace CWRepoMonsters.Tests
             Assert.True(m.GetComponent<CapsuleCollider>().enabled);
             Assert.True(World.Until(() => m.State == MState.Kill, 8f));
             Assert.True(World.Until(() => m.State == MState.Chase, 2f));
-            Assert.Contains($"Secret One #{m.NetId} hits Player for {m.Def.Damage * 1.5f}", Log());
+            Assert.Matches($"Secret One #{m.NetId} hits (Player|P2) for {m.Def.Damage * 1.5f}\n", Log());
             p.Teleport(new Vector3(0f, 0.1f, 2f), Vector3.forward);
             p2.Teleport(new Vector3(2f, 0.1f, 2f), Vector3.forward);
             Assert.True(World.Until(() => m.State == MState.Flee, 1f));

@@ -43,9 +43,7 @@ namespace UnityEngine.InputSystem
     /// <summary>An input action (the stand-in gives it no value: ReadValue returns the default).</summary>
     public class InputAction
     {
-        object _value;
-
-        public TValue ReadValue<TValue>() where TValue : struct => _value is TValue v ? v : default;
+        public TValue ReadValue<TValue>() where TValue : struct => default;
     }
 
     /// <summary>A reference to an action, as held in the game's settings.</summary>
