@@ -32,6 +32,8 @@ namespace CWRepoMonsters.Tests
             int actor = p.refs.view.OwnerActorNr;
             Assert.True(World.Until(() => Pins.Instance.ClipOf(actor) == clip && p.data.health < 100f, 9f));
             Assert.True(m.L4DHolding);
+            // The smoker's tongue line shows while it holds its victim.
+            if (id == "l4d_smoker") Assert.True(m.GetComponentInChildren<LineRenderer>().enabled);
             float before = p.data.health;
             Host.Step(2f);
             float lost = before - p.data.health;
@@ -103,6 +105,7 @@ namespace CWRepoMonsters.Tests
             Assert.True(World.Until(() => m.State == MState.Chase, 4f));
             Assert.True(m.GetComponent<CapsuleCollider>().enabled);
             Assert.True(World.Until(() => m.State == MState.Kill, 8f));
+            Assert.Equal("attack2", m.Body.Current.Name);
             Assert.True(World.Until(() => m.State == MState.Chase, 2f));
             Assert.Matches($"Secret One #{m.NetId} hits (Player|P2) for {m.Def.Damage * 1.5f}\n", Log());
             p.Teleport(new Vector3(0f, 0.1f, 2f), Vector3.forward);
