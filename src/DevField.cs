@@ -102,6 +102,7 @@ namespace CWRepoMonsters
                 l.shadows = LightShadows.None;
             }
 
+            // The skate park, for trying out the board.
             SkatePark.Build(_root.transform, Plugin.Cache.World.Field, Plugin.Cache.LitShader(), terrain);
             // Must follow the floor and walls, because the bake reads the colliders that exist at
             // that moment.

@@ -74,7 +74,6 @@ public partial class Monster : MonoBehaviour
 		}
 		if (target == null)
 		{
-			_gStare = 0f;
 			GiantHear();
 			return;
 		}

@@ -85,7 +85,7 @@ public partial class Monster : MonoBehaviour
 
     // What to do next: unbuilt webs first, then the perch, else roam.  This is
     // also what sends a spider on a follow-up trip for a second web
-    // (SetState(Idle) → next call here).
+    // (SetState(Roam) → next call here).
     private void SpiderIdle(float dt)
     {
         if (State != MState.Roam) SetState(MState.Roam);

@@ -314,7 +314,7 @@ public class MonsterBody : MonoBehaviour
             var f = def.Nodes[i].Follow;
             if (f < 0 || f >= made.Count) continue;
             var leader = made[f];
-            // Their offset from the parent, carried into the parent's frame —
+            // Their offset from the leader, carried into the leader's frame —
             // the same relationship is kept every frame after
             body._follow.Add((made[i], leader,
                 Quaternion.Inverse(leader.rotation) * (made[i].position - leader.position),

@@ -278,6 +278,7 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
 
     private void Update()
     {
+        // The hotkeys: Alt+E pulls a Snare Flea off, Alt+0 sends the Coil-heads away
         if (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt))
         {
             if (Input.GetKeyDown(KeyCode.E)) RequestPullOff();

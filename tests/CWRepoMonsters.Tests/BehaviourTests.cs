@@ -113,7 +113,9 @@ namespace CWRepoMonsters.Tests
             PhotonNetwork.IsMasterClient = false;
             try
             {
-                flea.ApplyNet(new Vector3(30f, 1f, 30f), 0f, MState.Perched, -1, true);
+                var state = (byte)((int)Plugin.Cache.World.Network["event_base"] + 1);
+                MonsterNet.Instance.OnEvent(new ExitGames.Client.Photon.EventData { Code = state, CustomData = new object[]
+                    { new[] { flea.NetId }, new[] { 30f, 1f, 30f, 0f }, new[] { (byte)((byte)MState.Perched | 128) }, new[] { -1 } } });
                 Host.Step(1f);
                 Assert.True(Vector3.Dot(flea.transform.up, Vector3.down) > 0.95f);
             }

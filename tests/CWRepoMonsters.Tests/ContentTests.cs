@@ -32,16 +32,15 @@ namespace CWRepoMonsters.Tests
         [Fact]
         public void FootageGivesEventsThatComeBackByIdWithComments()
         {
-            World.Level();
+            var player = World.Level();
             var husk = World.Spawn("husk", new Vector3(3f, 0f, 3f));
             var duck = Plugin.Cache.Items.First(i => i.Id == "duck");
             RepoItems.MasterSpawn(duck.Index, new Vector3(-3f, 0.2f, 0f));
             var pickup = Object.FindObjectsOfType<Pickup>().Last(p => p.itemInstance.item == RepoItems.Get(duck.Index));
             var cocoon = MonsterNet.Instance.MasterSpawnCocoon(husk.Def.Index, new Vector3(0f, 0.5f, 4f), 0f, -1);
-            var board = new GameObject("Board").AddComponent<ModContentProvider>();
-            board.Live = () => "skate_trick";
-            board.Instance = 7;
-            var events = new[] { Film(husk.gameObject), Film(pickup.gameObject), Film(cocoon.gameObject), Film(board.gameObject) };
+            SkateTests.GetOn(player);
+            SkateTests.Ollie();
+            var events = new[] { Film(husk.gameObject), Film(pickup.gameObject), Film(cocoon.gameObject), Film(GameObject.Find("THAW Skateboard")) };
             Assert.Equal(new float[] { 40f, 70f, 180f, 140f }, events.Select(e => e.GetContentValue()));
             foreach (var e in events)
             {
@@ -57,13 +56,12 @@ namespace CWRepoMonsters.Tests
             Assert.Equal(new[] { "REPO Husk", "REPO Rubber Duck", "Cocoon", "skate_trick" }, events.Select(e => e.GetName()));
             Assert.Equal(26000000 + husk.NetId, events[0].GetUniqueID());
             Assert.Equal(27000000 + cocoon.Id, events[2].GetUniqueID());
-            Assert.Equal(28010007, events[3].GetUniqueID());
+            Assert.Equal(28010000 + player.refs.view.OwnerActorNr, events[3].GetUniqueID());
             var boss = World.Spawn("secret_1", new Vector3(40f, 0f, 40f));
             var none = new List<ContentEventFrame>();
             boss.GetComponent<RepoContentProvider>().GetContent(none, 1f, null, 0f);
             Assert.True(boss.Hidden);
             Assert.Empty(none);
-            Object.Destroy(board.gameObject);
         }
 
         [Fact]

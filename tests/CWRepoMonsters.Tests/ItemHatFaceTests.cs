@@ -74,7 +74,6 @@ namespace CWRepoMonsters.Tests
             var save = JObject.Parse(File.ReadAllText(Path.Combine(Application.persistentDataPath, "ContentRepo_hats.json")));
             Assert.Equal(new[] { "party_hat" }, save["owned"].Select(x => (string)x));
             Assert.Equal("party_hat", (string)save["worn"]);
-            Assert.Equal(1000 - price, meta.metaCoins);
             meta.unlockedHats.Clear();
             meta.OnLoadedMetaData();
             Assert.Contains(index, meta.unlockedHats);

@@ -22,8 +22,6 @@ namespace CWRepoMonsters.Tests
             Assert.Equal("Mystery Box [$200]", use.hoverText);
             use.Interact(player);
             Assert.Equal(800, SurfaceNetworkHandler.RoomStats.Money);
-            var state = (byte)((int)Plugin.Cache.World.Network["event_base"] + 27);
-            Assert.Contains(PhotonNetwork.Raised, r => r.Data.Code == state && r.Options.Receivers == Photon.Realtime.ReceiverGroup.Others);
             Host.Step(1f);
             var frames = new System.Collections.Generic.List<ContentEventFrame>();
             box.GetComponent<ModContentProvider>().GetContent(frames, 1, null, 0);

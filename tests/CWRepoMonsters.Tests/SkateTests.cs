@@ -19,7 +19,7 @@ namespace CWRepoMonsters.Tests
         static byte StateCode => (byte)((int)Plugin.Cache.World.Network["event_base"] + 24);
         static object[] LastState => (object[])PhotonNetwork.Raised.Last(e => e.Data.Code == StateCode).Data.CustomData;
 
-        static void GetOn(Player p)
+        internal static void GetOn(Player p)
         {
             var slot = p.refs.inventory.slots.FirstOrDefault(s => s.ItemInSlot?.item == SkateItem.Item);
             if (slot == null) p.refs.inventory.TryAddItem(new ItemDescriptor(SkateItem.Item, new ItemInstanceData(System.Guid.NewGuid())), out slot);
@@ -36,7 +36,7 @@ namespace CWRepoMonsters.Tests
             Input.SetKey(k, false);
         }
 
-        static void Ollie() { Hold(KeyCode.Space, 0.1f); Host.Step(0.05f); }
+        internal static void Ollie() { Hold(KeyCode.Space, 0.1f); Host.Step(0.05f); }
 
         [Fact]
         public void BoardFromTheShopRidesFlipsLandsAndBailsOnAHit()

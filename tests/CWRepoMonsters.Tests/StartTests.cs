@@ -21,7 +21,7 @@ namespace CWRepoMonsters.Tests
             Assert.Contains($"Ready: {Plugin.Cache.Monsters.Count} REPO monsters", log);
             Assert.NotEmpty(Plugin.Cache.Monsters);
             foreach (var t in new[] { typeof(MonsterNet), typeof(Mashup), typeof(Splash), typeof(WebSlow),
-                         typeof(FleaBlind), typeof(GiantHold), typeof(Pins) })
+                         typeof(FleaBlind), typeof(GiantHold), typeof(Skater), typeof(Pins) })
                 Assert.NotNull(Plugin.Root.GetComponent(t));
         }
 
@@ -53,14 +53,27 @@ namespace CWRepoMonsters.Tests
         }
 
         [Fact]
-        public void SplashShowsLogosAndEscSkips()
+        public void SplashFadesEachLogoInAndOutThenGoesAndEscSkips()
         {
             Game.LoadPlugin();
-            typeof(Splash).GetField("_shown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            var shown = typeof(Splash).GetField("_shown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            shown.SetValue(null, false);
+            Game.LoadMenu();
+            Host.Step(0.3f);
+            var logo = GameObject.Find("CWRM Splash/Logo");
+            Assert.Equal(8, logo.GetComponent<RawImage>().texture.width);
+            var group = logo.GetComponent<CanvasGroup>();
+            Assert.InRange(group.alpha, 0.3f, 0.7f);
+            Host.Step(1.2f);
+            Assert.Equal(1f, group.alpha);
+            Host.Step(1.2f);
+            Assert.InRange(group.alpha, 0.3f, 0.7f);
+            Host.Step(1f);
+            Assert.Null(GameObject.Find("CWRM Splash"));
+            shown.SetValue(null, false);
             Game.LoadMenu();
             Host.Step(0.1f);
-            var logo = GameObject.Find("CWRM Splash/Logo").GetComponent<RawImage>();
-            Assert.Equal(8, logo.texture.width);
+            Assert.NotNull(GameObject.Find("CWRM Splash"));
             Input.SetKey(KeyCode.Escape, true);
             Host.Step(0.6f);
             Input.SetKey(KeyCode.Escape, false);

@@ -128,6 +128,18 @@ namespace CWRepoMonsters.Tests
         }
 
         [Fact]
+        public void GiantHearsAPlayerBehindAWallAndComesToLook()
+        {
+            var player = World.Level();
+            World.Wall(new Vector3(0f, 5f, 5f), new Vector3(20f, 10f, 0.5f));
+            var giant = World.Spawn("giant", new Vector3(0f, 0f, 12f), 180f);
+            player.data.microphoneValue = 0.5f;
+            Assert.True(World.Until(() => giant.State != MState.Roam, 8f));
+            player.data.microphoneValue = 0f;
+            Assert.Equal(MState.Investigate, giant.State);
+        }
+
+        [Fact]
         public void GiantSpawnSpotNeedsRoomAroundIt()
         {
             World.Level();
