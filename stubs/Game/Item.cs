@@ -118,6 +118,14 @@ public class Pickup : MonoBehaviour
         Rigidbody.linearVelocity = velocity;
     }
 
+    /// <summary>Launches the body with that velocity and spin.</summary>
+    [PunRPC]
+    public void RPC_SetVelocity(Vector3 velocity, Vector3 angularVelocity)
+    {
+        Rigidbody.linearVelocity = velocity;
+        Rigidbody.angularVelocity = angularVelocity;
+    }
+
     [PunRPC]
     public void RPC_Remove() => PhotonNetwork.Destroy(gameObject);
 }

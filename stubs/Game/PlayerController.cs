@@ -18,6 +18,8 @@ public class PlayerController : MonoBehaviour
 
     private Player player;
     private float verticalSpeed;
+    // The body lay as a ragdoll or was off the animation at the last step.
+    private bool wasLimp;
 
     private void Awake()
     {
@@ -38,6 +40,11 @@ public class PlayerController : MonoBehaviour
         float dt = Time.fixedDeltaTime;
         Player.PlayerData d = player.data;
         d.fallTime = Mathf.Max(0f, d.fallTime - dt);
+        bool limp = player.Ragdoll() || !player.refs.animator.enabled;
+        // When the body is handed back to the animation, the player stands where it came down.
+        if (wasLimp && !limp)
+            transform.position = player.CenterGroundPos();
+        wasLimp = limp;
         if (player.Ragdoll())
             return;
         Vector3 start = transform.position, pos = start;
@@ -73,6 +80,9 @@ public class PlayerController : MonoBehaviour
         transform.rotation = Quaternion.Slerp(look, d.rotationOvveride, d.rotationOvverideStr);
         if (!all && !player.refs.animator.enabled)
             return;
+        // The animation holds the targets on the standing pose.
+        if (player.refs.animator.enabled)
+            player.refs.ragdoll.Stand();
         foreach (Bodypart b in player.refs.ragdoll.bodypartList)
         {
             if (b.rig == null || b.animationTarget == null || (!all && b.rig.isKinematic))

@@ -15,7 +15,7 @@ namespace CWRepoMonsters.Tests
         {
             var player = World.Level();
             UnityEngine.Random.InitState(6);
-            World.Spawn("rugrat", new Vector3(0f, 0f, 8f));
+            var rugrat = World.Spawn("rugrat", new Vector3(0f, 0f, 8f));
             var gnomes = MonsterNet.Instance.Monsters.Values.Where(m => m.Def.Id == "gnome").ToList();
             Assert.InRange(gnomes.Count, 2, 3);
             Assert.True(World.Until(() => player.data.health < 100f, 15f));
@@ -27,6 +27,12 @@ namespace CWRepoMonsters.Tests
             Host.Step(0.1f);
             Assert.True(left == null);
             Assert.Equal("gnome_item", player.refs.inventory.slots[0].ItemInSlot.item.name);
+            // A settled snack next to it is thrown at the player too.
+            var snack = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects.Single(i => i.itemType == Item.ItemType.Consumable);
+            PickupHandler.CreatePickup(snack.id, new ItemInstanceData(Guid.NewGuid()), rugrat.transform.position + Vector3.right, Quaternion.identity);
+            float health = player.data.health;
+            Assert.True(World.Until(() => player.data.health < health, 15f));
+            Assert.Contains("thrown Snack hits Player", System.IO.File.ReadAllText(System.IO.Path.Combine(Plugin.Dir, "ContentRepo.log")));
         }
 
         [Fact]

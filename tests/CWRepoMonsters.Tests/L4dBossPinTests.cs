@@ -87,6 +87,7 @@ namespace CWRepoMonsters.Tests
             Assert.True(World.Until(() => p.data.health < 100f, 2f));
             Assert.Equal(100f - m.Def.Stat("rock_damage"), p.data.health);
             Assert.Contains($"Tank #{m.NetId}'s rock hits Player", Log());
+            p.Teleport(new Vector3(0f, 0.1f, -3f), Vector3.forward);     // the rock threw it far: back in reach
             Assert.True(World.Until(() => p.data.health < 100f - m.Def.Stat("rock_damage"), 8f));
             Assert.Equal(100f - m.Def.Stat("rock_damage") - m.Def.Damage, p.data.health);
             Assert.Contains($"Tank #{m.NetId} punches Player flying", Log());
@@ -174,6 +175,9 @@ namespace CWRepoMonsters.Tests
             Assert.False(Pins.Instance.IsPinned(p.refs.view.OwnerActorNr));
             Assert.False(p.HasLockedMovement());
             Assert.True(!torso.isKinematic && torso.position.y > 1.2f);
+            var dragged = torso.position;
+            Host.Step(0.1f);
+            Assert.Equal(dragged.z, p.transform.position.z, 1);    // it stands where it was dragged
         }
 
         [Fact]

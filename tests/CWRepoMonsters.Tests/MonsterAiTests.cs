@@ -49,6 +49,9 @@ namespace CWRepoMonsters.Tests
             Assert.Null(m.Def.Sound("reload"));
             Assert.Contains("missing sound hunter_reload.wav", File.ReadAllText(Path.Combine(Plugin.Dir, "ContentRepo.log")));
             Assert.Equal(errors, Host.Errors.Count);
+            p.input.movementInput = Vector2.right;                  // walking sideways is heard too
+            Host.Step(0.3f);
+            Assert.True(Target.All().First(t => t.Player == p).Noise > 0f);
         }
 
         [Fact]

@@ -67,6 +67,10 @@ namespace CWRepoMonsters.Tests
             Host.Step(0.05f);
             Assert.Null(GameObject.Find("THAW Skateboard"));
             Assert.False((bool)LastState[1]);
+            // Up again, a teleport puts the body at the new place, not off by the ride.
+            Host.Step(2.5f);
+            p.Teleport(new Vector3(5f, 0.1f, 0f), Vector3.forward);
+            Assert.True(Vector3.Distance(p.GetRig(BodypartType.Hip).position, new Vector3(5f, 1.05f, 0f)) < 0.1f);
         }
 
         [Fact]

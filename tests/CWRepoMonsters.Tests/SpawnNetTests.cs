@@ -61,8 +61,11 @@ namespace CWRepoMonsters.Tests
             Assert.Contains(rs.spawnBudgetCosts, c => c is DangerEntry d && d.Def.Id == "husk");
             Assert.Equal(2, Of("husk").Count);                 // 400 buys two at 150 points
             Assert.Empty(Of("giant"));                         // tier 3 is shut on day 1
+            var firsts = Of("husk");
             Host.Step(1.2f);
             Assert.Equal(4, Of("husk").Count);                 // a troop of two each
+            // The mates come in at patrol points behind the player, out of its sight.
+            Assert.All(Of("husk").Except(firsts), m => Assert.True(m.transform.position.z < -15f));
         }
 
         [Fact]
