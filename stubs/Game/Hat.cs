@@ -89,7 +89,6 @@ public class MetaProgressionHandler : RetrievableSingleton<MetaProgressionHandle
 {
     public int metaCoins;
     public HashSet<int> unlockedHats = new HashSet<int>();
-    public bool metaDataLoaded;
 
     private void Start()
     {
@@ -100,7 +99,6 @@ public class MetaProgressionHandler : RetrievableSingleton<MetaProgressionHandle
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnLoadedMetaData()
     {
-        metaDataLoaded = true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -12,12 +12,10 @@ namespace ExitGames.Client.Photon
         public int Sender { get; set; }
     }
 
-    /// <summary>How an event is sent; only the reliability is kept.</summary>
+    /// <summary>How an event is sent (every event arrives here).</summary>
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
-
-        public bool Reliability { get; set; }
+        public static readonly SendOptions SendReliable = new SendOptions();
+        public static readonly SendOptions SendUnreliable = new SendOptions();
     }
 }

@@ -25,10 +25,6 @@ namespace Photon.Pun
         public static readonly List<(EventData Data, RaiseEventOptions Options, SendOptions Send)> Raised =
             new List<(EventData, RaiseEventOptions, SendOptions)>();
 
-        /// <summary>Test hook: every RPC this client sent; Target is an RpcTarget or a Player.</summary>
-        public static readonly List<(PhotonView View, string Method, object Target, object[] Args)> Rpcs =
-            new List<(PhotonView, string, object, object[])>();
-
         public static bool InRoom { get; set; }
         public static Room CurrentRoom { get; private set; }
         public static Player LocalPlayer { get; private set; }
@@ -130,14 +126,12 @@ namespace Photon.Pun
 
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            PhotonNetwork.Rpcs.Add((this, methodName, target, parameters));
             if (target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient))
                 Run(methodName, parameters);
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
         {
-            PhotonNetwork.Rpcs.Add((this, methodName, targetPlayer, parameters));
             if (targetPlayer != null && targetPlayer.IsLocal)
                 Run(methodName, parameters);
         }

@@ -8,14 +8,12 @@ namespace Photon.Realtime
     /// <summary>A client in the room.</summary>
     public class Player
     {
-        public Player(int actorNumber, string nickName = null)
+        public Player(int actorNumber)
         {
             ActorNumber = actorNumber;
-            NickName = nickName;
         }
 
         public int ActorNumber { get; }
-        public string NickName { get; set; }
         public bool IsLocal => this == Pun.PhotonNetwork.LocalPlayer;
     }
 

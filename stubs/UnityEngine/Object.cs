@@ -312,7 +312,6 @@ namespace UnityEngine
         IEnumerable<T> InChildren<T>(bool includeInactive) => transform.Walk(includeInactive).SelectMany(t => t.gameObject.Undestroyed<T>());
 
         public T GetComponentInParent<T>(bool includeInactive) => InParents<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => InParents<T>(includeInactive).ToArray();
 
         /// <summary>The components of type T on this object and up its parents, nearest first (lazily, so
         /// the single lookups stop at the first).</summary>

@@ -93,31 +93,16 @@ namespace UnityEngine
         }
     }
 
-    public struct ContactPoint
-    {
-        internal ContactPoint(Vector3 point, Vector3 normal, Collider thisCollider, Collider otherCollider)
-        {
-            this.point = point; this.normal = normal; this.thisCollider = thisCollider; this.otherCollider = otherCollider;
-        }
-
-        public Vector3 point { get; }
-        public Vector3 normal { get; }
-        public Collider thisCollider { get; }
-        public Collider otherCollider { get; }
-    }
-
-    /// <summary>What OnCollisionEnter receives: the other side, relative velocity and the contact.</summary>
+    /// <summary>What OnCollisionEnter receives: the other side and the relative velocity.</summary>
     public class Collision
     {
-        internal Collision(Collider collider, Rigidbody rigidbody, Vector3 relativeVelocity, ContactPoint contact)
+        internal Collision(Collider collider, Vector3 relativeVelocity)
         {
-            this.collider = collider; this.rigidbody = rigidbody; this.relativeVelocity = relativeVelocity; contacts = new[] { contact };
+            this.collider = collider; this.relativeVelocity = relativeVelocity;
         }
 
         public Collider collider { get; }
-        public Rigidbody rigidbody { get; }
         public Vector3 relativeVelocity { get; }
-        public ContactPoint[] contacts { get; }
     }
 
     /// <summary>Joints only hold their values; bodies are not held together.</summary>

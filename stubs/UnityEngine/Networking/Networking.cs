@@ -8,10 +8,7 @@ using NLayer;
 namespace UnityEngine.Networking
 {
     /// <summary>What SendWebRequest yields; the request is already done when it is returned.</summary>
-    public class UnityWebRequestAsyncOperation : YieldInstruction
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : YieldInstruction { }
 
     /// <summary>Receives a request's data.</summary>
     public class DownloadHandler : IDisposable
@@ -108,7 +105,7 @@ namespace UnityEngine.Networking
                 }
                 catch (Exception e) { result = Result.DataProcessingError; error = e.Message; }
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Dispose() => downloadHandler?.Dispose();
