@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using CWRepoMonsters.Example;
 using UnityEngine;
 using Xunit;
 
@@ -18,14 +17,11 @@ namespace CWRepoMonsters.Tests
         public void BedroomButtonLeadsToTheFieldWhoseButtonsSpawnClearAndGoBack()
         {
             World.Level();
-            Random.InitState(1);
             File.WriteAllText(Flag, "");
             try
             {
-                var player = Game.LoadLevel((string)Plugin.Cache.World.Button["bedroom"]["scene"]);
-                var beds = new GameObject("Beds").AddComponent<BedBoss>();
-                GameObject.CreatePrimitive(PrimitiveType.Cube).transform.SetParent(beds.transform, false);
-                Host.Step(0.5f);
+                var player = World.Level((string)Plugin.Cache.World.Button["bedroom"]["scene"]);
+                Random.InitState(1);
                 var home = player.transform.position;
                 Press("Test Field", player);
                 Host.Step(1f);

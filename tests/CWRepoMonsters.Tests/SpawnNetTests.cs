@@ -20,6 +20,17 @@ namespace CWRepoMonsters.Tests
             PhotonNetwork.Raised.Skip(from).Where(e => e.Data.Code == code).Select(e => e.Data).ToList();
         static Vector3 At(object[] a, int i) => new Vector3((float)a[i], (float)a[i + 1], (float)a[i + 2]);
         static Vector3 At(float[] a, int i) => new Vector3(a[i], a[i + 1], a[i + 2]);
+        static List<CwMonster> CwBought => Object.FindObjectsOfType<CwMonster>().Where(c => c.name.EndsWith("(Clone)")).ToList();
+
+        // The example's level, its round spent on that day from that seed.
+        static void RoundOnDay(int day, int seed)
+        {
+            World.Level();
+            Game.LoadLevel("TestLevel");
+            SurfaceNetworkHandler.RoomStats.CurrentDay = day;
+            Random.InitState(seed);
+            Host.Step(0.2f);
+        }
 
         [Fact]
         public void OldWorldSpawnsAwayFromTheBellThenTheRareKind()
@@ -54,31 +65,33 @@ namespace CWRepoMonsters.Tests
         [Fact]
         public void DangerTiersBuyPluginMonstersAndTheirTroops()
         {
-            World.Level();
-            var rs = new GameObject("Big round").AddComponent<RoundSpawner>();
-            rs.roundBudget = rs.biggestPurchase = 400;
-            Host.Step(0.2f);
+            World.Level(round: true);
+            var rs = Object.FindObjectOfType<RoundSpawner>();
             Assert.Contains(rs.spawnBudgetCosts, c => c is DangerEntry d && d.Def.Id == "husk");
-            Assert.Equal(2, Of("husk").Count);                 // 400 buys two at 150 points
+            Assert.Single(Of("husk"));                         // 400 buys two troops at 150 points
+            Assert.Single(Of("baboon"));
+            Assert.Equal(100, CwBought.Sum(c => c.Cost));      // and CW's own kinds for the rest
             Assert.Empty(Of("giant"));                         // tier 3 is shut on day 1
+            Assert.DoesNotContain(CwBought, c => c.Cost > 30);
             var firsts = Of("husk");
             Host.Step(1.2f);
-            Assert.Equal(4, Of("husk").Count);                 // a troop of two each
-            // The mates come in at patrol points behind the player, out of its sight.
-            Assert.All(Of("husk").Except(firsts), m => Assert.True(m.transform.position.z < -15f));
+            Assert.Equal(2, Of("husk").Count);                 // a troop of two each
+            Assert.Equal(2, Of("baboon").Count);
+            // The mate comes in at a patrol point behind the player, out of its sight.
+            Assert.True(Of("husk").Except(firsts).Single().transform.position.z < -15f);
         }
 
         [Fact]
-        public void TierThreeOpensWithTheWeeks()
+        public void TierThreeOpensWithTheWeeksBossesAndSecretsOnTheirDay()
         {
-            World.Level();
-            SurfaceNetworkHandler.RoomStats.CurrentDay = 4;
-            Random.InitState(1);
-            var rs = new GameObject("Big round").AddComponent<RoundSpawner>();
-            rs.roundBudget = rs.biggestPurchase = 900;
-            Host.Step(0.2f);
-            Assert.Single(Of("giant"));                        // week 1 allows one
-            Assert.Equal(5, Of("husk").Count);
+            RoundOnDay(4, 2);
+            Assert.Single(Of("giant"));                        // week 1 allows one big one
+            Assert.DoesNotContain(CwBought, c => c.Cost > 30);
+            PhotonNetwork.SimulatePlayerEntered(new Photon.Realtime.Player(2));
+            RoundOnDay(7, 14);
+            Assert.Single(Of("l4d_tank"));                     // a boss from day 7
+            Assert.Single(Of("secret_2"));                     // two playing: tier 6, as tier 5 no longer fits
+            Assert.Empty(Of("secret_1"));
         }
 
         [Fact]
@@ -117,9 +130,6 @@ namespace CWRepoMonsters.Tests
         public void MasterRequestsActAndLateJoinersCatchUp()
         {
             World.Level();
-            var cw = new GameObject("CwThing", typeof(PhotonView), typeof(Bot));
-            cw.transform.position = new Vector3(0f, -50f, 0f);
-            MonsterSpawner.Prefabs["CwThing"] = cw;
             var spot = new Vector3(-10f, 0f, 10f);
             int Pickups() => Object.FindObjectsOfType<Pickup>().Count(p => Vector3.Distance(p.transform.position, spot) < 3f);
 
@@ -128,8 +138,8 @@ namespace CWRepoMonsters.Tests
             Assert.Equal(1 + (int)Plugin.Cache.World.Field["loot_button"]["count"], Pickups());
             Net.RequestDummy(spot, 0f);
             Net.RequestSpawn(Plugin.Cache.Get("husk").Index, spot, 0f);
-            Net.RequestCwMonster("CwThing", spot);
-            Assert.Equal(2, Object.FindObjectsOfType<Bot>().Length);
+            Net.RequestCwMonster("Spider", spot);
+            Assert.Single(Object.FindObjectsOfType<Bot>(), b => b.name == "Spider(Clone)");
             Net.RequestToggleAi();
             Assert.False(Net.AiEnabled);
             Net.RequestToggleAi();
@@ -144,7 +154,7 @@ namespace CWRepoMonsters.Tests
             Host.Step(0.1f);
             Assert.Empty(Net.Monsters);
             Assert.Empty(Net.Dummies);
-            Assert.Single(Object.FindObjectsOfType<Bot>());      // the prefab, far below
+            Assert.DoesNotContain(Object.FindObjectsOfType<Bot>(), b => b.name == "Spider(Clone)");
 
             Net.RequestHorde();
             Host.Step(1f);

@@ -42,11 +42,11 @@ namespace CWRepoMonsters.Tests
             Assert.Equal(Plugin.Cache.Items.Count, RepoItems.Registered.Count);
             Assert.Contains(SkateItem.Item, Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects);
             Assert.Equal(1 + Plugin.Cache.Hats.Count, HatDatabase.instance.hats.Length);
-            Game.LoadLevel(Plugin.Cache.World.OldWorldScenes[0]);
+            World.Level(Plugin.Cache.World.OldWorldScenes[0]);
             Host.Step(4f);
             Assert.NotEmpty(MonsterNet.Instance.Monsters);
             var monster = MonsterNet.Instance.Monsters.Values.First();
-            Game.LoadLevel("Unlisted");
+            World.Level("Unlisted");
             Host.Step(4f);
             Assert.Empty(MonsterNet.Instance.Monsters);
             Assert.True(monster == null);

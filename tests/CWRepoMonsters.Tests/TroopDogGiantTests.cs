@@ -58,12 +58,13 @@ namespace CWRepoMonsters.Tests
         [Fact]
         public void BaboonsMeetShareACampAndCarryLootHomeToSit()
         {
-            World.Level();
+            World.Level(round: true);
+            Host.Step(1.2f);                                   // the round's baboon troop is in
+            var troop = MonsterNet.Instance.Monsters.Values.Where(m => m.Def.Id == "baboon").ToArray();
+            var (a, b) = (troop[0], troop[1]);
+            a.transform.position = new Vector3(30f, 0f, 20f);  // brought within sight of each other
+            b.transform.position = new Vector3(34f, 0f, 20f);
             Random.InitState(7);
-            var a = World.Spawn("baboon", new Vector3(30f, 0f, 20f));
-            var b = World.Spawn("baboon", new Vector3(34f, 0f, 20f));
-            a.BaboonExpectTroop();
-            b.BaboonExpectTroop();
             var loot = PickupHandler.CreatePickup(0, null, new Vector3(32f, 0.5f, 24.5f), Quaternion.identity);
             var seen = Run(6f, a, b);
             Assert.Equal(a.BaboonCamp, b.BaboonCamp);

@@ -11,12 +11,15 @@ namespace CWRepoMonsters.Tests
     {
         static bool _menu;
 
-        public static Player Level(string scene = "TestLevel")
+        /// <summary>The level's round buys nothing unless round is set, so only the tests that
+        /// want its monsters meet them.</summary>
+        public static Player Level(string scene = "TestLevel", bool round = false)
         {
             Game.LoadPlugin();
             PhotonNetwork.IsMasterClient = true;
             if (!_menu) { Game.LoadMenu(); Host.Step(0.1f); _menu = true; }
             var player = Game.LoadLevel(scene);
+            if (!round) Object.FindObjectOfType<DefaultNamespace.RoundSpawner>().roundBudget = 0;
             Random.InitState(0);
             Host.Step(0.5f);
             return player;
