@@ -151,6 +151,10 @@ namespace CWRepoMonsters.Tests
             World.Wall(new Vector3(0f, 0.5f, 5f), new Vector3(10f, 1f, 0.4f));
             var thumper = World.Spawn("thumper", new Vector3(0f, 0f, 20f), 180f);
             float t0 = Time.time;
+            // Its stomps sound as it charges (the one-shot source).
+            var stomped = false;
+            for (int f = 0; f < 90 && !stomped; f++) { Host.Step(1f / 60f); stomped = thumper.GetComponents<AudioSource>()[1].isPlaying; }
+            Assert.True(stomped);
             Assert.True(World.Until(() => thumper.State == MState.Dazed, 5f));
             // 14.5 m to the wall; at its chase speed alone that takes over 3.6 s.
             Assert.True(Time.time - t0 < 3.4f);

@@ -106,6 +106,10 @@ namespace CWRepoMonsters.Tests
             Host.Step(1f);
             Assert.Equal(MState.Investigate, dog.State);
             Assert.True(Vector3.Distance(dog.transform.position, noise) < d0 - 2f);
+            // Its steps sound as it goes (the one-shot source).
+            var stepped = false;
+            for (int f = 0; f < 60 && !stepped; f++) { Host.Step(1f / 60f); stepped = dog.GetComponents<AudioSource>()[1].isPlaying; }
+            Assert.True(stepped);
         }
 
         [Fact]
