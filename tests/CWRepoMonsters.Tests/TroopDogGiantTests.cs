@@ -70,7 +70,7 @@ namespace CWRepoMonsters.Tests
             Assert.Equal(a.BaboonCamp, b.BaboonCamp);
             Assert.Contains(seen, s => s.Contains(MState.Call));
             Assert.Contains(seen, s => s.Contains(MState.Fetch));
-            Assert.True(new[] { a, b }.Any(m => m.State is MState.Sit or MState.Sleep));
+            Assert.Contains(new[] { a, b }, m => m.State is MState.Sit or MState.Sleep);
             Assert.True(Vector3.Distance(loot.Rigidbody.position, a.BaboonCamp) < 8f);
         }
 
