@@ -85,10 +85,11 @@ public static class BodyPose
             else if (from >= 0)
             {
                 // The rest rotation's +y is the bone's axis, and the shortest turn brings it onto
-                // the joint vector. A degenerate joint pair keeps the rest pose under the parent.
+                // the joint vector. A degenerate joint pair keeps the rest pose, turned by root.
                 Vector3 cur = rest * Vector3.up, want = J[to] - J[from];
-                // Here rot[parent] is already world, so it is not turned by root a second time.
-                rr = want.sqrMagnitude <= 1e-8f ? rot[parent] * rest
+                // The rest rotation is the whole body's, not the parent's, so it is turned by root
+                // alone.
+                rr = want.sqrMagnitude <= 1e-8f ? root * rest
                     : root * (Quaternion.FromToRotation(cur, want.normalized) * rest);
             }
             else rr = rot[parent] * rest;                   // leaf bones just ride their parent

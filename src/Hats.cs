@@ -255,12 +255,15 @@ public static class ModHatSave
     static HashSet<string> _owned;
     static string _worn;
     static bool _metaLoaded;
+    static bool _unread;
 
     static void Load()
     {
-        // Reads the file once; later calls reuse the in-memory set even when the read failed.
-        if (_owned != null) return;
-        _owned = new HashSet<string>();
+        // Reads the file once; a failed read is tried again on the next call, and until one
+        // succeeds nothing is saved over the file.
+        if (_owned != null && !_unread) return;
+        _owned ??= new HashSet<string>();
+        _unread = false;
         try
         {
             if (!System.IO.File.Exists(FilePath)) return;
@@ -268,11 +271,12 @@ public static class ModHatSave
             foreach (var x in (JArray)j["owned"] ?? new JArray()) _owned.Add((string)x);
             _worn = (string)j["worn"];
         }
-        catch (Exception e) { Logger.Warn("Hat save: " + e.Message); }
+        catch (Exception e) { _unread = true; Logger.Warn("Hat save: " + e.Message); }
     }
 
     static void Save()
     {
+        if (_unread) return;
         try
         {
             var j = new JObject

@@ -740,11 +740,11 @@ public partial class Monster : MonoBehaviour
             _fitsLevel = level;
         }
 
-        // The cache key is the position on a half-metre grid plus the height in tenths of a metre.
-        // Height is packed into z as z*100 + height*10, so two heights keep apart only while
-        // height*10 stays under 100, that is under 10 m.
-        var key = new Vector3Int(Mathf.RoundToInt(p.x * 2), Mathf.RoundToInt(p.y * 2),
-            Mathf.RoundToInt(p.z * 2) * 100 + Mathf.RoundToInt(height * 10));
+        // The cache key is the position on a half-metre grid plus the height in tenths of a metre
+        // and the radius in hundredths. Height is packed into z as z*100 + height*10, so two
+        // heights keep apart only while height*10 stays under 100, that is under 10 m.
+        var key = (new Vector3Int(Mathf.RoundToInt(p.x * 2), Mathf.RoundToInt(p.y * 2),
+            Mathf.RoundToInt(p.z * 2) * 100 + Mathf.RoundToInt(height * 10)), Mathf.RoundToInt(radius * 100));
         if (_fits.TryGetValue(key, out bool fits))
         {
             return fits;

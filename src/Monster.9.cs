@@ -336,7 +336,7 @@ public partial class Monster : MonoBehaviour
     private static int _groundMask = -1;
     private static readonly Dictionary<AudioClip, AudioClip> _loudClips = new();
     private static readonly RaycastHit[] _hits = new RaycastHit[16];
-    private static readonly Dictionary<Vector3Int, bool> _fits = new();
+    private static readonly Dictionary<(Vector3Int, int), bool> _fits = new();
     private static readonly HashSet<object> _claimed = new();
 
     private enum SpiderGoal { None, Web, Perch, Home, Corpse }

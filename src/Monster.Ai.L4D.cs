@@ -386,8 +386,8 @@ namespace CWRepoMonsters
                         }
                     }
                     // A charge ends at a wall or after charge_time. A carried victim who is still
-                    // valid is then pounded; otherwise the charger is dazed by the wall or simply
-                    // recovers.
+                    // valid is then pounded; otherwise the charger lets go and is dazed by the wall
+                    // or simply recovers.
                     if (wall || _stateTime > S("charge_time", 2.6f))
                     {
                         if (wall) PlayOnce("impact", 1.0f);
@@ -399,7 +399,7 @@ namespace CWRepoMonsters
                             _l4dTick = 1.2f;
                             SetState(MState.Kill);
                         }
-                        else { _l4dCarry = false; SetState(wall ? MState.Dazed : MState.Recover); }
+                        else { L4DLetGo(); SetState(wall ? MState.Dazed : MState.Recover); }
                     }
                     break;
                 }

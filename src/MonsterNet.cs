@@ -720,6 +720,10 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
         if (ev.Code < _evSpawn || ev.Code > _evHold) return;
         var a = ev.CustomData as object[];
         if (a == null) return;
+        // Ids the master hands out are kept clear of, so a client that becomes master never
+        // hands out one that is already taken.
+        if (ev.Code == _evSpawn || ev.Code == _evDummySpawn || ev.Code == _evWeb || ev.Code == _evCocoon)
+            _nextId = Mathf.Max(_nextId, (int)a[0] + 1);
 
         if (ev.Code == _evSpawn)
         {

@@ -94,9 +94,9 @@ namespace CWRepoMonsters
             col.direction = 1;
             col.height = _body.Def.Height;
             col.radius = _body.Def.Radius;
-            // Centers the capsule half its height above the old parent's origin, in the body's own
-            // space, so it sits on the ground; this needs a parent.
-            col.center = _body.transform.InverseTransformPoint(_oldParent.TransformPoint(Vector3.up * _body.Def.Height * 0.5f));
+            // Centers the capsule half its height above the old parent's origin (the body's own
+            // without a parent), in the body's own space, so it sits on the ground.
+            col.center = _body.transform.InverseTransformPoint((_oldParent != null ? _oldParent : _body.transform).TransformPoint(Vector3.up * _body.Def.Height * 0.5f));
             _added.Add(col);
             var rb = _body.gameObject.AddComponent<Rigidbody>();
             rb.mass = 30f; rb.linearDamping = 0.1f; rb.angularDamping = 0.2f;

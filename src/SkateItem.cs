@@ -133,10 +133,11 @@ namespace CWRepoMonsters
             // has something to show.
             if (SkateData.Instance.Board.Count == 0)
             {
-                Skater.AddTestBoard(board.transform); // no board parts loaded: the test board
+                Skater.AddTestBoard(root.transform); // no board parts loaded: the y-up test board
             }
 
-            var pickup = board.AddComponent<BoxCollider>();
+            // On the unturned root, so the box lies along the deck.
+            var pickup = root.AddComponent<BoxCollider>();
             pickup.center = new Vector3(0f, 0.07f, 0f);
             pickup.size = new Vector3(0.22f, 0.12f, 0.84f);
 

@@ -194,7 +194,13 @@ namespace CWRepoMonsters
             if (clip != null) _audio.PlayOneShot(clip);
         }
 
-        private void OnDestroy() { All.Remove(this); }
+        private void OnDestroy()
+        {
+            All.Remove(this);
+            // Generated sheets are this web's own meshes; a cached one is shared and stays.
+            foreach (MeshFilter f in GetComponentsInChildren<MeshFilter>())
+                if (f.sharedMesh != null && f.sharedMesh.name == "CWRM web") Destroy(f.sharedMesh);
+        }
 
         public static void RemoveOwnedBy(int ownerId)
         {

@@ -92,6 +92,11 @@ namespace CWRepoMonsters.Tests
             Assert.True(World.Until(() => player.data.dead, 4f));
             Assert.True(World.Until(() => Cocoon.All.Count == 1, 5f));
             Assert.False(body.enabled);
+            // Taking the web down frees its own sheets.
+            var sheet = web.GetComponentInChildren<MeshFilter>().sharedMesh;
+            SpiderWeb.ClearAll();
+            Host.Step(0.1f);
+            Assert.True(sheet == null);
         }
 
         [Fact]

@@ -80,7 +80,16 @@ namespace CWRepoMonsters.Tests
             PlayerPrefs.SetInt("EquippedHat", 0);
             player.LoadHat();
             Assert.Equal(index, player.data.currentHat);
+            // A save that can't be read is not written over, and is read again later.
+            var file = Path.Combine(Application.persistentDataPath, "ContentRepo_hats.json");
+            var good = File.ReadAllText(file);
+            typeof(ModHatSave).GetField("_owned", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            File.WriteAllText(file, "{");
+            player.Call_EquipHat(0);
+            Assert.Equal("{", File.ReadAllText(file));
+            File.WriteAllText(file, good);
             player.Call_EquipHat(-1);
+            Assert.Equal(new[] { "party_hat" }, JObject.Parse(File.ReadAllText(file))["owned"].Select(x => (string)x));
         }
 
         [Fact]

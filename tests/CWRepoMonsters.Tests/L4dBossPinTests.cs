@@ -137,6 +137,11 @@ namespace CWRepoMonsters.Tests
             float hp = p.data.health + p2.data.health;
             Assert.True(World.Until(() => m.State == MState.Spool, 6f));
             Assert.True(World.Until(() => p.data.health + p2.data.health <= hp - m.Def.Stat("flame_damage"), 1f));
+            // A free player in reach is swung at, not burned.
+            Assert.True(World.Until(() => m.State == MState.Chase, 4f));
+            int mark = Log().Length;
+            p2.Teleport(m.transform.position + m.transform.forward * 2f, -m.transform.forward);
+            Assert.True(World.Until(() => Log().Substring(mark).Contains($"#{m.NetId} hits P2"), 2f));
         }
 
         [Fact]

@@ -94,6 +94,10 @@ namespace CWRepoMonsters.Tests
             Assert.False(m.Body.Ragdoll.Active);
             Assert.Same(m.transform, m.Body.transform.parent);
             Assert.True(m.transform.position.y < 0.1f);
+            // A body with no parent falls whole too, its capsule on the body's own origin.
+            var loose = MonsterBody.Build(m.Def, null);
+            loose.Ragdoll.EnterRigid(Vector3.forward, 2.5f, 7f, null);
+            Assert.Equal(m.Def.Height * 0.5f, loose.GetComponent<CapsuleCollider>().center.y, 3);
         }
 
         [Fact]

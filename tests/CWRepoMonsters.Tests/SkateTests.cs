@@ -47,6 +47,8 @@ namespace CWRepoMonsters.Tests
             Assert.Contains(item, SingletonAsset<ItemDatabase>.Instance.Objects);
             Assert.Equal((ShopItemCategory.Misc, 300, true), (item.Category, item.price, item.purchasable));
             Assert.NotNull(item.itemObject.GetComponent<SkateboardItem>());
+            var pickup = item.itemObject.GetComponentInChildren<BoxCollider>(true).bounds.size;
+            Assert.True(pickup.y < 0.2f && pickup.z > 0.8f);   // the box lies along the deck
             GetOn(p);
             Assert.True(Skater.LocalRiding);
             Assert.True(p.HasLockedMovement());

@@ -123,7 +123,14 @@ namespace CWRepoMonsters.Tests
             Assert.True(Vector3.Distance(moved, copy.transform.position) < 0.5f);
             PhotonNetwork.Deliver(sent.Last(e => e.Code == Base + 2));
             Assert.Empty(Of("husk"));
+            // The old master's next monster reaches this client, which then becomes master: its
+            // own spawn takes another id.
+            var next = (object[])((object[])sent.First(e => e.Code == Base).CustomData).Clone();
+            next[0] = m.NetId + 1;
+            PhotonNetwork.Deliver(new EventData { Code = (byte)Base, CustomData = next });
             PhotonNetwork.IsMasterClient = true;
+            World.Spawn("husk", new Vector3(-12f, 0f, 12f));
+            Assert.Equal(2, Of("husk").Count);
         }
 
         [Fact]

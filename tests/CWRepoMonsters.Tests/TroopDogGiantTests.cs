@@ -153,6 +153,10 @@ namespace CWRepoMonsters.Tests
             Assert.False(Monster.TallSpawnSpot(def, new List<Vector3> { new(-60f, 0f, -60f), new(-50f, 0f, -70f) }, out _));
             Assert.True(Monster.TallSpawnSpot(def, new List<Vector3> { new(-60f, 0f, -60f), new(60f, 0f, 60f) }, out var spot));
             Assert.Equal(new Vector3(60f, 0f, 60f), spot);
+            // As tall but wider, beside a wall: the narrow body's answer is not reused.
+            World.Wall(new Vector3(61f, 1.5f, 0f), new Vector3(0.5f, 3f, 4f));
+            Assert.True(Monster.FitsAt(new Vector3(60f, 0f, 0f), 2f, 0.3f));
+            Assert.False(Monster.FitsAt(new Vector3(60f, 0f, 0f), 2f, 1f));
         }
     }
 }
