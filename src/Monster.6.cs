@@ -488,9 +488,8 @@ public partial class Monster : MonoBehaviour
 				if (val2 != null && State != MState.Chase && !Holding)
 				{
 					Log.Info($"{Def.Name} #{NetId}: {val2.Def.Name} took from the nest, going to rob it back");
+					ReleaseGoals();
 					_goalRugrat = val2;
-					_goalPickup = null;
-					_goalGnome = null;
 					SetState(MState.Fetch);
 					continue;
 				}
@@ -525,9 +524,7 @@ public partial class Monster : MonoBehaviour
 		{
 			DropHeld();
 		}
-		_goalPickup = null;
-		_goalGnome = null;
-		_goalRugrat = null;
+		ReleaseGoals();
 		Unclaim();
 		// Every new provocation pushes the anger timer forward, giving AngryTime from this moment.
 		_angryUntil = Time.time + Def.AngryTime;

@@ -264,6 +264,8 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
         SpiderWeb.RemoveOwnedBy(id);
         if (Monsters.TryGetValue(id, out var m))
         {
+            // A tumbling body is off the monster; it is put back first so it goes too.
+            if (m != null && m.Body != null && m.Body.Ragdoll != null) m.Body.Ragdoll.Exit();
             if (m != null) Destroy(m.gameObject);
             Monsters.Remove(id);
         }

@@ -45,11 +45,17 @@ namespace CWRepoMonsters.Tests
             var loot = PickupHandler.CreatePickup(bone.id, new ItemInstanceData(Guid.NewGuid()), new Vector3(14f, 0.3f, 12f), Quaternion.identity);
             Assert.True(World.Until(() => bug.State == MState.Fetch, 4f));
             Assert.True(World.Until(() => Vector3.Distance(loot.transform.position, new Vector3(10f, 0.3f, 10f)) < 1.5f && bug.State == MState.Roam, 8f));
-            // The player carries the loot off, more than 3 m from the nest.
+            // While it fetches more, the player carries the loot off, more than 3 m from the nest.
+            PickupHandler.CreatePickup(bone.id, new ItemInstanceData(Guid.NewGuid()), new Vector3(24f, 0.3f, 10f), Quaternion.identity);
+            Assert.True(World.Until(() => bug.State == MState.Fetch, 4f));
             player.Teleport(new Vector3(5f, 0.1f, 5f), Vector3.forward);
             loot.Rigidbody.position = loot.transform.position = new Vector3(5f, 0.5f, 6f);
             Assert.True(World.Until(() => bug.State == MState.Chase, 1f));
             Assert.True(World.Until(() => player.data.health < 100f, 8f));
+            // With the loot gone and the player dead it calms down and goes for the other loot.
+            UnityEngine.Object.Destroy(loot.gameObject);
+            player.data.dead = true;
+            Assert.True(World.Until(() => bug.State == MState.Fetch, 10f));
         }
 
         [Fact]

@@ -94,6 +94,14 @@ namespace CWRepoMonsters.Tests
             Assert.False(m.Body.Ragdoll.Active);
             Assert.Same(m.transform, m.Body.transform.parent);
             Assert.True(m.transform.position.y < 0.1f);
+            // Despawned mid-tumble, its body goes with it.
+            var other = World.Spawn(id, new Vector3(60f, 1f, 0f));
+            other.DebugWalkTo(new Vector3(60f, 0f, -8f));
+            Assert.True(World.Until(() => other.State == MState.Tumble, 4f));
+            var body = other.Body;
+            MonsterNet.Instance.MasterDespawn(other.NetId);
+            Host.Step(0.1f);
+            Assert.True(body == null);
             // A body with no parent falls whole too, its capsule on the body's own origin.
             var loose = MonsterBody.Build(m.Def, null);
             loose.Ragdoll.EnterRigid(Vector3.forward, 2.5f, 7f, null);
