@@ -22,9 +22,9 @@ namespace CWRepoMonsters
         public string Name => Player != null ? Player.name : Dummy.name;
         /// <summary>
         /// Dummies map to negative ids (-1000 minus NetId), so they cannot collide with real actor
-        /// numbers.
+        /// numbers; a player or dummy that is gone is -1.
         /// </summary>
-        public int ActorId => Player != null ? Player.refs.view.OwnerActorNr : -1000 - Dummy.NetId;
+        public int ActorId => Player != null ? Player.refs.view.OwnerActorNr : Dummy != null ? -1000 - Dummy.NetId : -1;
         public bool Crouching => Player != null && Player.data.isCrouching;
         // Moving: torso faster than a slow step.
         public bool Moving

@@ -38,6 +38,9 @@ namespace CWRepoMonsters.Tests
             Host.Step(2f);
             float lost = before - p.data.health;
             Assert.True(lost > 0f && lost % m.Def.Stat(damage) == 0f, $"lost {lost}");
+            // The victim leaves the game: the monster lets go and goes on.
+            UnityEngine.Object.Destroy(p.gameObject);
+            Assert.True(World.Until(() => m.State == MState.Roam, 3f));
         }
 
         [Fact]
