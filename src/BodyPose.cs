@@ -85,10 +85,9 @@ public static class BodyPose
             else if (from >= 0)
             {
                 // The rest rotation's +y is the bone's axis, and the shortest turn brings it onto
-                // the joint vector. A degenerate joint pair keeps the rest pose, turned by root.
+                // the joint vector. A degenerate joint pair keeps the rest pose, which is the whole
+                // body's and not the parent's, so it is turned by root alone.
                 Vector3 cur = rest * Vector3.up, want = J[to] - J[from];
-                // The rest rotation is the whole body's, not the parent's, so it is turned by root
-                // alone.
                 rr = want.sqrMagnitude <= 1e-8f ? root * rest
                     : root * (Quaternion.FromToRotation(cur, want.normalized) * rest);
             }

@@ -264,9 +264,12 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
         SpiderWeb.RemoveOwnedBy(id);
         if (Monsters.TryGetValue(id, out var m))
         {
-            // A tumbling body is off the monster; it is put back first so it goes too.
-            if (m != null && m.Body != null && m.Body.Ragdoll != null) m.Body.Ragdoll.Exit();
-            if (m != null) Destroy(m.gameObject);
+            if (m != null)
+            {
+                // A tumbling body is off the monster; it is put back first so it goes too.
+                m.Body.Ragdoll.Exit();
+                Destroy(m.gameObject);
+            }
             Monsters.Remove(id);
         }
         if (Dummies.TryGetValue(id, out var d))
