@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J11-J16: thrower and gnomes, hoarder, coil-head, spider, Snare Flea and thumper, each
+    /// <summary>Thrower and gnomes, hoarder, coil-head, spider, Snare Flea and thumper, each
     /// spawned on the master near the local player and run to its result.</summary>
     public class BehaviourTests
     {

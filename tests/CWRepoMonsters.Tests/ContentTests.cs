@@ -6,7 +6,7 @@ using Zorro.Core.Serizalization;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J24: content from footage, the id ranges and the comment rules.</summary>
+    /// <summary>Content from footage, the id ranges and the comment rules.</summary>
     public class ContentTests
     {
         /// <summary>The host's round trip: the event's id and bytes, rebuilt through the mapper.</summary>

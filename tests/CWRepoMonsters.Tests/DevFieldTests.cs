@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J28: the dev field while testfield.txt stands beside the plug-in, its buttons and the test player.</summary>
+    /// <summary>The dev field while testfield.txt stands beside the plug-in, its buttons and the test player.</summary>
     public class DevFieldTests
     {
         static string Flag => Path.Combine(Plugin.Dir, "testfield.txt");

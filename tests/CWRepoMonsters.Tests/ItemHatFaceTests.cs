@@ -8,7 +8,7 @@ using Zorro.Core;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J25-J27: REPO items, modded hats with shop and save, the longer face text.</summary>
+    /// <summary>REPO items, modded hats with shop and save, the longer face text.</summary>
     public class ItemHatFaceTests
     {
         [Fact]

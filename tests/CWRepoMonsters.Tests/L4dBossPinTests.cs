@@ -7,7 +7,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J20-J23: the L4D four and the tank, the two bosses, and pins, on the master.</summary>
+    /// <summary>The L4D four and the tank, the two bosses, and pins, on the master.</summary>
     public class L4dBossPinTests
     {
         static Player Second(Vector3 at)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J8-J10: the generic monster AI, hearing and the monster body, on the level's player.</summary>
+    /// <summary>The generic monster AI, hearing and the monster body, on the level's player.</summary>
     public class MonsterAiTests
     {
         [Theory]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J30: the mystery box beside the shop, its $200 spin, tiers and take window.</summary>
+    /// <summary>The mystery box beside the shop, its $200 spin, tiers and take window.</summary>
     public class MysteryBoxTests
     {
         static MysteryBoxUse Use() => MysteryBox.Instance.GetComponentInChildren<MysteryBoxUse>();

@@ -11,7 +11,7 @@ using Zorro.Core;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J29: the skateboard item, riding and tricks, grinds, bails, remote riders and the skate park.</summary>
+    /// <summary>The skateboard item, riding and tricks, grinds, bails, remote riders and the skate park.</summary>
     public class SkateTests
     {
         static string Flag => Path.Combine(Plugin.Dir, "testfield.txt");

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J4-J7: old-world and rare spawns, danger tiers, MonsterNet requests and sync, the Alt keys.</summary>
+    /// <summary>Old-world and rare spawns, danger tiers, MonsterNet requests and sync, the Alt keys.</summary>
     public class SpawnNetTests
     {
         static MonsterNet Net => MonsterNet.Instance;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J1-J3: the plug-in's start, scene setup and splash, through the example's host steps.</summary>
+    /// <summary>The plug-in's start, scene setup and splash, through the example's host steps.</summary>
     public class StartTests
     {
         [Fact]

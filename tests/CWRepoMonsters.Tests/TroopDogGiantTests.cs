@@ -5,7 +5,7 @@ using Xunit;
 
 namespace CWRepoMonsters.Tests
 {
-    /// <summary>J17-J19: baboon troop, dogs and giant, each spawned through MonsterNet on the master
+    /// <summary>Baboon troop, dogs and giant, each spawned through MonsterNet on the master
     /// and run by its own Think on the stand-in level.</summary>
     public class TroopDogGiantTests
     {
