@@ -164,7 +164,7 @@ namespace CWRepoMonsters.Tests
             float t0 = Time.time;
             // Its stomps sound as it charges (the one-shot source).
             var stomped = false;
-            for (int f = 0; f < 90 && !stomped; f++) { Host.Step(1f / 60f); stomped = thumper.GetComponents<AudioSource>()[1].isPlaying; }
+            for (int f = 0; f < 90 && !stomped; f++) { Host.Step(Host.FrameTime); stomped = thumper.GetComponents<AudioSource>()[1].isPlaying; }
             Assert.True(stomped);
             Assert.True(World.Until(() => thumper.State == MState.Dazed, 5f));
             // 14.5 m to the wall; at its chase speed alone that takes over 3.6 s.

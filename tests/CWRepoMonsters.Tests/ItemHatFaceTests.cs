@@ -30,7 +30,7 @@ namespace CWRepoMonsters.Tests
             RepoItems.MasterSpawn(duck.Index, new Vector3(-4f, 0.05f, 0f));
             var pk = Object.FindObjectsOfType<Pickup>().Last(p => p.itemInstance.item == item);
             bool played = false;
-            for (int f = 0; f < 70 && !played; f++) { Host.Step(1f / 60f); played = pk.GetComponent<AudioSource>().isPlaying; }
+            for (int f = 0; f < 70 && !played; f++) { Host.Step(Host.FrameTime); played = pk.GetComponent<AudioSource>().isPlaying; }
             Assert.True(played);
             var body = pk.GetComponentInChildren<MeshRenderer>();
             Assert.Contains(body.sharedMaterial.GetColor("_BaseColor"), duck.BodyColors);

@@ -108,7 +108,7 @@ namespace CWRepoMonsters.Tests
             Assert.True(Vector3.Distance(dog.transform.position, noise) < d0 - 2f);
             // Its steps sound as it goes (the one-shot source).
             var stepped = false;
-            for (int f = 0; f < 60 && !stepped; f++) { Host.Step(1f / 60f); stepped = dog.GetComponents<AudioSource>()[1].isPlaying; }
+            for (int f = 0; f < 60 && !stepped; f++) { Host.Step(Host.FrameTime); stepped = dog.GetComponents<AudioSource>()[1].isPlaying; }
             Assert.True(stepped);
         }
 
