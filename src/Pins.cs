@@ -28,7 +28,7 @@ namespace CWRepoMonsters
             public Vector3 Pos, Face = Vector3.forward;
             public float LastT;
             public GameObject Spot;
-            public readonly Vector3[] J = new Vector3[26];
+            public readonly Vector3[] Joints = new Vector3[BodyPose.Count];
         }
 
         readonly Dictionary<int, Pin> _pins = new Dictionary<int, Pin>();
@@ -38,7 +38,7 @@ namespace CWRepoMonsters
             public double Since;
             public Vector3 At;
             public float Yaw;
-            public readonly Vector3[] J = new Vector3[26];
+            public readonly Vector3[] Joints = new Vector3[BodyPose.Count];
         }
         readonly Dictionary<int, Shove> _shoves = new Dictionary<int, Shove>();
 
@@ -300,10 +300,10 @@ namespace CWRepoMonsters
                 // higher victim skips the recovery pose.
                 if (t.y - g.y < 1.3f)
                 {
-                    var rj = new Vector3[26];
-                    rec.Sample(0f, false, rj, out _);
+                    var joints = new Vector3[BodyPose.Count];
+                    rec.Sample(0f, false, joints, out _);
                     // The 0.03 m keeps the feet just above the floor.
-                    BodyPose.Place(player, rj, g + Vector3.up * 0.03f,
+                    BodyPose.Place(player, joints, g + Vector3.up * 0.03f,
                                    Quaternion.Euler(0f, player.data.rotationOvveride.eulerAngles.y, 0f));
                 }
             }
@@ -362,8 +362,7 @@ namespace CWRepoMonsters
 
         static Player PlayerOf(int actor)
         {
-            var h = PlayerHandler.instance;
-            return h?.players?.FirstOrDefault(x => x != null && x.refs.view.OwnerActorNr == actor);
+            return PlayerHandler.instance?.players?.FirstOrDefault(x => x != null && x.refs.view.OwnerActorNr == actor);
         }
 
         /// <summary>
@@ -547,9 +546,9 @@ namespace CWRepoMonsters
                 string clip = pin.Clip;
                 // a dragged victim that dangles clear of the floor plays the
                 // hanging clip
-                bool hangRead = pin.Mode == Mode.Drag && pin.Hang
+                bool hanging = pin.Mode == Mode.Drag && pin.Hang
                                 && vd.Clips.ContainsKey("tongue_hang");
-                if (hangRead)
+                if (hanging)
                     clip = "tongue_hang";
                 else if (vd.Clips.TryGetValue(clip, out var cur) && t >= cur.Length
                     && !string.IsNullOrEmpty(pin.Next) && !vd.Loops.Contains(clip))
@@ -561,19 +560,19 @@ namespace CWRepoMonsters
                     continue;
                 // The hanging clip, looping clips, and the follow-on clip loop; the first clip
                 // plays once.
-                c.Sample(t, hangRead || vd.Loops.Contains(clip) || clip == pin.Next,
-                         pin.J, out _);
+                c.Sample(t, hanging || vd.Loops.Contains(clip) || clip == pin.Next,
+                         pin.Joints, out _);
                 float sc = m.Def.Scale;
                 // held poses are shifted by the monster's scale
                 if (pin.Mode == Mode.Held && !Mathf.Approximately(sc, 1f))
                 {
                     // All joints shift by the root joint times (scale - 1); for example scale 1.5
                     // moves a root at (0, 1, 0) up 0.5.
-                    var o = pin.J[0] * (sc - 1f);
-                    for (int i = 0; i < pin.J.Length; i++)
-                        pin.J[i] += o;
+                    var o = pin.Joints[BodyPose.Pelvis] * (sc - 1f);
+                    for (int i = 0; i < pin.Joints.Length; i++)
+                        pin.Joints[i] += o;
                 }
-                BodyPose.Place(player, pin.J, at, rot);
+                BodyPose.Place(player, pin.Joints, at, rot);
                 if (pin.Spot != null)
                     pin.Spot.transform.position =
                         player.refs.ragdoll.GetBodypart(BodypartType.Torso).rig.position;
@@ -635,9 +634,9 @@ namespace CWRepoMonsters
                     BodyPose.Release(player, Vector3.zero);
                     continue;
                 }
-                c.Sample(Mathf.Max(0f, t), false, kv.Value.J, out _);
+                c.Sample(Mathf.Max(0f, t), false, kv.Value.Joints, out _);
                 // stay planted where the push began, facing the push
-                BodyPose.Place(player, kv.Value.J, kv.Value.At,
+                BodyPose.Place(player, kv.Value.Joints, kv.Value.At,
                                Quaternion.Euler(0f, kv.Value.Yaw, 0f));
             }
             foreach (var a in done)
