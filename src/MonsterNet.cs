@@ -227,7 +227,7 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
 
     private void MasterClear(Vector3 center, float radius)
     {
-        var liveIds = Monsters
+        var clearIds = Monsters
             .Where(kv => kv.Value == null || Vector3.Distance(kv.Value.transform.position, center) < radius)
             .Select(kv => kv.Key)
             .Concat(Dummies
@@ -235,8 +235,8 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
                 .Select(kv => kv.Key))
             .ToList();
 
-        foreach (var id in liveIds) Despawn(id);
-        if (liveIds.Count > 0) Raise(_evDespawn, new object[] { liveIds.ToArray() }, ReceiverGroup.Others);
+        foreach (var id in clearIds) Despawn(id);
+        if (clearIds.Count > 0) Raise(_evDespawn, new object[] { clearIds.ToArray() }, ReceiverGroup.Others);
 
         // The game's own monsters inside the radius go too.
         foreach (var b in FindObjectsOfType<Bot>())
@@ -326,19 +326,19 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
         // Test players (no crew) - sent independently
         if (Dummies.Count > 0)
         {
-            var dlist = Dummies.Values.Where(x => x != null).ToList();
-            int[] dids = dlist.Select(x => x.NetId).ToArray();
-            float[] dd = new float[dlist.Count * 5];
-            bool[] db = new bool[dlist.Count];
-            bool[] dk = new bool[dlist.Count];
-            for (int i = 0; i < dlist.Count; i++)
+            var dummies = Dummies.Values.Where(x => x != null).ToList();
+            int[] dummyIds = dummies.Select(x => x.NetId).ToArray();
+            float[] dummyData = new float[dummies.Count * 5];
+            bool[] dead = new bool[dummies.Count];
+            bool[] knocked = new bool[dummies.Count];
+            for (int i = 0; i < dummies.Count; i++)
             {
-                var p = dlist[i].transform.position;
-                dd[i * 5] = p.x; dd[i * 5 + 1] = p.y; dd[i * 5 + 2] = p.z;
-                dd[i * 5 + 3] = dlist[i].Yaw; dd[i * 5 + 4] = dlist[i].Health;
-                db[i] = dlist[i].Dead; dk[i] = dlist[i].Knocked;
+                var p = dummies[i].transform.position;
+                dummyData[i * 5] = p.x; dummyData[i * 5 + 1] = p.y; dummyData[i * 5 + 2] = p.z;
+                dummyData[i * 5 + 3] = dummies[i].Yaw; dummyData[i * 5 + 4] = dummies[i].Health;
+                dead[i] = dummies[i].Dead; knocked[i] = dummies[i].Knocked;
             }
-            Raise(_evDummyState, new object[] { dids, dd, db, dk }, ReceiverGroup.Others, false);
+            Raise(_evDummyState, new object[] { dummyIds, dummyData, dead, knocked }, ReceiverGroup.Others, false);
         }
 
         if (Monsters.Count == 0) return;
@@ -566,7 +566,7 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
     {
         var b = (JObject)Plugin.Cache.World.Field["loot_button"];
         var pool = ((JArray)b["items"]).Select(t => (string)t).ToList();
-        bool haveAll = count < 0;     // no count given: each kind in turn
+        bool eachInTurn = count < 0;     // no count given: each kind in turn
         if (count < 0) count = (int)b["count"];
         float radius = count == 1 ? 0f : (float)b["radius"];
         for (int i = 0; i < count; i++)
@@ -574,7 +574,7 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
             // In the middle if only one of them, around it otherwise
             var off = Random.insideUnitCircle * radius;
             var pos = center + new Vector3(off.x, 1.2f + i * 0.15f, off.y);
-            var which = haveAll ? pool[i % pool.Count] : pool[Random.Range(0, pool.Count)];
+            var which = eachInTurn ? pool[i % pool.Count] : pool[Random.Range(0, pool.Count)];
             if (which.StartsWith("cw:"))
             {
                 RepoItems.MasterSpawnCw(which.Substring(3), pos);
@@ -778,13 +778,13 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
             var ids = (int[])a[0];
             var data = (float[])a[1];
             var dead = (bool[])a[2];
-            var knockedA = (bool[])a[3];
-            int count = Mathf.Min(ids.Length, data.Length / 5, dead.Length, knockedA.Length);
+            var knocked = (bool[])a[3];
+            int count = Mathf.Min(ids.Length, data.Length / 5, dead.Length, knocked.Length);
             for (int i = 0; i < count; i++)
             {
                 if (!Dummies.TryGetValue(ids[i], out var d) || d == null) continue;
                 d.ApplyNet(new Vector3(data[i * 5], data[i * 5 + 1], data[i * 5 + 2]), data[i * 5 + 3],
-                    data[i * 5 + 4], dead[i], knockedA[i]);
+                    data[i * 5 + 4], dead[i], knocked[i]);
             }
         }
         else if (ev.Code == _evRequestDummy && PhotonNetwork.IsMasterClient)
