@@ -52,27 +52,27 @@ public class MonsterBody : MonoBehaviour
         }
 
         // Colossuses scale up and feel the gait far too late — react over a scaled distance
-        var L = Def.Legs;
+        var legs = Def.Legs;
         var scale = body.lossyScale.x;
-        var reach = L.StepDistance * scale;
+        var reach = legs.StepDistance * scale;
         var up = body.up;
         // Only colliders on these three layers count as ground.
         var mask = LayerMask.GetMask("Terrain", "Default", "Prop");
         // Read the ground as it will be a step from now — predicting where the foot is going
         // reads far better than planting where it was
-        var aheadV = Vector3.ProjectOnPlane(vel, up) * L.StepTime * 1.4f;
+        var aheadV = Vector3.ProjectOnPlane(vel, up) * legs.StepTime * 1.4f;
 
         // The probe point runs ahead by the horizontal velocity times 1.4 step times. For example,
         // 2 units/s with StepTime 0.5 puts it 1.4 units ahead of the home bone.
         foreach (var f in _feet)
         {
             // Cast down at where the foot is heading, ignoring the body's own colliders
-            var bore = f.Home.position + aheadV;
+            var probe = f.Home.position + aheadV;
             // The ray starts 0.8 above the probe and runs 2.5 down, so ground between 0.8 above
             // and 1.7 below is found. The shared buffer keeps at most 8 hits.
-            int n = Physics.RaycastNonAlloc(bore + up * 0.8f, -up, _legHits, 2.5f, mask, QueryTriggerInteraction.Ignore);
+            int n = Physics.RaycastNonAlloc(probe + up * 0.8f, -up, _legHits, 2.5f, mask, QueryTriggerInteraction.Ignore);
             // If nothing outside the body is hit, the foot aims at the probe point itself.
-            float best = float.MaxValue; var ground = bore;
+            float best = float.MaxValue; var ground = probe;
             for (int i = 0; i < n; i++)
                 if (!_legHits[i].collider.transform.IsChildOf(body) && _legHits[i].distance < best)
                 { best = _legHits[i].distance; ground = _legHits[i].point; }
@@ -113,12 +113,12 @@ public class MonsterBody : MonoBehaviour
             {
                 // StepTime is floored at 0.02 so a zero setting cannot make the step instant or
                 // divide by zero.
-                f.T = Mathf.Min(1f, f.T + dt * f.Speed / Mathf.Max(0.02f, L.StepTime));
+                f.T = Mathf.Min(1f, f.T + dt * f.Speed / Mathf.Max(0.02f, legs.StepTime));
                 // Chase the ground the body is heading for while the foot is in the air
                 f.To = Vector3.Lerp(f.To, f.Want, 0.5f);
                 // The arc peaks at T = 0.5, reaching StepHeight times the body scale above the
                 // straight line.
-                f.Planted = Vector3.Lerp(f.From, f.To, f.T) + up * Mathf.Sin(f.T * Mathf.PI) * L.StepHeight * scale;
+                f.Planted = Vector3.Lerp(f.From, f.To, f.T) + up * Mathf.Sin(f.T * Mathf.PI) * legs.StepHeight * scale;
                 // Landing snaps to the end point, dropping any leftover arc, and plays the step
                 // sound exactly once.
                 if (f.T >= 1f) { f.Planted = f.To; StepSound?.Invoke(); }
@@ -225,21 +225,21 @@ public class MonsterBody : MonoBehaviour
         }
 
         // IK chains
-        var _index = -1;
+        var ikIndex = -1;
         foreach (var ik in def.Ik)
         {
             // The index counts every entry, skipped ones included, so IkExact and IkReach match
             // positions in def.Ik.
-            _index++;
+            ikIndex++;
             if (!body._byName.TryGetValue(ik.root, out var root) || !body._byName.TryGetValue(ik.mid, out var mid) ||
                 !body._byName.TryGetValue(ik.tip, out var tip) || !body._byName.TryGetValue(ik.target, out var target)) continue;
             body._byName.TryGetValue(ik.hint ?? "", out var hint);
             // TipOffset keeps the tip's build-time rotation relative to the target. Exact chains
             // copy the target's rotation as-is.
             body._ik.Add(new IkChain { Root = root, Mid = mid, Tip = tip, Target = target, Hint = hint,
-                TipOffset = def.IkExact.Contains(_index) ? Quaternion.identity : Quaternion.Inverse(target.rotation) * tip.rotation,
+                TipOffset = def.IkExact.Contains(ikIndex) ? Quaternion.identity : Quaternion.Inverse(target.rotation) * tip.rotation,
                 Arm = ik.root.ToLowerInvariant().Contains("arm"),
-                Reach = def.IkReach.Contains(_index) });
+                Reach = def.IkReach.Contains(ikIndex) });
         }
 
         // Eyes
@@ -281,13 +281,13 @@ public class MonsterBody : MonoBehaviour
                 var at = d["at"];
                 // Both eyes sit on the centre line at the given height and depth. at[0] is the
                 // half-spacing.
-                var sockets = body.transform.TransformPoint(new(0, (float)at[1], (float)at[2]));
+                var centre = body.transform.TransformPoint(new(0, (float)at[1], (float)at[2]));
                 // The spacing is scaled by the body's world scale along its right axis.
                 var across = body.transform.TransformVector(Vector3.right * (float)at[0]).magnitude * body.transform.right;
                 foreach (var side in new[] { -1f, 1f })
                 {
                     var e = Eye();
-                    e.transform.position = sockets + across * side;
+                    e.transform.position = centre + across * side;
                     e.transform.localScale = Vector3.one *
                         body.transform.TransformVector(Vector3.right * (float)d["size"]).magnitude;
                     // This keeps world placement, so the eye bone's own scale and rotation do not
