@@ -49,9 +49,9 @@ namespace CWRepoMonsters
         public Dictionary<string, string> Rig;
         public Dictionary<string, ClipData> Clips = new Dictionary<string, ClipData>();
         /// <summary>
-        /// Name, position and scale per node used to reset a body.
+        /// Node name, axis and angle in degrees of each turn that sets up a body's rest pose.
         /// </summary>
-        public List<(string Name, Vector3 P, float S)> RestPose = new List<(string, Vector3, float)>();
+        public List<(string Node, Vector3 Axis, float Angle)> RestPose = new List<(string, Vector3, float)>();
         public Dictionary<string, AudioClip[]> Sounds = new Dictionary<string, AudioClip[]>();
         /// <summary>
         /// Negative means unset.
