@@ -17,13 +17,13 @@ namespace CWRepoMonsters
 
         Transform _oldParent;
         Vector3 _savedPos; Quaternion _savedRot;
-        readonly System.Collections.Generic.List<Transform> _parts = new System.Collections.Generic.List<Transform>();
-        readonly System.Collections.Generic.List<UnityEngine.Component> _added = new System.Collections.Generic.List<UnityEngine.Component>();
+        readonly List<Transform> _parts = new List<Transform>();
+        readonly List<Component> _added = new List<Component>();
         /// <summary>
         /// Jointed death: each named node gets its own rigidbody and box, joined to the nearest
         /// ancestor that also has one.
         /// </summary>
-        public void Enter(System.Collections.Generic.IEnumerable<string> nodeNames, Vector3 velocity)
+        public void Enter(IEnumerable<string> nodeNames, Vector3 velocity)
         {
             if (Active) return;
             Active = true;
@@ -42,8 +42,8 @@ namespace CWRepoMonsters
             // Detached with world position kept, so physics moves the body freely; parent and
             // local pose are saved for Exit.
             _body.transform.SetParent(null, true);
-            var colliders = new System.Collections.Generic.List<Collider>();
-            var part2rb = new System.Collections.Generic.Dictionary<Transform, Rigidbody>();
+            var colliders = new List<Collider>();
+            var part2rb = new Dictionary<Transform, Rigidbody>();
             foreach (var part in _parts)
             {
                 var rb = part.gameObject.AddComponent<Rigidbody>();
@@ -150,7 +150,7 @@ namespace CWRepoMonsters
             _body.ResetToRest();
         }
 
-        static Rigidbody Ancestor(Transform t, System.Collections.Generic.Dictionary<Transform, Rigidbody> rbs)
+        static Rigidbody Ancestor(Transform t, Dictionary<Transform, Rigidbody> rbs)
         {
             for (var p = t.parent; p != null; p = p.parent)
                 if (rbs.TryGetValue(p, out var rb)) return rb;
