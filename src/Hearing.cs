@@ -34,7 +34,7 @@ namespace CWRepoMonsters
                 if (n > 0f) yield return (t.Ground, n, t);
             }
             foreach (Ev e in Events)
-                if (e.Time > since && Time.time - e.Time <= Mathf.Max(Hearing.EventLife, 2f))
+                if (e.Time > since && Time.time - e.Time <= Mathf.Max(EventLife, 2f))
                     yield return (e.Pos, e.Loud, null);
         }
 
@@ -85,14 +85,14 @@ namespace CWRepoMonsters
         {
             // ___counter is the sound's own cooldown; below half a second, the hit is ignored.
             if (___counter < 0.5f) return;
-            float v = collision.relativeVelocity.sqrMagnitude;
+            float sqrSpeed = collision.relativeVelocity.sqrMagnitude;
             // The squared speed must be 25 or more, which means at least 5 m/s.
-            if (v < 25f) return;                          // the gentle ones do not wake anyone
+            if (sqrSpeed < 25f) return;                   // the gentle ones do not wake anyone
             if (collision.collider.GetComponentInParent<Player>() != null) return;
             Monster hit = collision.collider.GetComponentInParent<Monster>();
             if (hit != null) hit.OnHitByItem();
             // At 12 m/s the loudness is 1. It is clamped to 0.35–1.2, so 5 m/s gives about 0.42.
-            float loud = Mathf.Clamp(Mathf.Sqrt(v) / 12f, 0.35f, 1.2f);
+            float loud = Mathf.Clamp(Mathf.Sqrt(sqrSpeed) / 12f, 0.35f, 1.2f);
             Hearing.Emit(__instance.transform.position, loud);
         }
     }
