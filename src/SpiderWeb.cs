@@ -147,8 +147,8 @@ namespace CWRepoMonsters
             {
                 // Even spacing around the circle with up to 0.4 of a step of random jitter, so
                 // spokes stay in order and never cross.
-                float step = (i + R() * 0.4f) / spokeN * Mathf.PI * 2f;
-                Vector3 d = new Vector3(Mathf.Cos(step), Mathf.Sin(step), 0);
+                float angle = (i + R() * 0.4f) / spokeN * Mathf.PI * 2f;
+                Vector3 d = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0);
                 // Ray distance to the left or right edge. Near-vertical directions use MaxValue so
                 // the other bound wins.
                 float tx = Mathf.Abs(d.x) > 1e-4f ? ((d.x > 0 ? hw : -hw) - hub.x) / d.x : float.MaxValue;
