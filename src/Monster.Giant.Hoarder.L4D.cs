@@ -22,41 +22,41 @@ public partial class Monster : MonoBehaviour
 		{
 			return;
 		}
-		float num = _gSee;
+		float elapsed = _gSee;
 		_gSee = 0f;
-		Vector3 vector = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
-		Target target = null;
-		float num2 = 0f;
-		foreach (Target item in Target.All())
+		Vector3 eye = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
+		Target best = null;
+		float bestMeter = 0f;
+		foreach (Target candidate in Target.All())
 		{
-			_gMeter.TryGetValue(item.Key, out var value);
-			float num3 = Vector3.Distance(vector, item.Head);
+			_gMeter.TryGetValue(candidate.Key, out var meter);
+			float distance = Vector3.Distance(eye, candidate.Head);
 			// Seen means inside SeeRange, in front within view_angle (or closer than 3 m, where
 			// angle is ignored), and with a clear line from the eye to the head.
-			bool flag = num3 < Def.SeeRange && (num3 < 3f || Vector3.Angle(transform.forward, Flat(item.Head - vector)) < S("view_angle", 70f)) && !Physics.Linecast(vector, item.Head, SightMask, QueryTriggerInteraction.Ignore);
-			if (flag)
+			bool seen = distance < Def.SeeRange && (distance < 3f || Vector3.Angle(transform.forward, Flat(candidate.Head - eye)) < S("view_angle", 70f)) && !Physics.Linecast(eye, candidate.Head, SightMask, QueryTriggerInteraction.Ignore);
+			if (seen)
 			{
 				// Visibility weight is 1 to 3: one base, one more when standing and one more when
 				// moving. A crouching, still player fills slowest.
-				float num4 = 1f + (item.Crouching ? 0f : 1f) + (item.Moving ? 1f : 0f);
+				float weight = 1f + (candidate.Crouching ? 0f : 1f) + (candidate.Moving ? 1f : 0f);
 				// Gain per step is time / max(0.5, distance * 0.21). Example: at 10 m the divisor
 				// is 2.1, so 0.1 s standing and moving adds about 0.1 / 2.1 * 3 = 0.14 at scrutiny
 				// 1. Within about 2.4 m the divisor stays at 0.5.
-				value = Mathf.Clamp01(value + num / Mathf.Max(0.5f, num3 * 0.21f) * S("scrutiny", 1f) * num4);
+				meter = Mathf.Clamp01(meter + elapsed / Mathf.Max(0.5f, distance * 0.21f) * S("scrutiny", 1f) * weight);
 			}
 			else
 			{
 				// An unseen target's meter drains at 0.33 a second, so a full meter takes about 3
 				// s to empty.
-				value = Mathf.Max(0f, value - num * 0.33f);
+				meter = Mathf.Max(0f, meter - elapsed * 0.33f);
 			}
-			_gMeter[item.Key] = value;
+			_gMeter[candidate.Key] = meter;
 			// Only targets seen in this pass can become the best candidate, whatever meter they
 			// kept from before.
-			if (flag && value > num2)
+			if (seen && meter > bestMeter)
 			{
-				num2 = value;
-				target = item;
+				bestMeter = meter;
+				best = candidate;
 			}
 		}
 		if (State == MState.Chase)
@@ -64,37 +64,37 @@ public partial class Monster : MonoBehaviour
 			// While chasing, the giant moves to another target only if it is clearly noticed
 			// (above 0.35), more than 2 s have passed since the last switch, and it stands closer.
 			// The cooldown stops it flipping between two players.
-			if (target != null && ValidTarget() && !object.Equals(target.Key, _target.Key) && num2 > 0.35f && Time.time - _gSwitched > 2f && Vector3.Distance(target.Ground, transform.position) < Vector3.Distance(_target.Ground, transform.position))
+			if (best != null && ValidTarget() && !object.Equals(best.Key, _target.Key) && bestMeter > 0.35f && Time.time - _gSwitched > 2f && Vector3.Distance(best.Ground, transform.position) < Vector3.Distance(_target.Ground, transform.position))
 			{
-				Log.Info($"{Def.Name} #{NetId} switches to {target.Name}");
+				Log.Info($"{Def.Name} #{NetId} switches to {best.Name}");
 				_gSwitched = Time.time;
-				Acquire(target);
+				Acquire(best);
 			}
 			return;
 		}
-		if (target == null)
+		if (best == null)
 		{
 			GiantHear();
 			return;
 		}
 		// A full meter starts the chase at once. Between 0.35 and 1 the giant only stares or
 		// stalks.
-		if (num2 >= 1f)
+		if (bestMeter >= 1f)
 		{
-			Log.Info($"{Def.Name} #{NetId} spots {target.Name}: chase");
-			GiantStartChase(target);
+			Log.Info($"{Def.Name} #{NetId} spots {best.Name}: chase");
+			GiantStartChase(best);
 			return;
 		}
-		if (num2 > 0.35f)
+		if (bestMeter > 0.35f)
 		{
-			_gLookAt = target.Center;
-			_gStare += num;
+			_gLookAt = best.Center;
+			_gStare += elapsed;
 			// After more than 3 s of staring it walks to the spot, sampled onto the NavMesh within
 			// 5 m so the goal can be reached.
 			if (_gStare > 3f && State != MState.Investigate)
 			{
-				Log.Info($"{Def.Name} #{NetId} stared at {target.Name} long enough: comes to look");
-				_gGoal = (NavMesh.SamplePosition(target.Ground, out var hit, 5f, -1) ? hit.position : target.Ground);
+				Log.Info($"{Def.Name} #{NetId} stared at {best.Name} long enough: comes to look");
+				_gGoal = (NavMesh.SamplePosition(best.Ground, out var hit, 5f, -1) ? hit.position : best.Ground);
 				SetState(MState.Investigate);
 			}
 			else if (State == MState.Roam)
