@@ -137,16 +137,16 @@ public partial class Monster : MonoBehaviour
 	private float GiantMaxMeter(out object key)
 	{
 		key = null;
-		float num = 0f;
-		foreach (KeyValuePair<object, float> item in _gMeter)
+		float max = 0f;
+		foreach (KeyValuePair<object, float> entry in _gMeter)
 		{
-			if (item.Value > num)
+			if (entry.Value > max)
 			{
-				num = item.Value;
-				key = item.Key;
+				max = entry.Value;
+				key = entry.Key;
 			}
 		}
-		return num;
+		return max;
 	}
 
 	private void GiantStartChase(Target t)
@@ -169,8 +169,8 @@ public partial class Monster : MonoBehaviour
 			GiantGiveUp("target gone");
 			return;
 		}
-		Vector3 vector = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
-		if (Vector3.Distance(vector, _target.Head) < Def.SeeRange && !Physics.Linecast(vector, _target.Head, SightMask, QueryTriggerInteraction.Ignore))
+		Vector3 eye = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
+		if (Vector3.Distance(eye, _target.Head) < Def.SeeRange && !Physics.Linecast(eye, _target.Head, SightMask, QueryTriggerInteraction.Ignore))
 		{
 			_gLost = 0f;
 			_gLostFor = 0f;
@@ -230,13 +230,13 @@ public partial class Monster : MonoBehaviour
 	{
 		Log.Info($"{Def.Name} #{NetId} grabs {t.Name}");
 		_gVictim = t;
-		ClipData clipData = Def.ClipFor("kill");
+		ClipData killClip = Def.ClipFor("kill");
 		// The hold lasts as long as the kill clip. 6.75 s is used when the definition has no kill
 		// clip.
-		float num3 = ((clipData != null) ? clipData.Length : 6.75f);
+		float killLength = ((killClip != null) ? killClip.Length : 6.75f);
 		if (t.Player != null)
 		{
-			MonsterNet.Instance.MasterHold(t.ActorId, NetId, num3);
+			MonsterNet.Instance.MasterHold(t.ActorId, NetId, killLength);
 		}
 		else if (t.Dummy != null)
 		{
@@ -253,8 +253,8 @@ public partial class Monster : MonoBehaviour
 
 	private void GiantEat()
 	{
-		ClipData clipData = Def.ClipFor("kill");
-		float num3 = ((clipData != null) ? clipData.Length : 6.75f);
+		ClipData killClip = Def.ClipFor("kill");
+		float killLength = ((killClip != null) ? killClip.Length : 6.75f);
 		// The hit lands only after eat_kill_at seconds into Kill. If the victim is still valid
 		// after the hit, it is released at once rather than held.
 		if (_gVictim != null && _gVictim.Valid && _stateTime > S("eat_kill_at", 4.6f))
@@ -268,14 +268,14 @@ public partial class Monster : MonoBehaviour
 		}
 		// When the kill clip ends, the giant chases the nearest visible target or goes back to
 		// roaming.
-		if (!(_stateTime < num3))
+		if (!(_stateTime < killLength))
 		{
 			GiantLetGo();
-			Target target = Target.All().Where((Target t) => CanSee(t)).OrderBy((Target t) => Vector3.Distance(t.Ground, transform.position))
+			Target nearest = Target.All().Where((Target t) => CanSee(t)).OrderBy((Target t) => Vector3.Distance(t.Ground, transform.position))
 				.FirstOrDefault();
-			if (target != null)
+			if (nearest != null)
 			{
-				GiantStartChase(target);
+				GiantStartChase(nearest);
 			}
 			else
 			{
@@ -317,11 +317,11 @@ public partial class Monster : MonoBehaviour
 			{
 				return Def.ClipFor("idle");
 			}
-			bool num = GiantSideways();
+			bool chaseSideways = GiantSideways();
 			// Playback pace is speed divided by the clip's reference speed, kept between 0.4 and
 			// 1.6. Example: 3 m/s against a reference of 4 gives 0.75.
-			pace = Mathf.Clamp(speed / S(num ? "chase_side_anim_speed" : "chase_anim_speed", Def.ChaseSpeed), 0.4f, 1.6f);
-			if (!num)
+			pace = Mathf.Clamp(speed / S(chaseSideways ? "chase_side_anim_speed" : "chase_anim_speed", Def.ChaseSpeed), 0.4f, 1.6f);
+			if (!chaseSideways)
 			{
 				return Def.ClipFor("chase", "walk");
 			}
@@ -334,9 +334,9 @@ public partial class Monster : MonoBehaviour
 			{
 				return Def.ClipFor("idle");
 			}
-			bool num2 = GiantSideways();
-			pace = Mathf.Clamp(speed / S(num2 ? "walk_side_anim_speed" : "walk_anim_speed", Def.WalkSpeed), 0.4f, 1.6f);
-			if (!num2)
+			bool walkSideways = GiantSideways();
+			pace = Mathf.Clamp(speed / S(walkSideways ? "walk_side_anim_speed" : "walk_anim_speed", Def.WalkSpeed), 0.4f, 1.6f);
+			if (!walkSideways)
 			{
 				return Def.ClipFor("walk");
 			}
@@ -346,35 +346,35 @@ public partial class Monster : MonoBehaviour
 
 	private bool GiantSideways()
 	{
-		Vector3 vector = Quaternion.Inverse(transform.rotation) * new Vector3(_velocity.x, 0f, _velocity.z);
+		Vector3 local = Quaternion.Inverse(transform.rotation) * new Vector3(_velocity.x, 0f, _velocity.z);
 		// Motion counts as sideways when the local lateral speed is more than 1.5 times the
 		// forward speed.
-		return Mathf.Abs(vector.x) > Mathf.Abs(vector.z) * 1.5f;
+		return Mathf.Abs(local.x) > Mathf.Abs(local.z) * 1.5f;
 	}
 
 	private void GiantExtras(float speed, float dt)
 	{
-		Target target = null;
+		Target chased = null;
 		if (State == MState.Chase && TargetActor != -1)
 		{
-			foreach (Target item in Target.All())
+			foreach (Target t in Target.All())
 			{
-				if (item.ActorId == TargetActor)
+				if (t.ActorId == TargetActor)
 				{
-					target = item;
+					chased = t;
 					break;
 				}
 			}
 		}
-		Vector3 pos = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
-		bool flag = target != null && Vector3.Distance(transform.position, target.Ground) < S("reach_range", 8f) && !Physics.Linecast(pos, target.Center, SightMask, QueryTriggerInteraction.Ignore);
+		Vector3 eye = (Body.Slot("eye") != null) ? Body.Slot("eye").position : Eye;
+		bool reaching = chased != null && Vector3.Distance(transform.position, chased.Ground) < S("reach_range", 8f) && !Physics.Linecast(eye, chased.Center, SightMask, QueryTriggerInteraction.Ignore);
 		// Reach blends in at rate 6 and out at rate 15, so the arm pulls back faster than it
 		// extends. The limit of 0.9 keeps the reach short of full weight.
-		_gReach = Mathf.Lerp(_gReach, flag ? 0.9f : 0f, 1f - Mathf.Exp(-(flag ? 6f : 15f) * dt));
+		_gReach = Mathf.Lerp(_gReach, reaching ? 0.9f : 0f, 1f - Mathf.Exp(-(reaching ? 6f : 15f) * dt));
 		Body.ReachWeight = _gReach;
-		if (target != null)
+		if (chased != null)
 		{
-			Body.ReachPoint = target.Center + Vector3.up * 0.5f;
+			Body.ReachPoint = chased.Center + Vector3.up * 0.5f;
 		}
 		if (State == MState.Kill)
 		{
@@ -389,26 +389,26 @@ public partial class Monster : MonoBehaviour
 			_gEatSound = false;
 		}
 		float currentPhase = Body.CurrentPhase;
-		float gPhase = _gPhase;
+		float prevPhase = _gPhase;
 		ClipData current = Body.Current;
 		// On a clip change the previous phase is reset, so the old clip's phase cannot cause a
 		// false footstep.
-		if ((object)current != _gClip)
+		if (current != _gClip)
 		{
 			_gClip = current;
-			gPhase = currentPhase;
+			prevPhase = currentPhase;
 		}
 		_gPhase = currentPhase;
-		if (current == null || speed < 0.3f || (object)current == Def.ClipFor("idle") || (object)current == Def.ClipFor("kill"))
+		if (current == null || speed < 0.3f || current == Def.ClipFor("idle") || current == Def.ClipFor("kill"))
 		{
 			return;
 		}
-		float[] array = (((object)current == Def.ClipFor("chase") || (object)current == Def.ClipFor("chase_side")) ? new float[2] { 0.017f, 0.5f } : new float[2] { 0.0115f, 0.495f });
-		foreach (float num in array)
+		float[] marks = ((current == Def.ClipFor("chase") || current == Def.ClipFor("chase_side")) ? new float[2] { 0.017f, 0.5f } : new float[2] { 0.0115f, 0.495f });
+		foreach (float mark in marks)
 		{
 			// A footstep fires when the phase crosses a mark. The second branch handles the phase
 			// wrapping past 1 back to 0 between frames.
-			if ((currentPhase >= gPhase) ? (gPhase < num && currentPhase >= num) : (gPhase < num || currentPhase >= num))
+			if ((currentPhase >= prevPhase) ? (prevPhase < mark && currentPhase >= mark) : (prevPhase < mark || currentPhase >= mark))
 			{
 				PlayOnce("step", Def.StepVolume);
 				PlayOnce("rumble", 0.5f);
