@@ -470,50 +470,50 @@ public partial class Monster : MonoBehaviour
 	private void WatchNest()
 	{
 		// The list is walked backwards so RemoveAt does not skip entries.
-		for (int num = _nestItems.Count - 1; num >= 0; num--)
+		for (int i = _nestItems.Count - 1; i >= 0; i--)
 		{
-			Pickup val = _nestItems[num];
-			bool flag = val == null || val.Rigidbody == null;
+			Pickup pickup = _nestItems[i];
+			bool gone = pickup == null || pickup.Rigidbody == null;
 			// An item more than 3 m from the nest, measured flat, counts as taken. A destroyed
 			// item is only dropped from the list.
-			bool flag2 = !flag && Vector3.Distance(Flat(val.Rigidbody.position), Flat(_hoardNest)) > 3f;
-			if (!(flag || flag2))
+			bool taken = !gone && Vector3.Distance(Flat(pickup.Rigidbody.position), Flat(_hoardNest)) > 3f;
+			if (!(gone || taken))
 			{
 				continue;
 			}
-			_nestItems.RemoveAt(num);
-			if (flag2)
+			_nestItems.RemoveAt(i);
+			if (taken)
 			{
-				Monster val2 = MonsterNet.Instance.Monsters.Values.FirstOrDefault((Monster m) => m != null && m.Def.Behaviour == "thrower" && m._heldPickup == val);
-				if (val2 != null && State != MState.Chase && !Holding)
+				Monster thief = MonsterNet.Instance.Monsters.Values.FirstOrDefault((Monster m) => m != null && m.Def.Behaviour == "thrower" && m._heldPickup == pickup);
+				if (thief != null && State != MState.Chase && !Holding)
 				{
-					Log.Info($"{Def.Name} #{NetId}: {val2.Def.Name} took from the nest, going to rob it back");
+					Log.Info($"{Def.Name} #{NetId}: {thief.Def.Name} took from the nest, going to rob it back");
 					ReleaseGoals();
-					_goalRugrat = val2;
+					_goalRugrat = thief;
 					SetState(MState.Fetch);
 					continue;
 				}
 				// A moved item still flying faster than 1 m/s is left alone, with no anger. It has
 				// already been removed from the list, so it is not checked again.
-				if (val.Rigidbody.linearVelocity.sqrMagnitude > 1f)
+				if (pickup.Rigidbody.linearVelocity.sqrMagnitude > 1f)
 				{
 					continue;
 				}
 			}
-			Target val3 = null;
+			Target blamed = null;
 			// Blame falls on the nearest valid target within 14 m of the nest.
-			float num2 = 14f;
-			foreach (Target item in Target.All())
+			float nearest = 14f;
+			foreach (Target t in Target.All())
 			{
-				if (item.Valid && Vector3.Distance(item.Ground, _hoardNest) < num2)
+				if (t.Valid && Vector3.Distance(t.Ground, _hoardNest) < nearest)
 				{
-					num2 = Vector3.Distance(item.Ground, _hoardNest);
-					val3 = item;
+					nearest = Vector3.Distance(t.Ground, _hoardNest);
+					blamed = t;
 				}
 			}
-			if (val3 != null)
+			if (blamed != null)
 			{
-				GetAngry(val3, "took from its nest");
+				GetAngry(blamed, "took from its nest");
 			}
 		}
 	}
@@ -595,81 +595,80 @@ public partial class Monster : MonoBehaviour
 			SetState(MState.Investigate);
 			return;
 		}
-		float num = Def.SearchRadius;
-		foreach (Monster value in MonsterNet.Instance.Monsters.Values)
+		float radius = Def.SearchRadius;
+		foreach (Monster thrower in MonsterNet.Instance.Monsters.Values)
 		{
-			if (value != null && value.Def.Behaviour == "thrower" && value.Holding && value.State != MState.Flee && Vector3.Distance(value.transform.position, transform.position) < num)
+			if (thrower != null && thrower.Def.Behaviour == "thrower" && thrower.Holding && thrower.State != MState.Flee && Vector3.Distance(thrower.transform.position, transform.position) < radius)
 			{
-				_goalRugrat = value;
+				_goalRugrat = thrower;
 				_goalPickup = null;
 				_goalGnome = null;
-				Log.Info($"{Def.Name} #{NetId} goes to rob {value.Def.Name} #{value.NetId}");
+				Log.Info($"{Def.Name} #{NetId} goes to rob {thrower.Def.Name} #{thrower.NetId}");
 				SetState(MState.Fetch);
 				return;
 			}
 		}
-		Pickup val = null;
-		float num2 = num;
-		Pickup[] array = UnityEngine.Object.FindObjectsOfType<Pickup>();
-		foreach (Pickup val2 in array)
+		Pickup nearestPickup = null;
+		float bestDistance = radius;
+		foreach (Pickup pickup in UnityEngine.Object.FindObjectsOfType<Pickup>())
 		{
-			if (!(val2 == null) && !(val2.Rigidbody == null) && !_claimed.Contains(val2) && !_nestItems.Contains(val2) && Settled(val2))
+			if (!(pickup == null) && !(pickup.Rigidbody == null) && !_claimed.Contains(pickup) && !_nestItems.Contains(pickup) && Settled(pickup))
 			{
-				Item val3 = (val2.itemInstance != null) ? val2.itemInstance.item : null;
+				Item item = (pickup.itemInstance != null) ? pickup.itemInstance.item : null;
 				// Only pickups of item type 2 are collected.
-				if (!(val3 == null) && val3.itemType == (Item.ItemType)2)
+				if (!(item == null) && item.itemType == (Item.ItemType)2)
 				{
-					float num3 = Vector3.Distance(transform.position, val2.Rigidbody.position);
-					if (num3 < num2)
+					float distance = Vector3.Distance(transform.position, pickup.Rigidbody.position);
+					if (distance < bestDistance)
 					{
-						num2 = num3;
-						val = val2;
+						bestDistance = distance;
+						nearestPickup = pickup;
 					}
 				}
 			}
 		}
-		Monster val4 = null;
-		foreach (Monster value2 in MonsterNet.Instance.Monsters.Values)
+		Monster nearestGnome = null;
+		foreach (Monster gnome in MonsterNet.Instance.Monsters.Values)
 		{
-			if (!(value2 == null) && !(value2.Def.Behaviour != "gnome") && value2.CanBeGrabbed && !_claimed.Contains(value2))
+			if (!(gnome == null) && !(gnome.Def.Behaviour != "gnome") && gnome.CanBeGrabbed && !_claimed.Contains(gnome))
 			{
-				float num4 = Vector3.Distance(transform.position, value2.transform.position);
+				float distance = Vector3.Distance(transform.position, gnome.transform.position);
 				// Gnomes compete with items on the same shrinking distance, so whichever is
 				// closest wins and the other goal is cleared.
-				if (num4 < num2)
+				if (distance < bestDistance)
 				{
-					num2 = num4;
-					val4 = value2;
-					val = null;
+					bestDistance = distance;
+					nearestGnome = gnome;
+					nearestPickup = null;
 				}
 			}
 		}
-		if (!(val == null) || !(val4 == null))
+		if (!(nearestPickup == null) || !(nearestGnome == null))
 		{
-			_goalPickup = val;
-			_goalGnome = val4;
+			_goalPickup = nearestPickup;
+			_goalGnome = nearestGnome;
 			_goalRugrat = null;
 			// The goal is claimed so it is not targeted again later while the fetch is still under
 			// way.
-			_claimed.Add((object)val4 ?? val);
+			_claimed.Add((object)nearestGnome ?? nearestPickup);
 			SetState(MState.Fetch);
 		}
 	}
 
 	private void HoarderFetch(float dt)
 	{
-		Vector3? vector = ((_goalRugrat != null) ? new Vector3?(_goalRugrat.transform.position) : ((_goalGnome != null) ? new Vector3?(_goalGnome.transform.position) : ((_goalPickup != null && _goalPickup.Rigidbody != null) ? new Vector3?(_goalPickup.Rigidbody.position) : null)));
+		Vector3? goal = ((_goalRugrat != null) ? new Vector3?(_goalRugrat.transform.position) : ((_goalGnome != null) ? new Vector3?(_goalGnome.transform.position) : ((_goalPickup != null && _goalPickup.Rigidbody != null) ? new Vector3?(_goalPickup.Rigidbody.position) : null)));
 		// The fetch is dropped when the goal is gone or no longer valid, when an item is moving
 		// faster than 1 m/s, or after 25 s.
-		if (!vector.HasValue || (_goalRugrat != null && (!_goalRugrat.Holding || _goalRugrat.State == MState.Flee)) || (_goalGnome != null && !_goalGnome.CanBeGrabbed) || (_goalPickup != null && _goalPickup.Rigidbody.linearVelocity.sqrMagnitude > 1f) || _stateTime > 25f)
+		if (!goal.HasValue || (_goalRugrat != null && (!_goalRugrat.Holding || _goalRugrat.State == MState.Flee)) || (_goalGnome != null && !_goalGnome.CanBeGrabbed) || (_goalPickup != null && _goalPickup.Rigidbody.linearVelocity.sqrMagnitude > 1f) || _stateTime > 25f)
 		{
 			ReleaseGoals();
 			SetState(MState.Roam);
 			return;
 		}
 		// The giant moves 40% faster when going after a thrower that can run away.
-		MoveTowards(vector.Value, (_goalRugrat != null) ? (Def.WalkSpeed * 1.4f) : Def.WalkSpeed, dt);
-		if (!(Vector3.Distance(Flat(transform.position), Flat(vector.Value)) > 1.1f))
+		MoveTowards(goal.Value, (_goalRugrat != null) ? (Def.WalkSpeed * 1.4f) : Def.WalkSpeed, dt);
+		if (!(Vector3.Distance(Flat(transform.position), Flat(goal.Value)) > 1.1f))
 		{
 			if (_goalRugrat != null)
 			{
@@ -737,12 +736,12 @@ public partial class Monster : MonoBehaviour
 	{
 		// Drops scatter within 0.8 m of the nest centre, 0.4 m above it. This keeps them well
 		// inside the 3 m radius WatchNest checks.
-		Vector3 vector = _hoardNest + new Vector3(UnityEngine.Random.Range(-0.8f, 0.8f), 0.4f, UnityEngine.Random.Range(-0.8f, 0.8f));
+		Vector3 spot = _hoardNest + new Vector3(UnityEngine.Random.Range(-0.8f, 0.8f), 0.4f, UnityEngine.Random.Range(-0.8f, 0.8f));
 		if (_heldPickup != null && _heldPickup.Rigidbody != null)
 		{
 			Pickup heldPickup = _heldPickup;
-			heldPickup.Rigidbody.position = vector;
-			heldPickup.transform.position = vector;
+			heldPickup.Rigidbody.position = spot;
+			heldPickup.transform.position = spot;
 			heldPickup.Rigidbody.isKinematic = false;
 			// The item's position is set on both the body and the transform, then synced, so other
 			// clients see it in the nest.
@@ -754,7 +753,7 @@ public partial class Monster : MonoBehaviour
 		{
 			Monster heldGnome = _heldGnome;
 			_claimed.Remove(heldGnome);
-			heldGnome.transform.position = vector - Vector3.up * 0.4f;
+			heldGnome.transform.position = spot - Vector3.up * 0.4f;
 			heldGnome._owner = null;
 			heldGnome.SetState(MState.Frozen);
 		}
@@ -790,14 +789,14 @@ public partial class Monster : MonoBehaviour
 
 	private void L4DSetup()
 	{
-		GameObject val = new GameObject("Shove");
-		val.layer = LayerMask.NameToLayer("Interactable");
-		val.transform.SetParent(transform, false);
+		GameObject shove = new GameObject("Shove");
+		shove.layer = LayerMask.NameToLayer("Interactable");
+		shove.transform.SetParent(transform, false);
 		// The shove collider is capped at 1 m high and at least 0.6 m in radius, so small monsters
 		// are still easy to shove.
-		val.transform.localPosition = Vector3.up * Mathf.Min(1f, Def.Height * 0.5f);
-		val.AddComponent<SphereCollider>().radius = Mathf.Max(0.6f, Def.Radius * 1.5f);
-		val.AddComponent<ShoveOff>().Monster = this;
+		shove.transform.localPosition = Vector3.up * Mathf.Min(1f, Def.Height * 0.5f);
+		shove.AddComponent<SphereCollider>().radius = Mathf.Max(0.6f, Def.Radius * 1.5f);
+		shove.AddComponent<ShoveOff>().Monster = this;
 		if (Def.Behaviour == "l4d_smoker")
 		{
 			_tongue = new GameObject("Tongue").AddComponent<LineRenderer>();
