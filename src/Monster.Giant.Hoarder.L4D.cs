@@ -615,8 +615,8 @@ public partial class Monster : MonoBehaviour
 			if (!(pickup == null) && !(pickup.Rigidbody == null) && !_claimed.Contains(pickup) && !_nestItems.Contains(pickup) && Settled(pickup))
 			{
 				Item item = (pickup.itemInstance != null) ? pickup.itemInstance.item : null;
-				// Only pickups of item type 2 are collected.
-				if (!(item == null) && item.itemType == (Item.ItemType)2)
+				// Only artifact pickups are collected.
+				if (!(item == null) && item.itemType == Item.ItemType.Artifact)
 				{
 					float distance = Vector3.Distance(transform.position, pickup.Rigidbody.position);
 					if (distance < bestDistance)
