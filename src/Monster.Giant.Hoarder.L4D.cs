@@ -94,7 +94,7 @@ public partial class Monster : MonoBehaviour
 			if (_gStare > 3f && State != MState.Investigate)
 			{
 				Log.Info($"{Def.Name} #{NetId} stared at {best.Name} long enough: comes to look");
-				_gGoal = (NavMesh.SamplePosition(best.Ground, out var hit, 5f, -1) ? hit.position : best.Ground);
+				_gGoal = (NavMesh.SamplePosition(best.Ground, out var hit, 5f, NavMesh.AllAreas) ? hit.position : best.Ground);
 				SetState(MState.Investigate);
 			}
 			else if (State == MState.Roam)
@@ -125,7 +125,7 @@ public partial class Monster : MonoBehaviour
 			if (_gStare > 3f)
 			{
 				Log.Info($"{Def.Name} #{NetId} heard enough: comes to look");
-				_gGoal = (NavMesh.SamplePosition(heard.Pos, out var hit, 5f, -1) ? hit.position : heard.Pos);
+				_gGoal = (NavMesh.SamplePosition(heard.Pos, out var hit, 5f, NavMesh.AllAreas) ? hit.position : heard.Pos);
 				SetState(MState.Investigate);
 			}
 		}

@@ -61,7 +61,7 @@ public partial class Monster : MonoBehaviour
         }
         // The chosen point is snapped to the nav mesh within 4 units; if sampling fails the raw
         // point is returned.
-        if (NavMesh.SamplePosition(best, out NavMeshHit hit, 4f, -1))
+        if (NavMesh.SamplePosition(best, out NavMeshHit hit, 4f, NavMesh.AllAreas))
         {
             best = hit.position;
         }
@@ -623,7 +623,7 @@ public partial class Monster : MonoBehaviour
             if (candidates.Count > 0)
             {
                 Vector3 pick = candidates[Random.Range(0, candidates.Count)];
-                if (NavMesh.SamplePosition(pick, out NavMeshHit hit, 4f, -1))
+                if (NavMesh.SamplePosition(pick, out NavMeshHit hit, 4f, NavMesh.AllAreas))
                 {
                     pick = hit.position;
                 }
@@ -639,7 +639,7 @@ public partial class Monster : MonoBehaviour
         // the center. For a sample of exactly zero the offset is zero.
         Vector2 offset = Random.insideUnitCircle.normalized * Random.Range(minR, maxR);
         Vector3 point = center + new Vector3(offset.x, 0f, offset.y);
-        if (NavMesh.SamplePosition(point, out NavMeshHit hit, 4f, -1))
+        if (NavMesh.SamplePosition(point, out NavMeshHit hit, 4f, NavMesh.AllAreas))
         {
             point = hit.position;
         }
@@ -664,7 +664,7 @@ public partial class Monster : MonoBehaviour
             _repath = 0.5f;
             _path.Clear();
             NavMeshPath navPath = new NavMeshPath();
-            if (NavMesh.SamplePosition(transform.position, out NavMeshHit fromHit, 3f, -1) && NavMesh.SamplePosition(goal, out NavMeshHit toHit, 4f, -1) && NavMesh.CalculatePath(fromHit.position, toHit.position, -1, navPath) && navPath.corners.Length > 1)
+            if (NavMesh.SamplePosition(transform.position, out NavMeshHit fromHit, 3f, NavMesh.AllAreas) && NavMesh.SamplePosition(goal, out NavMeshHit toHit, 4f, NavMesh.AllAreas) && NavMesh.CalculatePath(fromHit.position, toHit.position, NavMesh.AllAreas, navPath) && navPath.corners.Length > 1)
             {
                 for (int i = 1; i < navPath.corners.Length; i++)
                 {
