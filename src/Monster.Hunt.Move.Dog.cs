@@ -15,7 +15,7 @@ public partial class Monster : MonoBehaviour
     private Vector3 PickFleePoint()
     {
         // Candidates are patrol points within 80 units of the monster; when none exist, 40 random
-        // nav points between 10 and MaxFall away are tried instead.
+        // nav points between 10 and 40 units away are tried instead.
         Vector3 from = transform.position;
         List<Target> targets = Target.All();
         List<Vector3> candidates = new List<Vector3>();
@@ -36,7 +36,7 @@ public partial class Monster : MonoBehaviour
         {
             for (int i = 0; i < 40; i++)
             {
-                candidates.Add(PickPointNear(from, 10f, MaxFall));
+                candidates.Add(PickPointNear(from, 10f, 40f));
             }
         }
         // Starting at -1 means the first candidate always wins unless another is farther from
@@ -478,13 +478,13 @@ public partial class Monster : MonoBehaviour
             return false;
         }
         float rise = t.Ground.y - transform.position.y;
-        // The target's ground may be up to max(1.2, Def.Height times StepDown) above the monster,
+        // The target's ground may be up to max(1.2, Def.Height times 0.6) above the monster,
         // and at most 1.2 below.
-        if (rise > Mathf.Max(1.2f, Def.Height * StepDown) || rise < -1.2f)
+        if (rise > Mathf.Max(1.2f, Def.Height * 0.6f) || rise < -1.2f)
         {
             return false;
         }
-        return !Physics.Linecast(transform.position + Vector3.up * Mathf.Min(Def.Height * StepDown, 1.2f), t.Center, SightMask, QueryTriggerInteraction.Ignore);
+        return !Physics.Linecast(transform.position + Vector3.up * Mathf.Min(Def.Height * 0.6f, 1.2f), t.Center, SightMask, QueryTriggerInteraction.Ignore);
     }
 
     private void Hit(Target t, Vector3 dir)
@@ -734,7 +734,7 @@ public partial class Monster : MonoBehaviour
             return;
         }
         _nextImpactSound = Time.time + 0.2f;
-        PlayOnce("tumble", Mathf.Clamp01(strength / 8f) * StepDown + 0.4f);
+        PlayOnce("tumble", Mathf.Clamp01(strength / 8f) * 0.6f + 0.4f);
     }
 
     private void StartTumble(Vector3 dir)
@@ -757,7 +757,7 @@ public partial class Monster : MonoBehaviour
             transform.position = CastWorld(pelvisPos + Vector3.up * 0.5f, Vector3.down, 4f, out RaycastHit ground) ? ground.point : new Vector3(pelvisPos.x, transform.position.y, pelvisPos.z);
             _tumbleStill = pelvis.linearVelocity.magnitude < 0.35f && Body.Ragdoll.OnFlatGround() ? _tumbleStill + dt : 0f;
             // The 12 second limit makes it get up even if the ragdoll never settles.
-            if ((_stateTime > 0.8f && _tumbleStill > StepDown) || _stateTime > 12f)
+            if ((_stateTime > 0.8f && _tumbleStill > 0.6f) || _stateTime > 12f)
             {
                 Log.Info(string.Format("{0} #{1} comes to rest at {2} and gets up", Def.Name, NetId, transform.position));
                 SetState(MState.GetUp);
@@ -771,7 +771,7 @@ public partial class Monster : MonoBehaviour
         }
         StickToGround();
         _tumbleStill = startY - transform.position.y > 0.01f ? 0f : _tumbleStill + dt;
-        if ((_stateTime > StepDown && _tumbleStill > 0.35f) || _stateTime > 6f)
+        if ((_stateTime > 0.6f && _tumbleStill > 0.35f) || _stateTime > 6f)
         {
             Log.Info(string.Format("{0} #{1} lands at {2} and gets up", Def.Name, NetId, transform.position));
             SetState(MState.GetUp);
