@@ -41,14 +41,14 @@ public partial class Monster : MonoBehaviour
             // Investigate.
             if (fresh && dist < reach)
             {
-                _dogSus = 9;
+                _dogSus = DogAlert;
             }
             else
             {
                 _dogSus++;
             }
 
-            DogEnrage(pos, dist, _dogSus >= 9 && fresh, who != null ? who.Name : "a noise");
+            DogEnrage(pos, dist, _dogSus >= DogAlert && fresh, who != null ? who.Name : "a noise");
         }
     }
 
