@@ -23,14 +23,14 @@ public partial class Monster : MonoBehaviour
 
             // Loudness both passes the audibility threshold and scales the range inside which a
             // single sound fully enrages. A wall between them halves both.
-            float l = loudness, reach = S("enrage_per_loudness", 18f) * loudness;
+            float heard = loudness, reach = S("enrage_per_loudness", 18f) * loudness;
             if (Physics.Linecast(transform.position + Vector3.up, pos + Vector3.up, SightMask, QueryTriggerInteraction.Ignore))
             {
-                l /= 2;
+                heard /= 2;
                 reach /= 2;
             }
 
-            if (l < S("min_loudness", 0.25f))
+            if (heard < S("min_loudness", 0.25f))
             {
                 continue;
             }
@@ -112,11 +112,11 @@ public partial class Monster : MonoBehaviour
 
     void CallDogs()
     {
-        foreach (var o in MonsterNet.Instance.Monsters.Values)
+        foreach (var other in MonsterNet.Instance.Monsters.Values)
         {
-            if (o != null && o != this && o.Def.Behaviour == "dog")
+            if (other != null && other != this && other.Def.Behaviour == "dog")
             {
-                o.HearHowl(transform.position);
+                other.HearHowl(transform.position);
             }
         }
     }
@@ -294,24 +294,24 @@ public partial class Monster : MonoBehaviour
     void DogSteps(float speed)
     {
         float now = Body.CurrentPhase, prev = _dogPhase;
-        var c = Body.Current;
-        if (c != _dogClip)
+        var clip = Body.Current;
+        if (clip != _dogClip)
         {
-            _dogClip = c;
+            _dogClip = clip;
             // A new clip restarts the phase, so the old clip's phase is dropped. Otherwise a step
             // could fire on the very frame the clip changes.
             prev = now;
         }
 
         _dogPhase = now;
-        if (c == null || speed < 0.4f)
+        if (clip == null || speed < 0.4f)
         {
             return;
         }
 
-        float[] marks = c == Def.ClipFor("walk") ? new[] { 0.067f, 0.6f }
-            : c == Def.ClipFor("investigate") ? new[] { 0.033f, 0.517f }
-            : c == Def.ClipFor("chase") ? new[] { 0.077f, 0.589f }
+        float[] marks = clip == Def.ClipFor("walk") ? new[] { 0.067f, 0.6f }
+            : clip == Def.ClipFor("investigate") ? new[] { 0.033f, 0.517f }
+            : clip == Def.ClipFor("chase") ? new[] { 0.077f, 0.589f }
             : null;
         if (marks == null)
         {
@@ -806,13 +806,13 @@ public partial class Monster : MonoBehaviour
                     // The probe keeps the height of the cell it spreads from, so the fill can
                     // follow slopes and stairs. The 1.2 m check below stops it from jumping
                     // between floors.
-                    var on = spot + new Vector3(next.x * 2.0f, at.y - spot.y, next.y * 2.0f);
-                    if (NavMesh.SamplePosition(on, out var ok, 1.5f, NavMesh.AllAreas)
-                        && Mathf.Abs(ok.position.y - at.y) <= 1.2f
-                        && FitsAt(ok.position, def.Height, def.Radius))
+                    var probe = spot + new Vector3(next.x * 2.0f, at.y - spot.y, next.y * 2.0f);
+                    if (NavMesh.SamplePosition(probe, out var cellHit, 1.5f, NavMesh.AllAreas)
+                        && Mathf.Abs(cellHit.position.y - at.y) <= 1.2f
+                        && FitsAt(cellHit.position, def.Height, def.Radius))
                     {
                         count++;
-                        queue.Enqueue((next, ok.position));
+                        queue.Enqueue((next, cellHit.position));
                     }
                 }
             }
@@ -860,7 +860,7 @@ public partial class Monster : MonoBehaviour
             foreach (var p in Level.currentLevel.patrolGroups.Values.SelectMany(g => g)
                          .Where(p => p != null)
                          .Select(p => p.transform.position)
-                         .Where(g => (Flat(g) - Flat(here)).magnitude is > 15 and < 300)
+                         .Where(pos => (Flat(pos) - Flat(here)).magnitude is > 15 and < 300)
                          .OrderBy(_ => Random.value).Take(30))
             {
                 var at = NavMesh.SamplePosition(p, out var hit, 4, NavMesh.AllAreas) ? hit.position : p;
