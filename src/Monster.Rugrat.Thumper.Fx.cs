@@ -7,7 +7,7 @@ namespace CWRepoMonsters;
 
 public partial class Monster : MonoBehaviour
 {
-    // --- quinborgs ---
+    // --- rugrat crying ---
 
     private void CryWhileFleeing()
     {
@@ -304,18 +304,18 @@ public partial class Monster : MonoBehaviour
 
     private readonly Dictionary<object, float> _bbIgnore = new();
 
-    // big bad
+    // bosses
 
     private bool _bShown = true;
     private float _coilBorn = -1f;
 
     public int TargetActor = -1;
 
-    // one incident
+    // per-target immunity
 
     private readonly Dictionary<object, float> _immuneUntil = new();
 
-    // nest
+    // lists and caches
 
     private readonly List<Vector3> _path = new();
     private readonly List<Flashlight> _lights = new();
