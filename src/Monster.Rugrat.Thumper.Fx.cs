@@ -324,7 +324,7 @@ public partial class Monster : MonoBehaviour
     private readonly List<Pickup> _nestItems = new();
     private readonly Dictionary<object, float> _l4dBlame = new();
     private readonly List<Flashlight> _witchLights = new();
-    private readonly List<(Vector3 at, float rotChance, float contactChance, float duration, bool hull)> _webSpots = new();
+    private readonly List<(Vector3 at, float yaw, float width, float height, bool door)> _webSpots = new();
 
     private Quaternion _bodyRot = Quaternion.identity;
 

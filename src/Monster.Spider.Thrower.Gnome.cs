@@ -92,7 +92,7 @@ public partial class Monster : MonoBehaviour
 
         if (_websMade < _webSpots.Count)
         {
-            GoTo(SpiderGoal.Web, _webSpots[_websMade].Item1);
+            GoTo(SpiderGoal.Web, _webSpots[_websMade].at);
             return;
         }
         if (_hasPerch)
@@ -127,7 +127,7 @@ public partial class Monster : MonoBehaviour
             case SpiderGoal.Web:
                 // _websMade is read here but only advanced in FinishSpool. The index therefore
                 // still names the web being walked to.
-                _yaw = _webSpots[_websMade].Item2;   // abdomen end-on to the wall
+                _yaw = _webSpots[_websMade].yaw;   // abdomen end-on to the wall
                 _spoolCorpse = false;
                 TargetActor = -1;
                 SetState(MState.Spool);
@@ -173,11 +173,11 @@ public partial class Monster : MonoBehaviour
         {
             // The post-increment records the web as made before it spawns. A web that fails to
             // spawn is not retried.
-            var (spot, yaw, r, h, t) = _webSpots[_websMade++];
+            var (spot, yaw, width, height, _) = _webSpots[_websMade++];
             // The web centre sits 0.8m ahead of the spot along its yaw, in front of the spider's
             // abdomen.
             Vector3 centre = spot + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * 0.8f;
-            MonsterNet.Instance.MasterSpawnWeb(NetId, centre, yaw, r, h);
+            MonsterNet.Instance.MasterSpawnWeb(NetId, centre, yaw, width, height);
         }
 
         TargetActor = -1;

@@ -378,8 +378,8 @@ namespace CWRepoMonsters
                     _hasPerch = true;
                 }
             }
-            // Item5 is the doorway flag set by AddWeb.
-            int doors = System.Linq.Enumerable.Count(_webSpots, s => s.Item5);
+            // door is the doorway flag set by AddWeb.
+            int doors = _webSpots.Count(s => s.door);
             Log.Info($"{Def.Name} #{NetId} nests at {_nest}: {_nestCells.Count} m² of nest, {doors} doorways, " +
                 $"{_webSpots.Count} web spots, reaches {_spLeash:F0} m, wall to hang on: {_hasPerch}");
         }
@@ -496,7 +496,7 @@ namespace CWRepoMonsters
                 if (_webSpots.Count >= left) break;
                 // No web is placed within 2 m of the nest centre.
                 if (Vector3.Distance(Flat(c.Pos), Flat(_nest)) < 2f) continue;
-                if (_webSpots.Any(s => Vector3.Distance(Flat(s.Item1), Flat(c.Pos)) < 3.5f)) continue;
+                if (_webSpots.Any(s => Vector3.Distance(Flat(s.at), Flat(c.Pos)) < 3.5f)) continue;
                 bool wide = c.WidthX < c.WidthZ;
                 // The web spans the narrower axis, plus 0.2 m, and is kept between 1.2 m and
                 // Def.WebWidth.
