@@ -363,7 +363,7 @@ namespace CWRepoMonsters
                         if (Pins.Instance.IsPinned(v.ActorId) || _l4dBlame.ContainsKey(v.Key)) continue;
                         var off = v.Center - (transform.position + Vector3.up * 0.9f);
                         float dy = v.Ground.y - transform.position.y;
-                        if (Flat(off).magnitude > Def.Radius + StepDown || dy > 0.9f || dy < -0.9f) continue;
+                        if (Flat(off).magnitude > Def.Radius + 0.6f || dy > 0.9f || dy < -0.9f) continue;
                         // Nobody is grabbed or hit through a wall.
                         if (UnityEngine.Physics.Linecast(transform.position + Vector3.up * 0.9f, v.Center, SightMask, QueryTriggerInteraction.Ignore)) continue;
                         _l4dBlame[v.Key] = 1f;

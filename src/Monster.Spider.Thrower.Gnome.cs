@@ -114,7 +114,7 @@ public partial class Monster : MonoBehaviour
 
     private void SpiderWalk(float dt)
     {
-        float speed = _goalKind == SpiderGoal.Corpse ? Def.ChaseSpeed * StepDown : Def.WalkSpeed;
+        float speed = _goalKind == SpiderGoal.Corpse ? Def.ChaseSpeed * 0.6f : Def.WalkSpeed;
         MoveTowards(_spiderGoalPos, speed, dt);
 
         bool arrived = Vector3.Distance(Flat(transform.position), Flat(_spiderGoalPos)) <= 0.9f;
@@ -410,8 +410,8 @@ public partial class Monster : MonoBehaviour
 
             case MState.Pickup:
                 var pu = Def.ClipFor("pickup");
-                // With no pickup clip, StepDown seconds stands in as the pickup duration.
-                if (_stateTime > (pu != null ? pu.Length : StepDown)) SetState(MState.Roam);
+                // With no pickup clip, the pickup lasts 0.6 s.
+                if (_stateTime > (pu != null ? pu.Length : 0.6f)) SetState(MState.Roam);
                 break;
 
             case MState.Windup:
@@ -552,7 +552,7 @@ public partial class Monster : MonoBehaviour
         Vector3 vel = LobVelocity(from, to);
 
         // don't catch the thing we just threw ourselves
-        _ignoreItemHitsUntil = Time.time + StepDown;
+        _ignoreItemHitsUntil = Time.time + 0.6f;
 
         if (_heldGnome != null)
         {
@@ -707,7 +707,7 @@ public partial class Monster : MonoBehaviour
         if (_heldGnome != null)
         {
             _claimed.Remove(_heldGnome);
-            _heldGnome.transform.position = transform.position + transform.forward * StepDown;
+            _heldGnome.transform.position = transform.position + transform.forward * 0.6f;
             // A statue dropped by its hoarder loses its owner, so no one hovers it back. It
             // freezes again instead of roaming.
             if (_heldGnome.Statue) _heldGnome._owner = null;  // nobody's hoard any more

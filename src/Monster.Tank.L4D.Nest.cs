@@ -53,7 +53,7 @@ namespace CWRepoMonsters
                 {
                     // This reach check is shorter than the punch check below, so the tank keeps
                     // closing in until the swing lands.
-                    if (!InReach(_target, Def.AttackRange * StepDown + Def.Radius))
+                    if (!InReach(_target, Def.AttackRange * 0.6f + Def.Radius))
                         MoveTowards(_target.Ground, Def.ChaseSpeed, dt);
                     else
                         FaceTowards(_target.Center, dt, 300f);
