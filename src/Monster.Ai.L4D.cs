@@ -575,9 +575,9 @@ namespace CWRepoMonsters
                     break;
 
                 case MState.Chase:
-                    // The rage ends after rage_time, whose default is the Gravity value, or when
-                    // the target is lost. The witch then flees.
-                    if (!ValidTarget() || (Time.time - _l4dSince) > S("rage_time", Gravity)) { WitchLeave(); break; }
+                    // The rage ends after rage_time, 15 s by default, or when the target is lost.
+                    // The witch then flees.
+                    if (!ValidTarget() || (Time.time - _l4dSince) > S("rage_time", 15f)) { WitchLeave(); break; }
                     MoveTowards(_target.Ground, Def.ChaseSpeed, dt);
                     if (InReach(_target, Def.AttackRange + Def.Radius))
                     {
