@@ -235,12 +235,12 @@ namespace CWRepoMonsters
                     // 1.2, and leaps of about 11.7 m or more peak at 1.4.
                     pos.y = Mathf.Lerp(_l4dFrom.y, _l4dTo.y, t) + Mathf.Sin(t * Mathf.PI) * Mathf.Min(1.4f, len * 0.12f);
                     // Blocked by a wall: the leap ends where it is
-                    var step0 = pos - transform.position;
+                    var step = pos - transform.position;
                     // Only steep surfaces, with normal y under 0.5, end the leap. Floors and
                     // slopes that are hit do not.
-                    if (step0.sqrMagnitude > 1e-6f && CastWorld(transform.position + Vector3.up * 0.6f,
-                            Flat(step0).normalized, Def.Radius + Flat(step0).magnitude, out var climb)
-                        && Mathf.Abs(climb.normal.y) < 0.5f)
+                    if (step.sqrMagnitude > 1e-6f && CastWorld(transform.position + Vector3.up * 0.6f,
+                            Flat(step).normalized, Def.Radius + Flat(step).magnitude, out var wall)
+                        && Mathf.Abs(wall.normal.y) < 0.5f)
                     { t = 1f; }
                     else transform.position = pos;
 
@@ -616,18 +616,18 @@ namespace CWRepoMonsters
 
                     if (_l4dAnger >= 1f)
                     {
-                        Target seat = null;
+                        Target culprit = null;
                         float best = 0f;
                         foreach (var t in Target.All())
-                            if (_l4dBlame.TryGetValue(t.Key, out float k) && k > best) { best = k; seat = t; }
-                        seat ??= FindSeen();
-                        if (seat != null)
+                            if (_l4dBlame.TryGetValue(t.Key, out float blame) && blame > best) { best = blame; culprit = t; }
+                        culprit ??= FindSeen();
+                        if (culprit != null)
                         {
-                            Log.Info($"{Def.Name} #{NetId} is startled by {seat.Name}");
-                            Acquire(seat);
+                            Log.Info($"{Def.Name} #{NetId} is startled by {culprit.Name}");
+                            Acquire(culprit);
                             // The tiny forward bias keeps LookRotation from getting a zero vector
                             // when the target stands at her position.
-                            _yaw = Quaternion.LookRotation(Flat(seat.Ground - transform.position).normalized + Vector3.forward * 0.0001f).eulerAngles.y;
+                            _yaw = Quaternion.LookRotation(Flat(culprit.Ground - transform.position).normalized + Vector3.forward * 0.0001f).eulerAngles.y;
                             SetState(MState.Notice);
                             break;
                         }
