@@ -114,7 +114,7 @@ namespace CWRepoMonsters
         ClipData L4DClip(float speed, ref float pace)
         {
             bool moving = speed > 0.3f;
-            string walk = Def.Behaviour == "l4d_witch" ? "walk" : "walk";
+            string walk = "walk";
             switch (State)
             {
                 case MState.Notice: return Def.ClipFor("notice", "idle");
@@ -214,11 +214,11 @@ namespace CWRepoMonsters
 
             if (Def.Behaviour == "l4d_tank")
             {
-                var rock = Body.Slot("rock"); var hand = Body.Slot("hand_r"); var hand2 = Body.Slot("hand_l");
-                if (rock != null && hand != null)
+                var rock = Body.Slot("rock"); var handR = Body.Slot("hand_r"); var handL = Body.Slot("hand_l");
+                if (rock != null && handR != null)
                 {
                     // With both hand slots, the rock sits midway between the hands.
-                    Vector3 p = hand2 != null ? (hand.position + hand2.position) * 0.5f : hand.position;
+                    Vector3 p = handL != null ? (handR.position + handL.position) * 0.5f : handR.position;
                     bool show = State == MState.Pickup && _stateTime > S("rock_grab", 0.95f) && _stateTime < S("rock_at", 2.62f);
                     if (rock.gameObject.activeSelf != show) rock.gameObject.SetActive(show);
                     if (show) rock.position = p;
@@ -451,12 +451,12 @@ namespace CWRepoMonsters
         void PlanWebs()
         {
             _webSpots.Clear();
-            int left = Def.WebsCount;
+            int maxWebs = Def.WebsCount;
             var cells = new List<NestCell>(_nestCells.Values);
             // 1) close every gap: cluster the gap cells and put one web across
             //    each cluster, nearest first
             var gaps = cells.Where(c => c.Gap && Vector3.Distance(Flat(c.Pos), Flat(_nest)) > 3f).ToList();
-            var done = new List<List<NestCell>>();
+            var clusters = new List<List<NestCell>>();
             // Gap cells are chained into clusters. A cell joins when it is within 1.6 m of any
             // cell already in the group.
             var seen = new HashSet<NestCell>(gaps);
@@ -467,12 +467,12 @@ namespace CWRepoMonsters
                 for (int i = 0; i < group.Count; i++)
                     foreach (var n in seen.Where(o => Vector3.Distance(Flat(o.Pos), Flat(group[i].Pos)) < 1.6f).ToList())
                     { seen.Remove(n); group.Add(n); }
-                done.Add(group);
+                clusters.Add(group);
             }
             // Doorways nearest the nest get webs first, until Def.WebsCount is reached.
-            foreach (var g in done.OrderBy(g => Vector3.Distance(Flat(g[0].Pos), Flat(_nest))))
+            foreach (var g in clusters.OrderBy(g => Vector3.Distance(Flat(g[0].Pos), Flat(_nest))))
             {
-                if (_webSpots.Count >= left) break;
+                if (_webSpots.Count >= maxWebs) break;
                 // The narrow axis is chosen by majority vote, and ties go to X.
                 bool widthIsX = g.Count(c => c.NarrowX) * 2 >= g.Count;
                 // the doorway is the width at the group's middle cell, capped at a wide web
@@ -493,14 +493,14 @@ namespace CWRepoMonsters
             foreach (var c in cells.Where(c => !c.Gap && Mathf.Min(c.WidthX, c.WidthZ) < Def.Stat("gap_width", 3f) * 1.3f).OrderBy(_ => UnityEngine.Random.value)
                                      .Concat(cells.Where(c => !c.Gap).OrderBy(_ => UnityEngine.Random.value)))
             {
-                if (_webSpots.Count >= left) break;
+                if (_webSpots.Count >= maxWebs) break;
                 // No web is placed within 2 m of the nest centre.
                 if (Vector3.Distance(Flat(c.Pos), Flat(_nest)) < 2f) continue;
                 if (_webSpots.Any(s => Vector3.Distance(Flat(s.at), Flat(c.Pos)) < 3.5f)) continue;
-                bool wide = c.WidthX < c.WidthZ;
+                bool widthIsX = c.WidthX < c.WidthZ;
                 // The web spans the narrower axis, plus 0.2 m, and is kept between 1.2 m and
                 // Def.WebWidth.
-                AddWeb(c.Pos, wide ? 0f : 90f, Mathf.Min(Def.WebWidth, Mathf.Max(1.2f, (wide ? c.WidthX : c.WidthZ) + 0.2f)), Def.WebHeight, false);
+                AddWeb(c.Pos, widthIsX ? 0f : 90f, Mathf.Min(Def.WebWidth, Mathf.Max(1.2f, (widthIsX ? c.WidthX : c.WidthZ) + 0.2f)), Def.WebHeight, false);
             }
         }
         void AddWeb(Vector3 center, float yaw, float width, float height, bool door)
