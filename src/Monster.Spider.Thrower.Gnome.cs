@@ -313,8 +313,8 @@ public partial class Monster : MonoBehaviour
     {
         // The gnome def is whichever monster def names this one in SpawnWith. If there is none,
         // nothing spawns.
-        int id = Plugin.Cache.Monsters.FindIndex(d => d.SpawnWith == Def.Id);
-        if (id < 0) return;
+        int gnomeIndex = Plugin.Cache.Monsters.FindIndex(d => d.SpawnWith == Def.Id);
+        if (gnomeIndex < 0) return;
         int want = Random.Range(Def.GnomesMin, Def.GnomesMax + 1);
         Vector3 c = transform.position;
         int made = 0;
@@ -329,11 +329,11 @@ public partial class Monster : MonoBehaviour
             // The check is made at knee height. Any point an alive player could see is rejected,
             // and after 80 tries fewer than wanted may spawn.
             if (PlayerHandler.instance != null && PlayerHandler.instance.CanAnAlivePlayerSeePoint(p + Vector3.up * 0.4f, out _)) continue;
-            Monster g = MonsterNet.Instance.MasterSpawn(id, p, Random.Range(0f, 360f));
+            Monster gnome = MonsterNet.Instance.MasterSpawn(gnomeIndex, p, Random.Range(0f, 360f));
             // A failed spawn ends the loop, since further tries would fail the same way.
-            if (g == null) break;
-            g._owner = this;
-            _gnomes.Add(g);
+            if (gnome == null) break;
+            gnome._owner = this;
+            _gnomes.Add(gnome);
             made++;
         }
         Log.Info($"{Def.Name} #{NetId}: {made} gnomes spawned out of sight");
@@ -409,9 +409,9 @@ public partial class Monster : MonoBehaviour
                 }
 
             case MState.Pickup:
-                var pu = Def.ClipFor("pickup");
+                var clip = Def.ClipFor("pickup");
                 // With no pickup clip, the pickup lasts 0.6 s.
-                if (_stateTime > (pu != null ? pu.Length : 0.6f)) SetState(MState.Roam);
+                if (_stateTime > (clip != null ? clip.Length : 0.6f)) SetState(MState.Roam);
                 break;
 
             case MState.Windup:
@@ -536,13 +536,13 @@ public partial class Monster : MonoBehaviour
     // over the throw speed, clamped to 0.15-1.2s.
     private Vector3 LobVelocity(Vector3 from, Vector3 to)
     {
-        // Despite its name this holds seconds of flight, not metres. The lower bound keeps the
-        // division in the next line away from zero when the target is right on top of the thrower.
-        float dist = Mathf.Clamp(Vector3.Distance(Flat(from), Flat(to)) / Def.ThrowSpeed, 0.15f, 1.2f);
+        // The flight time in seconds. The lower bound keeps the division in the next line away
+        // from zero when the target is right on top of the thrower.
+        float flightTime = Mathf.Clamp(Vector3.Distance(Flat(from), Flat(to)) / Def.ThrowSpeed, 0.15f, 1.2f);
         // Solves to + v·t + ½·g·t² for v, so the arc passes through `to` after t seconds. With a
         // 10 m run, a throw speed of 20 and gravity −9.81, t is 0.5 and v.y is (Δy + 1.23) / 0.5:
         // the rise that offsets the drop.
-        return (to - from - 0.5f * Physics.gravity * dist * dist) / dist;
+        return (to - from - 0.5f * Physics.gravity * flightTime * flightTime) / flightTime;
     }
 
     private void ThrowHeld(Target at)
@@ -628,22 +628,22 @@ public partial class Monster : MonoBehaviour
                     || (m.Def.Behaviour == "flea" && (m.State == MState.Latched || m.State == MState.Windup))))
                 .ToList();
             // the item's own rigidbody position
-            Vector3 eye = p.Rigidbody.position;
-            foreach (Monster caught in catchers)
+            Vector3 itemPos = p.Rigidbody.position;
+            foreach (Monster catcher in catchers)
             {
-                if (caught.Def.Behaviour == "secret_2")
+                if (catcher.Def.Behaviour == "secret_2")
                 {
                     // claws have no capsule: catch it on the weak-spot sphere
-                    if (caught.ClawWeakSpot(out Vector3 spot, out float r)
-                        && Vector3.Distance(eye, spot) < r) caught.OnClawHit();
+                    if (catcher.ClawWeakSpot(out Vector3 spot, out float r)
+                        && Vector3.Distance(itemPos, spot) < r) catcher.OnClawHit();
                     continue;
                 }
-                Vector3 mC = caught.transform.position;
+                Vector3 nearest = catcher.transform.position;
                 // The item is compared against the nearest point on the monster's vertical axis,
                 // clamped between its feet and its Height. This approximates a capsule.
-                mC += Vector3.up * Mathf.Clamp(eye.y - mC.y, 0f, caught.Def.Height);
-                if (Vector3.Distance(eye, mC) < caught.Def.Radius + 0.55f)
-                    caught.OnHitByItem();
+                nearest += Vector3.up * Mathf.Clamp(itemPos.y - nearest.y, 0f, catcher.Def.Height);
+                if (Vector3.Distance(itemPos, nearest) < catcher.Def.Radius + 0.55f)
+                    catcher.OnHitByItem();
             }
         }
 
@@ -798,14 +798,14 @@ public partial class Monster : MonoBehaviour
 
     private bool GnomeStatue => Def.Behaviour == "gnome"
         && (State == MState.Frozen
-            || (State == MState.Carried && MonsterNet.Instance.Monsters.TryGetValue(TargetActor, out Monster r) && r != null && r.Def.Behaviour == "hoarder"));
+            || (State == MState.Carried && MonsterNet.Instance.Monsters.TryGetValue(TargetActor, out Monster carrier) && carrier != null && carrier.Def.Behaviour == "hoarder"));
 
-    private void BeCarriedBy(Monster rugrat)
+    private void BeCarriedBy(Monster carrier)
     {
         // A hoarder freezes whatever it picks up.
-        if (rugrat.Def.Behaviour == "hoarder") Statue = true;
-        _owner = rugrat;
-        TargetActor = rugrat.NetId;
+        if (carrier.Def.Behaviour == "hoarder") Statue = true;
+        _owner = carrier;
+        TargetActor = carrier.NetId;
         SetState(MState.Carried);
     }
 
