@@ -385,8 +385,8 @@ public partial class Monster : MonoBehaviour
 
             case MState.Fetch:
                 {
-                    Vector3? at = _fetchGnome != null ? (Vector3?)_fetchGnome.transform.position
-                                : _fetchPickup != null && _fetchPickup.Rigidbody != null ? (Vector3?)_fetchPickup.Rigidbody.position
+                    Vector3? at = _fetchGnome != null ? _fetchGnome.transform.position
+                                : _fetchPickup != null && _fetchPickup.Rigidbody != null ? _fetchPickup.Rigidbody.position
                                 : null;
                     // The target is dropped if the gnome stopped idling or the item moves faster
                     // than 1 m/s (squared speed over 1), because someone has grabbed or knocked
