@@ -203,9 +203,9 @@ public partial class Monster : MonoBehaviour
             var path = new NavMeshPath();
             // The start is snapped within 3 m and the goal within 4 m to the nav mesh, since a
             // flying body or a player's ground point may lie off it.
-            if (NavMesh.SamplePosition(transform.position, out var f, 3f, NavMesh.AllAreas) &&
-                NavMesh.SamplePosition(_lastSeen, out var g, 4f, NavMesh.AllAreas) &&
-                NavMesh.CalculatePath(f.position, g.position, NavMesh.AllAreas, path) &&
+            if (NavMesh.SamplePosition(transform.position, out var start, 3f, NavMesh.AllAreas) &&
+                NavMesh.SamplePosition(_lastSeen, out var goal, 4f, NavMesh.AllAreas) &&
+                NavMesh.CalculatePath(start.position, goal.position, NavMesh.AllAreas, path) &&
                 path.corners.Length > 1)
             {
                 // Corner 0 is the start point itself, so corner 1 is the first real turn.
