@@ -343,7 +343,7 @@ public partial class Monster : MonoBehaviour
 
     private class NestCell { public Vector3 Pos; public float WidthX, WidthZ; public bool Gap, NarrowX; }
 
-    private class Flying { public Pickup P; public float Until; public MonsterDef By; }
+    private class Flying { public Pickup Pickup; public float Until; public MonsterDef By; }
     private static readonly List<Flying> _flying = new();
     private static readonly List<Pickup> _pickups = new();
     private static readonly Dictionary<Pickup, float> _movedAt = new();

@@ -575,7 +575,7 @@ public partial class Monster : MonoBehaviour
             // The velocity goes out by RPC to all clients, because a position sync alone would
             // leave other machines' copies falling straight down.
             p.m_photonView.RPC("RPC_SetVelocity", Photon.Pun.RpcTarget.All, vel, spin);
-            _flying.Add(new Flying { P = p, Until = Time.time + 2.5f, By = Def });
+            _flying.Add(new Flying { Pickup = p, Until = Time.time + 2.5f, By = Def });
             _claimed.Remove(p);
             _heldPickup = null;
         }
@@ -619,7 +619,7 @@ public partial class Monster : MonoBehaviour
             if (speed2 < 9f) continue;                          // under ~3 m/s is nobody's catch
             // Items a monster threw are skipped here, so they never knock over monsters, including
             // the one that threw them.
-            if (_flying.Exists(f => f.P == p)) continue;        // thrown by a monster: handled below
+            if (_flying.Exists(f => f.Pickup == p)) continue;        // thrown by a monster: handled below
             // The catcher list is built lazily, at most once per tick, and only when some fast
             // loose item exists. Fleas count only while latched or winding up.
             catchers ??= MonsterNet.Instance.Monsters.Values
@@ -653,15 +653,15 @@ public partial class Monster : MonoBehaviour
             Flying f = _flying[i];
             // Entries also expire 2.5s after the throw, so a missed throw stops being able to hit
             // anyone.
-            if (f.P == null || f.P.Rigidbody == null || Time.time > f.Until)
+            if (f.Pickup == null || f.Pickup.Rigidbody == null || Time.time > f.Until)
             { _flying.RemoveAt(i); continue; }
-            Vector3 pos = f.P.Rigidbody.position;
+            Vector3 pos = f.Pickup.Rigidbody.position;
             foreach (Target t in Target.All())
             {
                 if (Vector3.Distance(t.Center, pos) >= 1f) continue;
-                Vector3 dir = f.P.Rigidbody.linearVelocity.normalized;
+                Vector3 dir = f.Pickup.Rigidbody.linearVelocity.normalized;
                 t.Hit(f.By.Damage, (dir + Vector3.up * 0.4f).normalized * f.By.Knockback, f.By.Ragdoll);
-                Log.Info($"thrown {f.P.itemInstance.item.displayName} hits {t.Name} for {f.By.Damage}");
+                Log.Info($"thrown {f.Pickup.itemInstance.item.displayName} hits {t.Name} for {f.By.Damage}");
                 // Removing inside the backward loop is safe. The break stops the Target loop, so
                 // one thrown item hits at most one target.
                 _flying.RemoveAt(i);
