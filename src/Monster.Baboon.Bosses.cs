@@ -227,7 +227,7 @@ namespace CWRepoMonsters
             if (col != null) col.enabled = show;
         }
 
-        private float S2(string key, int i, float fallback)
+        private float StatAt(string key, int i, float fallback)
         {
             var arr = Def.Stats?[key] as JArray;
             // Returns the fallback when the key is missing, is not an array, or is too short for
@@ -384,7 +384,7 @@ namespace CWRepoMonsters
             }
             else if (IsSecond && _bFlameCd <= 0f && seen && !held && d <= S("flame_range", 6f))
             { _bTick = 0f; SetState(MState.Windup); }
-            else if (IsSecond && _bClawCd <= 0f && seen && !held && d >= S2("claw_range", 0, 7f) && d <= S2("claw_range", 1, 25f))
+            else if (IsSecond && _bClawCd <= 0f && seen && !held && d >= StatAt("claw_range", 0, 7f) && d <= StatAt("claw_range", 1, 25f))
             { _bClawCd = S("claw_cooldown", 12f); SetState(MState.Pickup); }
             else MoveTowards(t.Ground, PlayerPace.Between(S("pace", 0.5f)), dt);
         }
@@ -398,7 +398,7 @@ namespace CWRepoMonsters
             }
 
             float hit = IsSecond ? (_bFlag ? S("hit_at_run", 0.33f) : S("hit_at", 0.4f))
-                                 : S2("hit_at", State == MState.Kill ? 1 : (_bFlag ? 2 : 0), 0.4f);
+                                 : StatAt("hit_at", State == MState.Kill ? 1 : (_bFlag ? 2 : 0), 0.4f);
             if (!_bHitDone && _stateTime >= hit)
             {
                 _bHitDone = true;
@@ -433,7 +433,7 @@ namespace CWRepoMonsters
 
             // The claw stops at the first thing it hits on the sight mask, or 3 m past the far end
             // of claw_range, so it can never fly on without end.
-            if (Physics.Linecast(from, to, SightMask, QueryTriggerInteraction.Ignore) || _bClawTip > S2("claw_range", 1, 25f) + 3f)
+            if (Physics.Linecast(from, to, SightMask, QueryTriggerInteraction.Ignore) || _bClawTip > StatAt("claw_range", 1, 25f) + 3f)
             { Log.Info($"{Def.Name} #{NetId}'s claw misses"); SetState(MState.Recover); return; }
 
             foreach (var t in Target.All())

@@ -118,7 +118,7 @@ namespace CWRepoMonsters
                 Vector3? to = null;
                 // The claw moves out at claw_speed and is capped at claw_range + 3; at speed 26
                 // and range 25, it stops at 28 units after about 1.08 s.
-                if (State == MState.Call) to = _bClawFrom + _bClawDir * Mathf.Min(_stateTime * S("claw_speed", 26f), S2("claw_range", 1, 25f) + 3f);
+                if (State == MState.Call) to = _bClawFrom + _bClawDir * Mathf.Min(_stateTime * S("claw_speed", 26f), StatAt("claw_range", 1, 25f) + 3f);
                 else if (State == MState.Latched) foreach (var t in Target.All()) if (t.ActorId == TargetActor) to = t.Center;
                 // For the first 0.35 s of Recover after a claw shot, the claw slides from its last
                 // placed point back to the wrist, reaching it when _stateTime hits 0.35.
