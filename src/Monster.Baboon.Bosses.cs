@@ -370,7 +370,7 @@ namespace CWRepoMonsters
                 {
                     // The run attack is picked only when the boss is moving faster than 80% of
                     // chase speed, not just because it is close.
-                    _bFlag = _velocity.magnitude > Def.ChaseSpeed * 0.8f;   // running, not just facing you
+                    _bAltSwing = _velocity.magnitude > Def.ChaseSpeed * 0.8f;   // running, not just facing you
                     SetState(MState.Attack);
                 }
                 else
@@ -378,7 +378,7 @@ namespace CWRepoMonsters
                     // For the first boss, every third swing is the heavy Kill swing and every
                     // second one uses the other timing. For example, swings 1 to 6 give Attack,
                     // Attack flagged, Kill, Attack flagged, Attack, Kill flagged.
-                    _bFlag = _bSwings % 2 == 0;
+                    _bAltSwing = _bSwings % 2 == 0;
                     SetState(_bSwings % 3 == 0 ? MState.Kill : MState.Attack);
                 }
             }
@@ -397,8 +397,8 @@ namespace CWRepoMonsters
                 else FaceTowards(_target.Center, dt, 240f);
             }
 
-            float hit = IsSecond ? (_bFlag ? S("hit_at_run", 0.33f) : S("hit_at", 0.4f))
-                                 : StatAt("hit_at", State == MState.Kill ? 1 : (_bFlag ? 2 : 0), 0.4f);
+            float hit = IsSecond ? (_bAltSwing ? S("hit_at_run", 0.33f) : S("hit_at", 0.4f))
+                                 : StatAt("hit_at", State == MState.Kill ? 1 : (_bAltSwing ? 2 : 0), 0.4f);
             if (!_bHitDone && _stateTime >= hit)
             {
                 _bHitDone = true;
@@ -567,10 +567,10 @@ namespace CWRepoMonsters
 
         private ClipData BossSwingClip()
         {
-            if (!IsSecond) return _bNetFlag ? Def.ClipFor("attack3", "attack") : Def.ClipFor("attack");
-            return _bNetFlag ? Def.ClipFor("attack_run", "attack") : Def.ClipFor("attack");
+            if (!IsSecond) return BossAltSwing ? Def.ClipFor("attack3", "attack") : Def.ClipFor("attack");
+            return BossAltSwing ? Def.ClipFor("attack_run", "attack") : Def.ClipFor("attack");
         }
-        private bool _bNetFlag => HopAir;
+        private bool BossAltSwing => HopAir;
 
         private ClipData BossClip(float speed, ref float pace)
         {

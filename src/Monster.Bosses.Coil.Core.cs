@@ -694,7 +694,7 @@ namespace CWRepoMonsters
         }
 
         // Airborne pose: the master knows it from its own handlers, clients from the network.
-        public bool HopAir => PhotonNetwork.IsMasterClient ? _hopAir || Holding || _bbBold || _l4dFlag || _bFlag : _netHop;
+        public bool HopAir => PhotonNetwork.IsMasterClient ? _hopAir || Holding || _bbBold || _l4dFlag || _bAltSwing : _netHop;
 
         // Client-side only: called when a state arrives off the wire.
         public void ApplyNet(Vector3 pos, float yaw, MState s, int target, bool hop = false)

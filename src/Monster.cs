@@ -277,7 +277,7 @@ namespace CWRepoMonsters
         private float _bTick, _bBack;
         private float _bClawTip;
         private int _bSwings;
-        private bool _bFlag, _bHitDone;
+        private bool _bAltSwing, _bHitDone;
         private Target _bVictim;
         private Vector3 _bReel;
 
