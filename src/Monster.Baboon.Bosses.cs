@@ -109,7 +109,7 @@ namespace CWRepoMonsters
                     if (a < 105f) return ang > 0 ? Def.ClipFor("side", "walk") : Def.ClipFor("side_b", "side", "walk");
                     return ang > 0 ? Def.ClipFor("back_side", "back", "walk") : Def.ClipFor("back_side_b", "back_side", "back", "walk");
             }
-            if (moving) pace = Mathf.Clamp(speed / Mathf.Max(0.3f, Def.WalkSpeed), StepDown, 1.8f);
+            if (moving) pace = Mathf.Clamp(speed / Mathf.Max(0.3f, Def.WalkSpeed), 0.6f, 1.8f);
             return moving ? Def.ClipFor("walk", "idle") : Def.ClipFor("idle");
         }
 
@@ -154,7 +154,7 @@ namespace CWRepoMonsters
                 // No fight sound plays when going back to chase after a stab, only on a fresh
                 // charge.
                 case MState.Chase: if (_lastState != MState.Attack) PlayOnce("fight", 1f); break;
-                case MState.Call: PlayOnce("call", Random.Range(StepDown, 1f)); break;
+                case MState.Call: PlayOnce("call", Random.Range(0.6f, 1f)); break;
                 case MState.Kill: PlayOnce("kill", 1f); break;
             }
         }
@@ -592,7 +592,7 @@ namespace CWRepoMonsters
                 case MState.Call: return Def.ClipFor("claw_hold", "idle");
                 case MState.Dazed: return Def.ClipFor("flinch", "idle");
                 default:
-                    if (moving) pace = Mathf.Clamp(speed / Mathf.Max(0.3f, Def.WalkSpeed), StepDown, 1.8f);
+                    if (moving) pace = Mathf.Clamp(speed / Mathf.Max(0.3f, Def.WalkSpeed), 0.6f, 1.8f);
                     return moving ? Def.ClipFor("walk", "idle") : Def.ClipFor("idle");
             }
         }

@@ -66,9 +66,9 @@ namespace CWRepoMonsters
                     // Pin the path down here so every client agrees on where the claw flies, and keep
                     // the end point from whoever it is reaching for.
                     var wrist = Body.Slot("wrist_l");
-                    // Without a wrist slot the claw starts at body height scaled by StepDown above
-                    // the root.
-                    _bClawFrom = wrist != null ? wrist.position : transform.position + Vector3.up * Def.Height * StepDown;
+                    // Without a wrist slot the claw starts at 0.6 of the body height above the
+                    // root.
+                    _bClawFrom = wrist != null ? wrist.position : transform.position + Vector3.up * Def.Height * 0.6f;
                     // If no player matches TargetActor, the claw aims 10 units straight ahead.
                     Vector3 at = _bClawFrom + transform.forward * 10f;
                     foreach (var t in Target.All()) if (t.ActorId == TargetActor) at = t.Center;
