@@ -172,9 +172,9 @@ namespace CWRepoMonsters
         {
             State = MState.Sleep;
 
-            var wObj = new GameObject("Boss world audio");
-            wObj.transform.SetParent(transform, false);
-            _bWorld = wObj.AddComponent<AudioSource>();
+            var worldGo = new GameObject("Boss world audio");
+            worldGo.transform.SetParent(transform, false);
+            _bWorld = worldGo.AddComponent<AudioSource>();
             // A 2D source, so the wake sound is heard at the same level everywhere.
             _bWorld.spatialBlend = 0f;
             _bWorld.playOnAwake = false;
@@ -254,7 +254,7 @@ namespace CWRepoMonsters
 
         private Target BossPrey()
         {
-            Target best = null; float bd = float.MaxValue;
+            Target best = null; float bestDist = float.MaxValue;
             foreach (var t in Target.All())
             {
                 if (NearBell(t.Ground)) continue;   // off limits, not just a little less interesting
@@ -263,7 +263,7 @@ namespace CWRepoMonsters
                 // this boss's own victim, so another player pinned elsewhere is picked only when
                 // nobody free is close.
                 if (Pins.Instance.IsPinned(t.ActorId) && _bVictim?.Key != t.Key) d += 30f;   // it finishes the one it has
-                if (d < bd) { bd = d; best = t; }
+                if (d < bestDist) { bestDist = d; best = t; }
             }
             return best;
         }
@@ -281,8 +281,8 @@ namespace CWRepoMonsters
                 case MState.Notice:
                     var seen = BossPrey();
                     if (seen != null) FaceTowards(seen.Center, dt, 120f);
-                    ClipData n = Def.ClipFor("notice");
-                    if (_stateTime > (n != null ? n.Length : 1.5f) + 0.2f) SetState(MState.Chase);
+                    ClipData notice = Def.ClipFor("notice");
+                    if (_stateTime > (notice != null ? notice.Length : 1.5f) + 0.2f) SetState(MState.Chase);
                     break;
                 case MState.Chase: BossHunt(dt); break;
                 case MState.Kill:
@@ -299,8 +299,8 @@ namespace CWRepoMonsters
                 case MState.Call: SecondClaw(dt); break;
                 case MState.Latched: SecondReel(dt); break;
                 case MState.Dazed:
-                    ClipData f = Def.ClipFor("flinch");
-                    if (_stateTime > (f != null ? f.Length : 1.5f)) SetState(MState.Chase);
+                    ClipData flinch = Def.ClipFor("flinch");
+                    if (_stateTime > (flinch != null ? flinch.Length : 1.5f)) SetState(MState.Chase);
                     break;
                 case MState.Recover:
                     if (_stateTime > 0.5f) SetState(MState.Chase);
@@ -313,29 +313,29 @@ namespace CWRepoMonsters
 
         private void BossDormant(float dt)
         {
-            Target near = null; float nd = float.MaxValue;
-            int count = 0, up = 0;
+            Target near = null; float nearDist = float.MaxValue;
+            int count = 0, away = 0;
             float r = S("wake_range", 15f);
             int need = (int)S("wake_count", 2f);
             foreach (var t in Target.All())
             {
                 if (NearBell(t.Ground)) continue;
-                up++;
+                away++;
                 float d = Vector3.Distance(t.Ground, transform.position);
-                if (d < nd) { nd = d; near = t; }
+                if (d < nearDist) { nearDist = d; near = t; }
                 if (d <= r) count++;
             }
 
             // The wait clock only runs while at least wake_count players are away from the bell.
             // The late wake still needs the nearest of them within wake_range.
-            if (up >= need) _bWait += dt;
-            bool tooLong = _bWait >= S("wake_after", 60f) && near != null && nd <= r;
+            if (away >= need) _bWait += dt;
+            bool tooLong = _bWait >= S("wake_after", 60f) && near != null && nearDist <= r;
 
             // A group within range wakes the boss at once. A long wait wakes it for a single
             // player in range.
             if (count >= need || tooLong)
             {
-                Log.Info(tooLong ? $"{Def.Name} #{NetId} wakes after {_bWait:F0} s down here, {nd:F0} m from {near.Key}"
+                Log.Info(tooLong ? $"{Def.Name} #{NetId} wakes after {_bWait:F0} s down here, {nearDist:F0} m from {near.Key}"
                                  : $"{Def.Name} #{NetId} wakes: {count} players within {r:F0} m");
                 if (near != null)
                 {
@@ -347,7 +347,7 @@ namespace CWRepoMonsters
                 }
                 SetState(MState.Posture);
             }
-            else if (near != null && nd > r * 0.5f) MoveTowards(near.Ground, S("dormant_speed", 2.2f), dt);
+            else if (near != null && nearDist > r * 0.5f) MoveTowards(near.Ground, S("dormant_speed", 2.2f), dt);
             else if (near == null) Roam(dt);
         }
 
@@ -407,7 +407,7 @@ namespace CWRepoMonsters
                     {
                         float dmg = Def.Damage * (State == MState.Kill ? 1.5f : 1f);
                         Log.Info($"{Def.Name} #{NetId} hits {v.Name} for {dmg}");
-                        v.Hit(dmg, (Flat(v.Ground - transform.position).normalized + Vector3.up * 0.4f).normalized * Def.Knockback, Def.Ragdoll);
+                        v.Hit(dmg, (Flat((v.Ground - transform.position)).normalized + Vector3.up * 0.4f).normalized * Def.Knockback, Def.Ragdoll);
                         BossSfx("hit");
                     }
             }
@@ -427,9 +427,9 @@ namespace CWRepoMonsters
 
         private void SecondClaw(float dt)
         {
-            float back = _bClawTip;
+            float lastTip = _bClawTip;
             _bClawTip += S("claw_speed", 26f) * dt;
-            Vector3 from = _bClawFrom + _bClawDir * back, to = _bClawFrom + _bClawDir * _bClawTip;
+            Vector3 from = _bClawFrom + _bClawDir * lastTip, to = _bClawFrom + _bClawDir * _bClawTip;
 
             // The claw stops at the first thing it hits on the sight mask, or 3 m past the far end
             // of claw_range, so it can never fly on without end.
@@ -444,7 +444,7 @@ namespace CWRepoMonsters
                 // Only targets whose projection falls between last frame's tip and this frame's
                 // tip count, with 0.5 m of slack each way. A fast claw cannot skip a player
                 // between frames, and one it already passed is not grabbed again.
-                if (along < back - 0.5f || along > _bClawTip + 0.5f) continue;   // this step didn't pass it
+                if (along < lastTip - 0.5f || along > _bClawTip + 0.5f) continue;   // this step didn't pass it
                 // The grab radius is 0.8 m around the claw's line, measured from the closest point
                 // on that line to the player's centre.
                 if (Vector3.Distance(_bClawFrom + _bClawDir * along, c) > 0.8f) continue;
@@ -498,8 +498,8 @@ namespace CWRepoMonsters
             if (_bVictim == null || !_bVictim.Valid) { SecondLetGo(); SetState(MState.Recover); return; }
             _bTick -= dt;
             if (_bTick <= 0f) { _bTick = S("burn_every", 0.3f); _bVictim.Hit(S("burn_damage", 10f), Vector3.zero, 0f); }
-            ClipData k = Def.ClipFor("claw_kill");
-            if (_stateTime > (k != null ? k.Length : 3f)) { SecondLetGo(); SetState(MState.Recover); }
+            ClipData clawKill = Def.ClipFor("claw_kill");
+            if (_stateTime > (clawKill != null ? clawKill.Length : 3f)) { SecondLetGo(); SetState(MState.Recover); }
         }
 
         private void SecondLetGo()
