@@ -403,11 +403,11 @@ namespace CWRepoMonsters
             {
                 _bHitDone = true;
                 foreach (var v in Target.All())
-                    if (!NearBell(v.Ground) && !Pins.Instance.IsPinned(v.ActorId) && InReach(v, Def.AttackRange + Def.Radius + 0.5f) && !(Vector3.Angle(transform.forward, Flat((v.Ground - transform.position))) > 75f))
+                    if (!NearBell(v.Ground) && !Pins.Instance.IsPinned(v.ActorId) && InReach(v, Def.AttackRange + Def.Radius + 0.5f) && !(Vector3.Angle(transform.forward, Flat(v.Ground - transform.position)) > 75f))
                     {
                         float dmg = Def.Damage * (State == MState.Kill ? 1.5f : 1f);
                         Log.Info($"{Def.Name} #{NetId} hits {v.Name} for {dmg}");
-                        v.Hit(dmg, (Flat((v.Ground - transform.position)).normalized + Vector3.up * 0.4f).normalized * Def.Knockback, Def.Ragdoll);
+                        v.Hit(dmg, (Flat(v.Ground - transform.position).normalized + Vector3.up * 0.4f).normalized * Def.Knockback, Def.Ragdoll);
                         BossSfx("hit");
                     }
             }
@@ -455,7 +455,7 @@ namespace CWRepoMonsters
                 _bTick = 0f;
                 Pins.Instance.MasterPin(t, this, "tongue_drag", "tongue_drag", Pins.Mode.Drag,
                     new Vector3(0f, 0f, 1.4f) * Def.Scale, 180f, t.Ground, S("reel_speed", 6f));
-                if (t.Dummy != null) { var me = this; t.Dummy.HeldAt = () => me._bReel + Vector3.up * 1f; }
+                if (t.Dummy != null) t.Dummy.HeldAt = () => _bReel + Vector3.up * 1f;
                 SetState(MState.Latched);
                 return;
             }
@@ -485,7 +485,7 @@ namespace CWRepoMonsters
             {
                 Pins.Instance.MasterPin(_bVictim, this, "tongue_hang", "tongue_hang", Pins.Mode.Held,
                     new Vector3(0f, 0.35f, 1.25f * Def.Scale), 180f, default, 0f);
-                if (_bVictim.Dummy != null) { var me = this; _bVictim.Dummy.HeldAt = () => me.transform.position + me.transform.forward * 1.25f * me.Def.Scale + Vector3.up * 1.35f * me.Def.Scale; }
+                if (_bVictim.Dummy != null) _bVictim.Dummy.HeldAt = () => transform.position + transform.forward * 1.25f * Def.Scale + Vector3.up * 1.35f * Def.Scale;
                 _bTick = 0f;
                 SetState(MState.Kill);
             }
