@@ -535,7 +535,7 @@ namespace CWRepoMonsters
             if (other._bbHasCamp) _bbCamp = other._bbCamp;
             else if (!_bbHasCamp)
             {
-                _bbCamp = NavMesh.SamplePosition(transform.position, out var n, 4f, NavMesh.AllAreas) ? n.position : transform.position;
+                _bbCamp = NavMesh.SamplePosition(transform.position, out var hit, 4f, NavMesh.AllAreas) ? hit.position : transform.position;
             }
             other._bbCamp = _bbCamp;
             _bbHasCamp = other._bbHasCamp = true;
@@ -588,8 +588,8 @@ namespace CWRepoMonsters
                 // BaboonDropGoal does.
                 if (p == null || p.Rigidbody == null || _claimed.Contains(p)) continue; // someone's already on it
                 if (!Settled(p)) continue;       // rolling across the floor, do not chase it
-                var it = p.itemInstance != null ? p.itemInstance.item : null;
-                if (it == null || it.itemType != Item.ItemType.Artifact) continue; // only valuables are worth carrying home
+                var item = p.itemInstance != null ? p.itemInstance.item : null;
+                if (item == null || item.itemType != Item.ItemType.Artifact) continue; // only valuables are worth carrying home
                 if (Vector3.Distance(Flat(p.Rigidbody.position), Flat(_bbCamp)) < S("camp_keep", 8f)) continue; // already at camp
                 var d = Vector3.Distance(transform.position, p.Rigidbody.position);
                 if (d >= radius) continue;
@@ -705,11 +705,11 @@ namespace CWRepoMonsters
             // 10 m away gives 2 / 2 = 1, and one 1 m away gives 10. A target closing in at more
             // than 1 m/s adds 1, and every other hawk nearby takes 1 off, so a troop can push fear
             // below zero.
-            var thrt = S("threat_level", 2f) / (d * 0.2f);
+            var threat = S("threat_level", 2f) / (d * 0.2f);
             var toward = Flat(transform.position - t.Ground).normalized;
             if (Vector3.Dot(Flat(_bbTargetVel), toward) > 1f)
-                thrt += 1f;
-            return thrt - HawksNearby();
+                threat += 1f;
+            return threat - HawksNearby();
         }
 
         void BaboonFocus(Target t, bool alertOthers)
