@@ -208,7 +208,7 @@ namespace CWRepoMonsters
         private float _lookForThrowable;
         private float _syncTimer;
 
-        // ---- Bonker: thrown things ----
+        // ---- thrown things ----
         private Vector3 _flyFrom, _flyVel;
         private Monster _thrower;
         private float _shatterAt;
