@@ -432,7 +432,7 @@ namespace CWRepoMonsters
         Target FindSeen()
         {
             Target seen = null, behind = null;
-            var bestMonster = float.MaxValue;
+            var seenDist = float.MaxValue;
             var behindDist = float.MaxValue;
             foreach (var t in Target.All())
             {
@@ -440,7 +440,7 @@ namespace CWRepoMonsters
                 var d = Vector3.Distance(transform.position, t.Center);
                 if (!CanSee(t)) continue;
                 if (Immune(t)) { if (d < behindDist) { behindDist = d; behind = t; } continue; }
-                if (d < bestMonster) { bestMonster = d; seen = t; }
+                if (d < seenDist) { seenDist = d; seen = t; }
             }
             return seen ?? behind;
         }
@@ -458,31 +458,31 @@ namespace CWRepoMonsters
                 SetState(MState.Notice);
                 return true;
             }
-            var h = Hearing.Loudest(transform.position, Def.HearRange);
+            var heard = Hearing.Loudest(transform.position, Def.HearRange);
             // Only the single loudest sound within HearRange is considered.
-            if (h.Perceived <= 0f) return false;
-            var d = Vector3.Distance(transform.position, h.Pos);
+            if (heard.Perceived <= 0f) return false;
+            var d = Vector3.Distance(transform.position, heard.Pos);
             // Loud and close: it shoots at the noise.  Noises without a target
             // are shot at as a spot.
-            if (h.Perceived >= Def.LoudNoise && d <= Def.ShootRange)
+            if (heard.Perceived >= Def.LoudNoise && d <= Def.ShootRange)
             {
-                if (h.Target != null) { Acquire(h.Target); _shootPoint = false; }
-                else { _target = null; TargetActor = -1; _shootPoint = true; _noisePoint = h.Pos; }
+                if (heard.Target != null) { Acquire(heard.Target); _shootPoint = false; }
+                else { _target = null; TargetActor = -1; _shootPoint = true; _noisePoint = heard.Pos; }
                 SetState(MState.Notice);
                 return true;
             }
-            if (h.Perceived >= Def.SoftNoise)
+            if (heard.Perceived >= Def.SoftNoise)
             {
                 // A new sound every frame would restart the walk and keep the
                 // monster from ever reaching it.  A source within a few metres
                 // of the last one only extends the search.
                 bool fresh = State != MState.Investigate
-                             || Vector3.Distance(h.Pos, _heardPos) > 3f;
+                             || Vector3.Distance(heard.Pos, _heardPos) > 3f;
                 if (fresh)
                 {
-                    _heardPos = h.Pos;
-                    StartInvestigate(h.Pos);
-                    Log.Info($"{Def.Name} #{NetId} heard something ({h.Perceived:F2}) and investigates {(h.Target != null ? h.Target.Name : "a noise")}");
+                    _heardPos = heard.Pos;
+                    StartInvestigate(heard.Pos);
+                    Log.Info($"{Def.Name} #{NetId} heard something ({heard.Perceived:F2}) and investigates {(heard.Target != null ? heard.Target.Name : "a noise")}");
                 }
                 else
                     _investigateUntil = Mathf.Max(_investigateUntil,
@@ -596,8 +596,8 @@ namespace CWRepoMonsters
                         }
                         else if (!_hopAir)
                         {
-                            var v = FindSeen();
-                            if (v != null) { Acquire(v); SetState(MState.Notice); }
+                            var spotted = FindSeen();
+                            if (spotted != null) { Acquire(spotted); SetState(MState.Notice); }
                         }
                     }
                     break;
