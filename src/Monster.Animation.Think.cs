@@ -501,8 +501,7 @@ namespace CWRepoMonsters
             var off = Flat(p) - Flat(_leashCenter);
             if (off.magnitude > _leash) off = off.normalized * _leash;
             // The point keeps the leash center's height; only its flat offset is clamped.
-            var c = new Vector3(_leashCenter.x + off.x, _leashCenter.y, _leashCenter.z + off.z);
-            return c;
+            return new Vector3(_leashCenter.x + off.x, _leashCenter.y, _leashCenter.z + off.z);
         }
         void StartInvestigate(Vector3 point)
         {
