@@ -281,13 +281,13 @@ namespace CWRepoMonsters
         // Whether anyone has line of sight to this thing, used to tell it to go rather than hang around.
         bool CoilSeenByAnyone()
         {
-            Vector3 m = transform.position + Vector3.up * Def.Height * 0.5f;
-            Vector3 t = transform.position + Vector3.up * Def.Height * 0.9f;
+            Vector3 mid = transform.position + Vector3.up * Def.Height * 0.5f;
+            Vector3 head = transform.position + Vector3.up * Def.Height * 0.9f;
             foreach (var target in Target.All())
             {
                 if (target.Player == null || !target.Valid) continue;
                 Vector3 eye = target.Player.HeadPosition();
-                foreach (var p in new[] { m, t })
+                foreach (var p in new[] { mid, head })
                 {
                     // The 80 m sight range is wider than the 60 m watch range, so a creature can
                     // be seen without being watched and despawns only when neither applies.
@@ -304,13 +304,13 @@ namespace CWRepoMonsters
         // to its middle or its head.
         bool CoilWatched()
         {
-            Vector3 m = transform.position + Vector3.up * Def.Height * 0.5f;
-            Vector3 t = transform.position + Vector3.up * Def.Height * 0.9f;
+            Vector3 mid = transform.position + Vector3.up * Def.Height * 0.5f;
+            Vector3 head = transform.position + Vector3.up * Def.Height * 0.9f;
             foreach (var target in Target.All())
             {
                 if (target.Player == null || !target.Valid) continue;
                 Vector3 eye = target.Player.HeadPosition();
-                foreach (var p in new[] { m, t })
+                foreach (var p in new[] { mid, head })
                 {
                     Vector3 to = p - eye;
                     if (to.magnitude > 60f) continue;
@@ -502,14 +502,14 @@ namespace CWRepoMonsters
             // GetData fills interleaved samples, so the buffer holds samples × channels floats.
             var data = new float[c.samples * c.channels];
             c.GetData(data, 0);
-            float o = 0.3f; // soft knee before the peak can touch clipping
+            float knee = 0.3f; // soft knee before the peak can touch clipping
             float inPeak = 0f, outPeak = 0f;
             for (int i = 0; i < data.Length; i++)
             {
                 inPeak = Mathf.Max(inPeak, Mathf.Abs(data[i]));
                 float x = data[i] * gain;
                 float a = Mathf.Abs(x);
-                if (a > 1f - o) x = Mathf.Sign(x) * ((1f - o) + o * (float)System.Math.Tanh((a - (1f - o)) / o));
+                if (a > 1f - knee) x = Mathf.Sign(x) * ((1f - knee) + knee * (float)System.Math.Tanh((a - (1f - knee)) / knee));
                 data[i] = x;
                 outPeak = Mathf.Max(outPeak, Mathf.Abs(x));
             }
@@ -562,10 +562,10 @@ namespace CWRepoMonsters
             _stateTime = 0f;
 
             // Sounds played on entering a state are not sent: every client enters the state itself.
-            bool was = _thinking;
+            bool wasThinking = _thinking;
             _thinking = false;
             try { OnStateEnter(s); }
-            finally { _thinking = was; }
+            finally { _thinking = wasThinking; }
         }
 
         void OnStateEnter(MState s)
@@ -591,10 +591,10 @@ namespace CWRepoMonsters
             if (Def.Behaviour == "dog") DogStateSounds(s);
             if (IsL4D) L4DStateSounds(s);
 
-            var col2 = GetComponent<CapsuleCollider>();
+            var capsule = GetComponent<CapsuleCollider>();
             if (s == MState.Tumble && Def.Tumbles)
             {
-                if (col2 != null) col2.enabled = false;
+                if (capsule != null) capsule.enabled = false;
                 // A tumble with no meaningful direction (squared length up to 0.01) falls forward.
                 var fall = _tumbleDir.sqrMagnitude > 0.01f ? _tumbleDir : transform.forward;
                 if (Def.RagdollMode == "rigid")
@@ -605,7 +605,7 @@ namespace CWRepoMonsters
             else if (Body.Ragdoll != null && Body.Ragdoll.Active)
             {
                 Body.Ragdoll.Exit();
-                if (col2 != null) col2.enabled = true;
+                if (capsule != null) capsule.enabled = true;
             }
 
             switch (s)
