@@ -394,11 +394,11 @@ namespace CWRepoMonsters
             m.PlayOnce("spawn", 0.8f);
 
             // A spawn clip other than the idle one plays out once before the idle takes over.
-            var spawnIdle = def.ClipFor("spawn");
+            var spawnClip = def.ClipFor("spawn");
             // When the spawn clip is the idle one, nothing is held, because the idle already
             // plays.
-            if (spawnIdle != null && spawnIdle != def.ClipFor("idle"))
-                m._spawnAnimUntil = Time.time + spawnIdle.Length;
+            if (spawnClip != null && spawnClip != def.ClipFor("idle"))
+                m._spawnAnimUntil = Time.time + spawnClip.Length;
 
             if (def.Behaviour == "gnome") GnomeGrab.AddTo(m);
             if (m.IsL4D) m.L4DSetup();
@@ -723,10 +723,10 @@ namespace CWRepoMonsters
                 }
                 if (_fallSpeed > 0f) StickToGround();
             }
-            else if (State == MState.Carried && MonsterNet.Instance.Monsters.TryGetValue(TargetActor, out var frog) && frog != null)
+            else if (State == MState.Carried && MonsterNet.Instance.Monsters.TryGetValue(TargetActor, out var carrier) && carrier != null)
             {
-                transform.position = frog.HoldPoint - Vector3.up * Def.Height * 0.4f;
-                _yaw = frog.Yaw;
+                transform.position = carrier.HoldPoint - Vector3.up * Def.Height * 0.4f;
+                _yaw = carrier.Yaw;
             }
             else
             {
