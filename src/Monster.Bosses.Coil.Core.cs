@@ -100,8 +100,8 @@ namespace CWRepoMonsters
             if (_bVoiceAt > 0f && now > _bVoiceAt)
             {
                 _bVoiceAt = 0f;
-                var tune = IsSecond ? null : Loud(Def.Sound("arrives"), S("roar_gain", 1f));
-                if (tune != null) _oneShot.PlayOneShot(tune);
+                var roar = IsSecond ? null : Loud(Def.Sound("arrives"), S("roar_gain", 1f));
+                if (roar != null) _oneShot.PlayOneShot(roar);
             }
             if (now > _bChatter && (State == MState.Chase || State == MState.Flee))
             {
