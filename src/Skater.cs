@@ -414,7 +414,7 @@ namespace CWRepoMonsters
             float len = ClipLength(clip);
             // A clip name ending in 3 gets 0.7 s, in 2 gets 0.6 s, else 0.5 s; a 0.8 s level-one
             // flip plays at rate 1.6. Clips already shorter keep rate 1.
-            float target = clip.EndsWith("3") ? 0.7f : clip.EndsWith("2") ? 0.6f : 0.5f;
+            float target = clip.EndsWith("3") ? 0.7f : clip.EndsWith("2") ? 0.6f : FlipTime;
             r.Rate = clip.StartsWith("flip_") || clip.StartsWith("nflip_") ? (len > target ? len / target : 1f) : 1f;
         }
 
@@ -1047,8 +1047,8 @@ namespace CWRepoMonsters
 
             if (_grounded)
             {
-                _turn = Mathf.MoveTowards(_turn, mv.x, 5f * dt);            // ease into the turn
-                _heading = Quaternion.AngleAxis(_turn * 140f * dt, _normal) * _heading;
+                _turn = Mathf.MoveTowards(_turn, mv.x, TurnIn * dt);            // ease into the turn
+                _heading = Quaternion.AngleAxis(_turn * TurnRate * dt, _normal) * _heading;
                 Vector3 hd = Vector3.ProjectOnPlane(_heading, _normal).normalized;
                 if (hd.sqrMagnitude < 0.5f) hd = _heading;
                 float slope = Vector3.Dot(Physics.gravity, hd);             // positive on the way down
@@ -1062,16 +1062,16 @@ namespace CWRepoMonsters
                 if (braking || _move != Move.Ride || _normal.y <= 0.95f) _pushing = false;
                 else if (_speed < aim - 1f) _pushing = true;
                 else if (_speed >= aim) _pushing = false;
-                if (_pushing) _speed = Mathf.MoveTowards(_speed, aim, (mv.y > 0.3f ? 4f : 2.4f) * dt);
-                else if (braking) _speed = Mathf.MoveTowards(_speed, 0f, 9f * dt);
-                else _speed = Mathf.MoveTowards(_speed, 0f, 0.25f * dt);
+                if (_pushing) _speed = Mathf.MoveTowards(_speed, aim, (mv.y > 0.3f ? PushAccel : 2.4f) * dt);
+                else if (braking) _speed = Mathf.MoveTowards(_speed, 0f, Brake * dt);
+                else _speed = Mathf.MoveTowards(_speed, 0f, Friction * dt);
 
                 _speed += slope * dt;
                 // pumping: crouch going downhill, stand tall going uphill
                 bool crouched = _move == Move.Crouch || OllieHeld();
                 if (_normal.y < 0.97f)
-                    if ((slope > 0f && crouched) || (slope < 0f && !crouched)) _speed += 2.2f * dt;
-                _speed = Mathf.Clamp(_speed, -16f, 16f);
+                    if ((slope > 0f && crouched) || (slope < 0f && !crouched)) _speed += Pump * dt;
+                _speed = Mathf.Clamp(_speed, -MaxSpeed, MaxSpeed);
 
                 // On flat ground a backward speed flips the heading so speed stays positive; on a
                 // slope it stays negative, rolling back.
@@ -1083,7 +1083,7 @@ namespace CWRepoMonsters
             {
                 _airTime += dt;
                 _vel += Physics.gravity * dt;
-                _heading = Quaternion.AngleAxis(mv.x * 360f * dt, Vector3.up) * _heading;
+                _heading = Quaternion.AngleAxis(mv.x * AirSpin * dt, Vector3.up) * _heading;
                 _normal = Vector3.Slerp(_normal, Vector3.up, dt * 4f);
             }
 
@@ -1114,25 +1114,25 @@ namespace CWRepoMonsters
             {
                 float dist = step.magnitude;
                 Vector3 dir = step / dist;
-                if (!Physics.CapsuleCast(Lo(_pos), Hi(_pos), 0.25f, dir, out RaycastHit h, dist + 0.02f, Mask, QueryTriggerInteraction.Ignore) ||
+                if (!Physics.CapsuleCast(Lo(_pos), Hi(_pos), BodyRadius, dir, out RaycastHit h, dist + Skin, Mask, QueryTriggerInteraction.Ignore) ||
                     (h.rigidbody != null && !h.rigidbody.isKinematic) || h.normal.y > 0.6f || Vector3.Dot(h.normal, axis) > 0.6f)
                 {
                     _pos += step; break;                                     // nothing solid, a dynamic body or a floor: move freely
                 }
-                _pos += dir * Mathf.Max(0f, h.distance - 0.02f);             // square against the wall
+                _pos += dir * Mathf.Max(0f, h.distance - Skin);             // square against the wall
                 // Walls are treated as flat vertical normals; a ceiling keeps its real normal.
                 Vector3 n = h.normal.y < -0.5f ? h.normal : new Vector3(h.normal.x, 0f, h.normal.z).normalized;
                 float into = -Vector3.Dot(_vel, n);
                 if (into > 0f)
                 {
                     // Hitting a wall faster than 11 m/s into it bails; ceilings never do.
-                    if (h.normal.y >= -0.5f && into > 11f) { Log.Info($"Skateboard: bail (slammed a wall at {into:0.0} m/s)"); GetOff(me, true); return false; }
+                    if (h.normal.y >= -0.5f && into > SlamSpeed) { Log.Info($"Skateboard: bail (slammed a wall at {into:0.0} m/s)"); GetOff(me, true); return false; }
                     // The bonk sound plays above 3 m/s into the wall and at most every 0.4 s.
                     if (into > 3f && Time.time - _bonkAt > 0.4f) { _bonkAt = Time.time; Sfx(me, "bonk"); }
                     _vel += n * into;
                 }
                 // The rest of the step continues, slid along the wall.
-                step = Vector3.ProjectOnPlane(step - dir * Mathf.Max(0f, h.distance - 0.02f), n);
+                step = Vector3.ProjectOnPlane(step - dir * Mathf.Max(0f, h.distance - Skin), n);
             }
             Depenetrate();
             return true;
@@ -1148,12 +1148,12 @@ namespace CWRepoMonsters
                 GameObject g = new GameObject("skater probe") { layer = 2 };
                 g.transform.SetParent(transform, false);
                 _probe = g.AddComponent<CapsuleCollider>(); _probe.isTrigger = true;
-                _probe.radius = 0.25f; _probe.height = 1.7f; _probe.direction = 1;
+                _probe.radius = BodyRadius; _probe.height = 1.7f; _probe.direction = 1;
                 _probe.enabled = false;
             }
             Vector3 axis = _grounded ? _normal : Vector3.up;
             Vector3 qc = _pos + axis * 1.2f;
-            int found = Physics.OverlapCapsuleNonAlloc(_pos + axis * 0.6f, _pos + axis * 1.55f, 0.25f, _overlap, Mask, QueryTriggerInteraction.Ignore);
+            int found = Physics.OverlapCapsuleNonAlloc(_pos + axis * 0.6f, _pos + axis * 1.55f, BodyRadius, _overlap, Mask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < found; i++)
             {
                 Collider c = _overlap[i];
