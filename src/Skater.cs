@@ -127,8 +127,8 @@ namespace CWRepoMonsters
             // The two event codes sit at fixed offsets (24 and 25) above the configured base, so
             // the base must leave room for both below 256; a base of 240 gives 264 and 265, which
             // wrap to 8 and 9 when cast to a byte.
-            _evState = (byte)(baseCode + BoardNose);
-            _evSfx = (byte)(baseCode + BoardTail);
+            _evState = (byte)(baseCode + 24);
+            _evSfx = (byte)(baseCode + 25);
         }
 
         void OnEnable() { PhotonNetwork.AddCallbackTarget(this); }
