@@ -64,8 +64,8 @@ namespace CWRepoMonsters
         class Ride
         {
             public Player Player;
-            public readonly Vector3[] J = new Vector3[26];
-            public readonly Vector3[] J2 = new Vector3[26];   // scratch for blending clips
+            public readonly Vector3[] Joints = new Vector3[26];
+            public readonly Vector3[] PrevJoints = new Vector3[26];   // scratch for blending clips
             public float T;                          // clip time
             public string Clip = "idle";
             public bool Loop = true;
@@ -1502,14 +1502,14 @@ namespace CWRepoMonsters
             SkateData m = SkateData.Instance;
             // A missing clip falls back to idle; with neither, the body is not posed.
             if (!m.Clips.TryGetValue(r.Clip, out SkateData.Clip cur) && !m.Clips.TryGetValue("idle", out cur)) return;
-            cur.Sample(r.T, r.Loop, r.J, out Vector3 board);
-            Vector3[] a = r.J;
+            cur.Sample(r.T, r.Loop, r.Joints, out Vector3 board);
+            Vector3[] a = r.Joints;
             // cross-fade from the previous clip's pose
             if (r.Fade < 1f && r.PrevClip != null && m.Clips.TryGetValue(r.PrevClip, out SkateData.Clip pc))
             {
-                pc.Sample(r.PrevT, r.PrevLoop, r.J2, out Vector3 pb);
+                pc.Sample(r.PrevT, r.PrevLoop, r.PrevJoints, out Vector3 pb);
                 float t = Mathf.SmoothStep(0f, 1f, r.Fade);
-                for (int j = 0; j < a.Length; j++) a[j] = Vector3.Lerp(r.J2[j], a[j], t);
+                for (int j = 0; j < a.Length; j++) a[j] = Vector3.Lerp(r.PrevJoints[j], a[j], t);
                 board = Vector3.Slerp(pb, board, t);
             }
             // body flip: turn the whole pose about the hips
