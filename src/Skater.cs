@@ -561,7 +561,7 @@ namespace CWRepoMonsters
                         // a queued manual trick (or the hold to return to) starts once the current clip ends
                         Buttons(r, mv);
                         // A range clip starts at half its length, which is the balanced position.
-                        if (_mtNext != null && ClipDone(r)) { string nn = _mtNext; _mtNext = null; Play(r, nn, IsRange(nn) ? ClipLength(nn) * 0.5f : 0f); }
+                        if (_mtNext != null && ClipDone(r)) { string next = _mtNext; _mtNext = null; Play(r, next, IsRange(next) ? ClipLength(next) * 0.5f : 0f); }
                     }
                     // A revert is only accepted within 0.4 s of landing; Revert clears the landing
                     // time so it cannot chain.
@@ -1285,8 +1285,7 @@ namespace CWRepoMonsters
                 {
                     // thin and long: a rail, possibly tilted, ground along its top
                     float side = Mathf.Abs(ax[by[0]].y) * ext[by[0]] + Mathf.Abs(ax[by[1]].y) * ext[by[1]];
-                    Edge m = new Edge { A = c - ax[by[2]] * ext[by[2]] + Vector3.up * side, B = c + ax[by[2]] * ext[by[2]] + Vector3.up * side, Metal = true };
-                    list.Add(m);
+                    list.Add(new Edge { A = c - ax[by[2]] * ext[by[2]] + Vector3.up * side, B = c + ax[by[2]] * ext[by[2]] + Vector3.up * side, Metal = true });
                     continue;
                 }
 
@@ -1322,20 +1321,20 @@ namespace CWRepoMonsters
             // The first edge must be within 0.6 m horizontally; each later edge must beat the best
             // so far.
             bool found = false; Edge best = default; float bd = 0.6f, bs = 0f;
-            void Consider(Edge j)
+            void Consider(Edge edge)
             {
-                Vector3 seg = j.B - j.A; float len = seg.magnitude;
+                Vector3 seg = edge.B - edge.A; float len = seg.magnitude;
                 if (len < 0.4f) return;
-                float s = Mathf.Clamp(Vector3.Dot(feet - j.A, seg / len), 0f, len);
-                Vector3 near = j.A + seg / len * s;
+                float s = Mathf.Clamp(Vector3.Dot(feet - edge.A, seg / len), 0f, len);
+                Vector3 near = edge.A + seg / len * s;
                 float hv = near.y - feet.y;
                 float vd = new Vector2(near.x - feet.x, near.z - feet.z).magnitude;
                 // The edge must lie between 0.9 m below and a little above the feet.
                 if (hv < -0.9f || hv > maxAbove || vd > bd) return;
-                found = true; bd = vd; best = j; bs = s;
+                found = true; bd = vd; best = edge; bs = s;
             }
-            foreach (SkateRail m in SkateRail.All)
-                if (m != null) Consider(new Edge { A = m.A, B = m.B, Metal = m.GetComponent<MeshRenderer>() != null });
+            foreach (SkateRail rail in SkateRail.All)
+                if (rail != null) Consider(new Edge { A = rail.A, B = rail.B, Metal = rail.GetComponent<MeshRenderer>() != null });
             foreach (Edge e in LevelEdges(feet, maxAbove)) Consider(e);
             if (!found) return false;
 
@@ -1499,13 +1498,13 @@ namespace CWRepoMonsters
         static void PlaceBody(Ride r)
         {
             Player p = r.Player;
-            SkateData m = SkateData.Instance;
+            SkateData data = SkateData.Instance;
             // A missing clip falls back to idle; with neither, the body is not posed.
-            if (!m.Clips.TryGetValue(r.Clip, out SkateData.Clip cur) && !m.Clips.TryGetValue("idle", out cur)) return;
+            if (!data.Clips.TryGetValue(r.Clip, out SkateData.Clip cur) && !data.Clips.TryGetValue("idle", out cur)) return;
             cur.Sample(r.T, r.Loop, r.Joints, out Vector3 board);
             Vector3[] a = r.Joints;
             // cross-fade from the previous clip's pose
-            if (r.Fade < 1f && r.PrevClip != null && m.Clips.TryGetValue(r.PrevClip, out SkateData.Clip pc))
+            if (r.Fade < 1f && r.PrevClip != null && data.Clips.TryGetValue(r.PrevClip, out SkateData.Clip pc))
             {
                 pc.Sample(r.PrevT, r.PrevLoop, r.PrevJoints, out Vector3 pb);
                 float t = Mathf.SmoothStep(0f, 1f, r.Fade);
