@@ -114,10 +114,10 @@ namespace CWRepoMonsters
         {
             // Each event type owns its own id range, and the offset turns an id back into an
             // index, e.g. id 2603 gives monster index 3.
-            if (RepoContentEvent.Owns(id)) { __result = new RepoContentEvent { MonsterIndex = id - 2600 }; return false; }
-            if (RepoItemContentEvent.Owns(id)) { __result = new RepoItemContentEvent { ItemIndex = id - 2680 }; return false; }
-            if (CocoonContentEvent.Owns(id)) { __result = new CocoonContentEvent { MonsterIndex = id - 2700 }; return false; }
-            if (ModContentEvent.Owns(id)) { __result = new ModContentEvent { Kind = id - 2780 }; return false; }
+            if (RepoContentEvent.Owns(id)) { __result = new RepoContentEvent { MonsterIndex = id - RepoContentEvent.BaseId }; return false; }
+            if (RepoItemContentEvent.Owns(id)) { __result = new RepoItemContentEvent { ItemIndex = id - RepoItemContentEvent.BaseId }; return false; }
+            if (CocoonContentEvent.Owns(id)) { __result = new CocoonContentEvent { MonsterIndex = id - CocoonContentEvent.BaseId }; return false; }
+            if (ModContentEvent.Owns(id)) { __result = new ModContentEvent { Kind = id - ModContentEvent.BaseId }; return false; }
             return true;
         }
     }

@@ -18,7 +18,7 @@ public class RepoContentEvent : ContentEvent
     /// Ids 2600 to 2663 belong to monsters. More than 64 monster defs would reach ids outside this
     /// range.
     /// </summary>
-    public static bool Owns(ushort id) => id >= 2600 && id < 2600 + 64;
+    public static bool Owns(ushort id) => id >= BaseId && id < BaseId + 64;
 
     MonsterDef Def => MonsterIndex >= 0 && MonsterIndex < Plugin.Cache.Monsters.Count ? Plugin.Cache.Monsters[MonsterIndex] : null;
 
