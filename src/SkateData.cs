@@ -52,7 +52,7 @@ public class SkateData
     /// <summary>
     /// Returns -1 for an unknown joint name.
     /// </summary>
-    public int J(string name) => Array.IndexOf(JointNames, name);
+    public int JointIndex(string name) => Array.IndexOf(JointNames, name);
 
     public static bool Load(string cacheDir)
     {
