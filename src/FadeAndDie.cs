@@ -9,9 +9,9 @@ namespace CWRepoMonsters
         private float _t;
         private LineRenderer _line;
         private Light _light;
-        private float _w0;
-        private float _w1;
-        private float _i0;
+        private float _startWidth;
+        private float _endWidth;
+        private float _startIntensity;
 
         private void Start()
         {
@@ -19,10 +19,10 @@ namespace CWRepoMonsters
             _light = GetComponentInChildren<Light>();
             if (_line != null)
             {
-                _w0 = _line.startWidth;
-                _w1 = _line.endWidth;
+                _startWidth = _line.startWidth;
+                _endWidth = _line.endWidth;
             }
-            if (_light != null) _i0 = _light.intensity;
+            if (_light != null) _startIntensity = _light.intensity;
         }
 
         private void Update()
@@ -33,10 +33,10 @@ namespace CWRepoMonsters
             float k = 1f - Mathf.Clamp01(_t / Life);
             if (_line != null)
             {
-                _line.startWidth = _w0 * k;
-                _line.endWidth = _w1 * k;
+                _line.startWidth = _startWidth * k;
+                _line.endWidth = _endWidth * k;
             }
-            if (_light != null) _light.intensity = _i0 * k;
+            if (_light != null) _light.intensity = _startIntensity * k;
             if (_t >= Life) Destroy(gameObject);
         }
     }
