@@ -289,8 +289,7 @@ public class MysteryBox : MonoBehaviour, IOnEventCallback
 
     void Sound(string name, float vol = 1)
     {
-        var data = MysteryBoxData.Instance;
-        if (data.Sounds.TryGetValue(name, out var clip)) _sfx.PlayOneShot(clip, vol);
+        if (MysteryBoxData.Instance.Sounds.TryGetValue(name, out var clip)) _sfx.PlayOneShot(clip, vol);
     }
 
     public string HoverText
@@ -350,9 +349,8 @@ public class MysteryBox : MonoBehaviour, IOnEventCallback
             stats.RemoveMoney(Price);
             int seed = UnityEngine.Random.Range(1, int.MaxValue);
             var chosen = Weighted(_pool, new System.Random(seed ^ 0x5BD1E995));
-            float rollTime = RollTime;
             Log.Info("Mystery box: spin for actor " + actor + " -> " + chosen.name + " (" + RarityOf(chosen) + ")");
-            Broadcast(new object[] { 0, (int)chosen.id, seed, actor, PhotonNetwork.Time, rollTime });
+            Broadcast(new object[] { 0, (int)chosen.id, seed, actor, PhotonNetwork.Time, RollTime });
         }
         else if (what == 1 && _state == State.Ready && actor == _spinner && _result != null)
         {
