@@ -453,7 +453,7 @@ namespace CWRepoMonsters
                     // A copy is made only when there are float overrides. With no overrides the
                     // loaded material itself is returned and cached, so it is shared with the
                     // game.
-                    if (ov != null && ((JToken)ov).HasValues)
+                    if (ov != null && ov.HasValues)
                     {
                         src = new Material(src) { name = "CWRM " + want };
                         foreach (var p in ov.Properties())
