@@ -190,31 +190,31 @@ public static class ModHats
             if (i < n.Length) { var q = rot * n[i]; n[i] = new Vector3(q.x, -q.z, q.y); }
         }
 
-        var ref_ = Mathf.Max(rb.size.x, rb.size.y);
+        var refSize = Mathf.Max(rb.size.x, rb.size.y);
         var scale = (float?)cfg["size"] ?? 1f;
         // Width is measured after turning; the floor stops a flat mesh dividing by zero. A 0.5
         // wide mesh against a 0.25 reference at size 1 scales by 0.5.
-        var hs = scale * ref_ / Mathf.Max(mx.x - mn.x, mx.y - mn.y, 0.0001f);
+        var fitScale = scale * refSize / Mathf.Max(mx.x - mn.x, mx.y - mn.y, 0.0001f);
 
         Vector3 target, pivot;
         if ((string)cfg["seat"] == "face")                 // brim down onto the forehead
         {
             target = new Vector3(
                 rb.center.x,
-                rb.min.y - ((float?)cfg["forward"] ?? 0f) * ref_,
-                rb.min.z - ((float?)cfg["down"] ?? 0.4f) * ref_);
+                rb.min.y - ((float?)cfg["forward"] ?? 0f) * refSize,
+                rb.min.z - ((float?)cfg["down"] ?? 0.4f) * refSize);
             // The pivot is the back edge at max Y, so forward and down move that edge relative to
             // the reference hat's minimum corner.
             pivot = new Vector3((mn.x + mx.x) / 2, mx.y, (mn.z + mx.z) / 2);
         }
         else                                               // crown height as CW's own hats sit
         {
-            target = new Vector3(rb.center.x, rb.center.y, rb.min.z + ((float?)cfg["lift"] ?? 0f) * ref_);
+            target = new Vector3(rb.center.x, rb.center.y, rb.min.z + ((float?)cfg["lift"] ?? 0f) * refSize);
             // The pivot is the bottom centre, set on the reference's lowest Z plus lift times the
             // reference size.
             pivot = new Vector3((mn.x + mx.x) / 2, (mn.y + mx.y) / 2, mn.z);
         }
-        for (var i = 0; i < v.Length; i++) v[i] = target + (v[i] - pivot) * hs;
+        for (var i = 0; i < v.Length; i++) v[i] = target + (v[i] - pivot) * fitScale;
         mesh.vertices = v;
         // Normals are written back only when the mesh had one per vertex.
         if (n.Length == v.Length) mesh.normals = n;
