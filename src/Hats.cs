@@ -109,8 +109,7 @@ public static class ModHats
         go.transform.SetParent(_holder.transform, false);
         go.transform.localScale = bowler.transform.localScale;
 
-        var mf = go.AddComponent<MeshFilter>();
-        mf.sharedMesh = mesh;
+        go.AddComponent<MeshFilter>().sharedMesh = mesh;
         var mr = go.AddComponent<MeshRenderer>();
         // Keys line up one to one with the baked submeshes, so material slot i matches submesh i.
         mr.sharedMaterials = keys.Select(Plugin.Cache.GetMaterial).ToArray();
