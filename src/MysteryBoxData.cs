@@ -148,13 +148,13 @@ public class MysteryBoxData
 	/// others the Lit shader with the albedo and normal maps; both are double-sided.</summary>
 	static Material MakeMaterial(string name, JToken jt, System.Func<JToken, bool, Texture2D> tex)
 	{
-		var a = tex(jt["albedo"], false);
+		var albedo = tex(jt["albedo"], false);
 		Material mat;
 		// A material without "additive" throws here, because a null token can't be cast to bool.
 		if ((bool)jt["additive"])
 		{
 			mat = new Material(Shader.Find("Universal Render Pipeline/Unlit") ?? Plugin.Cache.LitShader()) { name = "Mystery box " + name };
-			if (a != null) mat.SetTexture("_BaseMap", a);
+			if (albedo != null) mat.SetTexture("_BaseMap", albedo);
 			// _Surface 1 selects transparent, and _Blend 2 selects additive, for the URP shader
 			// GUI.
 			mat.SetFloat("_Surface", 1f);
@@ -168,7 +168,7 @@ public class MysteryBoxData
 		else
 		{
 			mat = new Material(Plugin.Cache.LitShader()) { name = "Mystery box " + name };
-			if (a != null) mat.SetTexture("_BaseMap", a);
+			if (albedo != null) mat.SetTexture("_BaseMap", albedo);
 			var normal = tex(jt["normal"], true);
 			if (normal != null)
 			{
