@@ -17,9 +17,9 @@ namespace CWRepoMonsters
         {
             try
             {
-                int k = ModContentEvent.IndexOf(Live?.Invoke());
-                if (k >= 0) contentEvents.Add(new ContentEventFrame(
-                    new ModContentEvent { Kind = k, Instance = Instance }, seenAmount, time));
+                int kind = ModContentEvent.IndexOf(Live?.Invoke());
+                if (kind >= 0) contentEvents.Add(new ContentEventFrame(
+                    new ModContentEvent { Kind = kind, Instance = Instance }, seenAmount, time));
             }
             catch (Exception e) { Log.Warn("mod content: " + e.Message); }
         }
