@@ -81,10 +81,10 @@ namespace CWRepoMonsters
                 BoxCollider box = wall.AddComponent<BoxCollider>();
                 // Walls 0 and 1 run along x and sit at z = ±30; walls 2 and 3 run along z and sit
                 // at x = ±30. Each is 20 high and centred at 10, so it stands on the floor.
-                bool x = i < 2;
+                bool alongX = i < 2;
                 float side = i % 2 == 0 ? 1 : -1;
-                box.size = x ? new Vector3(Size, 20, 1) : new Vector3(1, 20, Size);
-                wall.transform.localPosition = x
+                box.size = alongX ? new Vector3(Size, 20, 1) : new Vector3(1, 20, Size);
+                wall.transform.localPosition = alongX
                     ? new Vector3(0, 10, side * Size / 2)
                     : new Vector3(side * Size / 2, 10, 0);
             }
@@ -158,10 +158,10 @@ namespace CWRepoMonsters
         /// world.json names for it.
         private static void BuildBedroomButton(string scene)
         {
-            JObject b = Plugin.Cache.World.Button?["bedroom"] as JObject;
+            JObject bedroom = Plugin.Cache.World.Button?["bedroom"] as JObject;
             // The button goes in only when world.json has a bedroom entry and its scene matches
             // this one.
-            if (b == null || scene != (string)b["scene"]) return;
+            if (bedroom == null || scene != (string)bedroom["scene"]) return;
             BedBoss bed = UnityEngine.Object.FindObjectOfType<BedBoss>();
             if (bed == null || bed.transform.childCount == 0) { Log.Warn("Dev field: no beds found for its button"); return; }
             // Centred over the beds, above the highest one.
@@ -190,10 +190,10 @@ namespace CWRepoMonsters
         {
             // Lifted 0.2 metres so the return teleport does not put the player into the floor.
             _returnPos = p.transform.position + Vector3.up * 0.2f;
-            Vector3 f = Vector3.ProjectOnPlane(p.data.lookDirection, Vector3.up);
+            Vector3 flat = Vector3.ProjectOnPlane(p.data.lookDirection, Vector3.up);
             // Looking nearly straight up or down leaves almost no flat direction, so forward is
             // used as the fallback.
-            _returnFwd = f.sqrMagnitude > 0.01f ? f.normalized : Vector3.forward;
+            _returnFwd = flat.sqrMagnitude > 0.01f ? flat.normalized : Vector3.forward;
             // Lands six metres in front of the back wall, facing +z toward the spawn aisle, with
             // the button row behind.
             p.Teleport(Origin + new Vector3(0, 1.5f, -24f), Vector3.forward);
@@ -253,13 +253,13 @@ namespace CWRepoMonsters
             l.color = color;
 
             // The name of the thing, floating over it.
-            GameObject txtgo = new GameObject("Label");
+            GameObject labelGo = new GameObject("Label");
             // The label is parented to the button's parent, not the ball, so it stays put and does
             // not bob with the ball.
-            txtgo.transform.SetParent(parent, false);
+            labelGo.transform.SetParent(parent, false);
             // Half the ball's size plus 0.25 metres, so the label floats just above the ball.
-            txtgo.transform.localPosition = localPos + Vector3.up * (size * 0.5f + 0.25f);
-            TextMesh txt = txtgo.AddComponent<TextMesh>();
+            labelGo.transform.localPosition = localPos + Vector3.up * (size * 0.5f + 0.25f);
+            TextMesh txt = labelGo.AddComponent<TextMesh>();
             txt.text = label;
             txt.font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
             // The font's own material is needed; without it, the builtin font draws as blocks.
@@ -268,7 +268,7 @@ namespace CWRepoMonsters
             txt.fontSize = 48;
             txt.anchor = TextAnchor.LowerCenter;
             txt.color = Color.black;
-            txtgo.AddComponent<FaceCamera>();
+            labelGo.AddComponent<FaceCamera>();
             return b;
         }
 
