@@ -6,7 +6,7 @@ namespace CWRepoMonsters
     /// and only as long as the hold lasts: the ragdoll is pulled to the monster's hold slot.
     public class GiantHold : MonoBehaviour
     {
-        private static int _monster = -1;
+        private static int _monsterId = -1;
         private static float _until;
 
         public static void Apply(int actorNr, int monsterId, float seconds)
@@ -15,21 +15,21 @@ namespace CWRepoMonsters
             // Only the held client acts. A later Apply replaces the earlier hold, and a monster id
             // below zero lets go.
             if (me == null || me.refs.view.OwnerActorNr != actorNr) return;
-            _monster = monsterId;
+            _monsterId = monsterId;
             _until = Time.time + seconds;
             Log.Info(monsterId >= 0 ? $"Grabbed by monster #{monsterId}" : "Let go");
         }
 
         private void FixedUpdate()
         {
-            if (_monster < 0) return;
+            if (_monsterId < 0) return;
             Player me = Player.localPlayer;
-            // The hold ends on death, on timeout, or when the monster is gone; _monster is reset
+            // The hold ends on death, on timeout, or when the monster is gone; _monsterId is reset
             // so the check stops running.
             if (me == null || me.data.dead || Time.time > _until || MonsterNet.Instance == null
-                || !MonsterNet.Instance.Monsters.TryGetValue(_monster, out Monster m) || m == null)
+                || !MonsterNet.Instance.Monsters.TryGetValue(_monsterId, out Monster m) || m == null)
             {
-                _monster = -1;
+                _monsterId = -1;
                 return;
             }
 
