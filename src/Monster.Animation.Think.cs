@@ -197,9 +197,9 @@ namespace CWRepoMonsters
             }
 
             ClipData clip;
-            // For tumblers, HopAir is read as "in the air" and counts only while roaming or
+            // For tumblers, PoseFlag is read as "in the air" and counts only while roaming or
             // investigating.
-            var hopping = Def.Behaviour == "tumbler" && HopAir && (State == MState.Roam || State == MState.Investigate);
+            var hopping = Def.Behaviour == "tumbler" && PoseFlag && (State == MState.Roam || State == MState.Investigate);
             if (Def.Behaviour == "tumbler")
             {
                 // Jump and land sounds fire once, on the edge where hopping starts or stops,
@@ -242,8 +242,8 @@ namespace CWRepoMonsters
                 clip = Def.ClipFor(State == MState.Carried ? "carried" : "flying", "idle");
             else if (Def.Behaviour == "thrower" && State != MState.Attack && State != MState.Recover && State != MState.Notice)
             {
-                // For throwers, HopAir means it is holding something.
-                var carrying = HopAir;
+                // For throwers, PoseFlag means it is holding something.
+                var carrying = PoseFlag;
                 clip = State == MState.Pickup ? Def.ClipFor("pickup", "idle")
                      : State == MState.Windup ? Def.ClipFor("windup", "carry_idle", "idle")
                      : carrying ? (moving ? Def.ClipFor("carry_walk", "walk") : Def.ClipFor("carry_idle", "idle"))
@@ -259,7 +259,7 @@ namespace CWRepoMonsters
                 // Flea crawling is judged by full velocity including vertical, unlike the
                 // horizontal speed used elsewhere.
                 var crawling = _velocity.magnitude > 0.3f;
-                clip = State == MState.Perched && HopAir ? Def.ClipFor("climb", "idle")
+                clip = State == MState.Perched && PoseFlag ? Def.ClipFor("climb", "idle")
                      : State == MState.Windup ? Def.ClipFor("fall", "idle")
                      : State == MState.Latched ? Def.ClipFor("latched", "idle")
                      : crawling ? Def.ClipFor("walk", "idle") : Def.ClipFor("idle");
@@ -267,7 +267,7 @@ namespace CWRepoMonsters
                 // to 0.05, and latching, falling and climbing keep rate 1.
                 if (clip == Def.ClipFor("walk") && crawling)
                     rate = Mathf.Clamp(_velocity.magnitude / Mathf.Max(0.3f, Def.WalkSpeed), 0.6f, 2f);
-                else if (!(State == MState.Latched || State == MState.Windup || (State == MState.Perched && HopAir)))
+                else if (!(State == MState.Latched || State == MState.Windup || (State == MState.Perched && PoseFlag)))
                     rate = 0.05f;       // nearly still while resting
             }
             else if (Def.Behaviour == "thumper" && State == MState.Dazed)
@@ -372,7 +372,7 @@ namespace CWRepoMonsters
             Body.ProceduralLegs = Def.Legs != null && State != MState.Attack && State != MState.Spool && State != MState.Dazed;
             if (Def.Behaviour == "hoarder")
             {
-                Body.SetOverlay(HopAir ? Def.ClipFor("hold") : null);
+                Body.SetOverlay(PoseFlag ? Def.ClipFor("hold") : null);
                 var flying = State == MState.Chase || State == MState.Windup || State == MState.Attack || State == MState.Recover;
                 // The hoarder rises to FlyHeight while engaged and sinks back when calm, at 2.5
                 // units per second.

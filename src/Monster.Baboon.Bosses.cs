@@ -115,7 +115,7 @@ namespace CWRepoMonsters
 
         private void BaboonExtras(float speed)
         {
-            bool hand = HopAir && (State == MState.Roam || State == MState.Fetch || State == MState.Investigate || State == MState.Call);
+            bool hand = PoseFlag && (State == MState.Roam || State == MState.Fetch || State == MState.Investigate || State == MState.Call);
             Body.SetOverlay(hand ? Def.ClipFor("hold") : null);
             Body.ArmsFree = hand;
 
@@ -136,7 +136,7 @@ namespace CWRepoMonsters
                     PlayOnce("step", Def.StepVolume);
             }
 
-            if (State == MState.Posture && HopAir)
+            if (State == MState.Posture && PoseFlag)
             {
                 // The first laugh comes 1 to 4 s into posturing. Later laughs come every 3 to 7 s.
                 if (_bbLaughAt <= 0f) _bbLaughAt = Time.time + Random.Range(1f, 4f);
@@ -570,7 +570,7 @@ namespace CWRepoMonsters
             if (!IsSecond) return BossAltSwing ? Def.ClipFor("attack3", "attack") : Def.ClipFor("attack");
             return BossAltSwing ? Def.ClipFor("attack_run", "attack") : Def.ClipFor("attack");
         }
-        private bool BossAltSwing => HopAir;
+        private bool BossAltSwing => PoseFlag;
 
         private ClipData BossClip(float speed, ref float pace)
         {

@@ -693,8 +693,9 @@ namespace CWRepoMonsters
             SetState(MState.Roam);
         }
 
-        // Airborne pose: the master knows it from its own handlers, clients from the network.
-        public bool HopAir => PhotonNetwork.IsMasterClient ? _hopAir || Holding || _bbBold || _l4dFlag || _bAltSwing : _netHop;
+        // The pose bit sent with the state (in the air, holding, bold, an L4D flag, the other swing):
+        // the master knows it from its own handlers, clients from the network.
+        public bool PoseFlag => PhotonNetwork.IsMasterClient ? _hopAir || Holding || _bbBold || _l4dFlag || _bAltSwing : _netPoseFlag;
 
         // Client-side only: called when a state arrives off the wire.
         public void ApplyNet(Vector3 pos, float yaw, MState s, int target, bool hop = false)
@@ -702,7 +703,7 @@ namespace CWRepoMonsters
             _netPos = pos;
             _netYaw = yaw;
             TargetActor = target;
-            _netHop = hop;
+            _netPoseFlag = hop;
             SetState(s);
         }
 

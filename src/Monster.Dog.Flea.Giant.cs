@@ -364,7 +364,7 @@ public partial class Monster : MonoBehaviour
         var fwd = flat * Vector3.forward;
         var target = State switch
         {
-            MState.Perched when HopAir => Quaternion.LookRotation(fwd, Vector3.down),
+            MState.Perched when PoseFlag => Quaternion.LookRotation(fwd, Vector3.down),
             MState.Perched => Quaternion.LookRotation(Vector3.up, -fwd),
             MState.Cling => Quaternion.LookRotation(fwd, Vector3.down),
             _ => flat,

@@ -82,8 +82,8 @@ public partial class Monster : MonoBehaviour
                     _hitDone = true;
                     // The reach check is 1.5 times the normal strike range, so a target that
                     // stepped back a little during the windup is still hit.
-                    _thBit = ValidTarget() && InReach(_target!, (Def.AttackRange + Def.Radius) * 1.5f);
-                    if (_thBit) Hit(_target!, (_target!.Center - transform.position).normalized);
+                    _thHitLanded = ValidTarget() && InReach(_target!, (Def.AttackRange + Def.Radius) * 1.5f);
+                    if (_thHitLanded) Hit(_target!, (_target!.Center - transform.position).normalized);
                 }
                 if (_stateTime > 0.5f) SetState(MState.Recover);
                 break;
@@ -91,9 +91,9 @@ public partial class Monster : MonoBehaviour
             case MState.Recover:
                 // Landing a hit adds Def.RestAfterHit to the cooldown, giving players a longer
                 // opening after being struck.
-                if (_stateTime > Def.Cooldown + (_thBit ? Def.RestAfterHit : 0f))
+                if (_stateTime > Def.Cooldown + (_thHitLanded ? Def.RestAfterHit : 0f))
                 {
-                    _thBit = false;
+                    _thHitLanded = false;
                     // Speed is reset so the next charge starts from chase speed instead of where
                     // the last one ended.
                     _thSpeed = Def.ChaseSpeed;

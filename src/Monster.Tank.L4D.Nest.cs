@@ -130,7 +130,7 @@ namespace CWRepoMonsters
                 case MState.Windup: return Def.ClipFor("windup", "idle");
                 case MState.Attack: return Def.Behaviour == "l4d_smoker" ? Def.ClipFor("windup", "attack") : Def.ClipFor("attack", "idle");
                 case MState.Latched:
-                    if (Def.Behaviour == "l4d_smoker") return Def.ClipFor(HopAir ? "choke" : "drag", HopAir ? "drag" : "choke");
+                    if (Def.Behaviour == "l4d_smoker") return Def.ClipFor(PoseFlag ? "choke" : "drag", PoseFlag ? "drag" : "choke");
                     return Def.ClipFor("pin", "idle");
                 case MState.Kill: return Def.ClipFor("pound", "idle");
                 case MState.Recover: return Def.ClipFor("recover", "idle");
@@ -175,12 +175,12 @@ namespace CWRepoMonsters
                     float hitAt = S("pound_hit_at", 0.45f);
                     // The smash plays only on the frame when the phase crosses hitAt, which is
                     // once per loop. The wrap back to near 0 re-arms it.
-                    if (_l4dPoundAt < hitAt && ph >= hitAt) PlayOnce("smash");
-                    _l4dPoundAt = ph;
+                    if (_l4dPoundPhase < hitAt && ph >= hitAt) PlayOnce("smash");
+                    _l4dPoundPhase = ph;
                 }
-                else _l4dPoundAt = 0f;
+                else _l4dPoundPhase = 0f;
             }
-            else _l4dPoundAt = 0f;
+            else _l4dPoundPhase = 0f;
 
             // theme song per state
             L4DTheme();
@@ -244,7 +244,7 @@ namespace CWRepoMonsters
                 case "l4d_hunter": phase = State == MState.Latched && pinned ? 1 : 0; break;
                 case "l4d_smoker": phase = State == MState.Latched && pinned ? (Pins.Instance.ClipOf(TargetActor) == "tongue_choke" ? 2 : 1) : 0; break;
                 case "l4d_charger": phase = State == MState.Kill ? 2 : (State == MState.Attack && pinned ? 1 : 0); break;
-                case "l4d_tank": phase = HopAir ? 1 : 0; break;
+                case "l4d_tank": phase = PoseFlag ? 1 : 0; break;
             }
             bool loopTheme = Def.Behaviour == "l4d_tank";
             // The theme restarts only when the phase changes, so a steady phase never restarts the

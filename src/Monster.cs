@@ -55,7 +55,7 @@ namespace CWRepoMonsters
         bool _thinking;
 
         private MState _lastState = (MState)255;
-        private bool _netHop;
+        private bool _netPoseFlag;
         private float _spawnAnimUntil;
         private float _airT, _hopY;
         private bool _wasHopping;
@@ -158,7 +158,7 @@ namespace CWRepoMonsters
         private bool _l4dDown;
         private float _l4dTick, _l4dCd, _l4dAnger, _l4dSince, _l4dTip, _l4dChatter, _l4dThrowCd, _l4dLost;
         private Vector3 _l4dFrom, _l4dTo, _l4dDir;
-        private float _l4dPoundAt;
+        private float _l4dPoundPhase;
         private AudioSource _l4dTheme;
         private int _l4dThemePhase;
 
@@ -224,7 +224,7 @@ namespace CWRepoMonsters
         private float _thDazeFor;
         private Vector3 _thCorner;
         private bool _thReversing;
-        private bool _thBit;
+        private bool _thHitLanded;
         private float _thPhase;
         private ClipData _thClip;
 

@@ -354,7 +354,7 @@ public class MonsterNet : MonoBehaviourPunCallbacks, IOnEventCallback
             var p = m.transform.position;
             ids[i] = m.NetId;
             data[i * 4] = p.x; data[i * 4 + 1] = p.y; data[i * 4 + 2] = p.z; data[i * 4 + 3] = m.Yaw;
-            flags[i] = (byte)((byte)m.State | (m.HopAir ? 128 : 0));
+            flags[i] = (byte)((byte)m.State | (m.PoseFlag ? 128 : 0));
             targets[i] = m.TargetActor;
         }
         Raise(_evState, new object[] { ids, data, flags, targets }, ReceiverGroup.Others, false);

@@ -145,14 +145,14 @@ namespace CWRepoMonsters.Tests
             World.Level();
             UnityEngine.Random.InitState(4);
             var rugrat = World.Spawn("rugrat", new Vector3(-30f, 0f, -30f));
-            Assert.True(World.Until(() => rugrat.HopAir, 12f));
+            Assert.True(World.Until(() => rugrat.PoseFlag, 12f));
             var bone = Zorro.Core.SingletonAsset<ItemDatabase>.Instance.Objects.First(i => i.itemType == Item.ItemType.Artifact);
             var rock = PickupHandler.CreatePickup(bone.id, new ItemInstanceData(Guid.NewGuid()), new Vector3(-60f, 0.5f, -60f), Quaternion.identity);
             Host.Step(0.6f);
             rock.Rigidbody.position = rugrat.transform.position + Vector3.up * 1.85f;
             rock.Rigidbody.linearVelocity = Vector3.down * 5f;
             Assert.True(World.Until(() => rugrat.State == MState.Flee, 1f));
-            Assert.False(rugrat.HopAir);
+            Assert.False(rugrat.PoseFlag);
         }
 
         [Fact]
