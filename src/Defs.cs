@@ -31,7 +31,7 @@ namespace CWRepoMonsters
     public class ClipTrack
     {
         public int Node;
-        public char Kind; // t r s a
+        public char Kind; // p s e r q a
         public float[] Values;
         /// <summary>
         /// Rotation tracks hold 4 values per frame, 'a' tracks 1, the rest 3.

@@ -549,7 +549,7 @@ public partial class Monster : MonoBehaviour
         var pos = transform.position;
         float best = float.MaxValue;
         int terrain = LayerMask.GetMask("Terrain", "Default");
-        // Try 0 samples under the flea itself first. The rest are random within SearchRadius, and
+        // Sample 0 is taken under the flea itself. The rest are random within SearchRadius, and
         // the nearest valid ceiling wins.
         for (int i = 0; i < 40; i++)
         {
