@@ -44,8 +44,8 @@ public static class BodyPose
     static readonly Dictionary<BodypartType, Quaternion> _rot = new();
     static readonly Dictionary<BodypartType, Vector3> _pos = new();
 
-    // J: pose joints, indexed by the constants above; root turns them and at places them.
-    public static void Place(Player p, Vector3[] J, Vector3 at, Quaternion root)
+    // The pose joints are indexed by the constants above; root turns them and at places them.
+    public static void Place(Player p, Vector3[] joints, Vector3 at, Quaternion root)
     {
         // Forward is right × up, so the frame's +x follows the right vector and its +y the up
         // vector; right and up must not be parallel.
@@ -63,9 +63,9 @@ public static class BodyPose
         rot.Clear(); pos.Clear();
 
         // The hip frame: right = thighR-thighL, up = stomach-pelvis.
-        rot[BodypartType.Hip] = root * Frame(J[ThighR] - J[ThighL], J[Stomach] - J[Pelvis]);
+        rot[BodypartType.Hip] = root * Frame(joints[ThighR] - joints[ThighL], joints[Stomach] - joints[Pelvis]);
         // Pose joints are local to the pelvis frame: turned by root, then moved to at.
-        pos[BodypartType.Hip] = at + root * J[Pelvis];
+        pos[BodypartType.Hip] = at + root * joints[Pelvis];
         foreach (var (pid, parent, off, rest, from, to) in Rig)
         {
             // Rotations are world rotations, and a parent's rotation must already be in rot. Rig
@@ -73,11 +73,11 @@ public static class BodyPose
             // KeyNotFoundException.
             Quaternion rr;
             if (pid == BodypartType.Torso)                  // the torso turns with the shoulders
-                rr = root * Frame(J[BicepR] - J[BicepL], J[Neck] - J[Chest]);
+                rr = root * Frame(joints[BicepR] - joints[BicepL], joints[Neck] - joints[Chest]);
             else if (pid == BodypartType.Head)              // face the pose's own way
             {
-                Vector3 up = (J[HeadTop] - J[Head]).normalized;
-                Vector3 facing = Vector3.ProjectOnPlane(J[Nose] - J[Head], up);
+                Vector3 up = (joints[HeadTop] - joints[Head]).normalized;
+                Vector3 facing = Vector3.ProjectOnPlane(joints[Nose] - joints[Head], up);
                 // A nose on the up line gives no facing, so the head falls back to the torso's
                 // rotation.
                 rr = facing.sqrMagnitude > 1e-6f ? root * Quaternion.LookRotation(facing.normalized, up) : rot[parent];
@@ -87,7 +87,7 @@ public static class BodyPose
                 // The rest rotation's +y is the bone's axis, and the shortest turn brings it onto
                 // the joint vector. A degenerate joint pair keeps the rest pose, which is the whole
                 // body's and not the parent's, so it is turned by root alone.
-                Vector3 cur = rest * Vector3.up, want = J[to] - J[from];
+                Vector3 cur = rest * Vector3.up, want = joints[to] - joints[from];
                 rr = want.sqrMagnitude <= 1e-8f ? root * rest
                     : root * (Quaternion.FromToRotation(cur, want.normalized) * rest);
             }

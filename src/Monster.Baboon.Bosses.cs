@@ -377,7 +377,7 @@ namespace CWRepoMonsters
                 {
                     // For the first boss, every third swing is the heavy Kill swing and every
                     // second one uses the other timing. For example, swings 1 to 6 give Attack,
-                    // Attack flagged, Kill, Attack flagged, Attack, Kill flagged.
+                    // Attack alt, Kill, Attack alt, Attack, Kill alt.
                     _bAltSwing = _bSwings % 2 == 0;
                     SetState(_bSwings % 3 == 0 ? MState.Kill : MState.Attack);
                 }

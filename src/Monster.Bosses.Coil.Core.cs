@@ -698,12 +698,12 @@ namespace CWRepoMonsters
         public bool PoseFlag => PhotonNetwork.IsMasterClient ? _hopAir || Holding || _bbBold || _l4dFlag || _bAltSwing : _netPoseFlag;
 
         // Client-side only: called when a state arrives off the wire.
-        public void ApplyNet(Vector3 pos, float yaw, MState s, int target, bool hop = false)
+        public void ApplyNet(Vector3 pos, float yaw, MState s, int target, bool poseFlag = false)
         {
             _netPos = pos;
             _netYaw = yaw;
             TargetActor = target;
-            _netPoseFlag = hop;
+            _netPoseFlag = poseFlag;
             SetState(s);
         }
 

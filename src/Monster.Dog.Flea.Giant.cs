@@ -23,14 +23,14 @@ public partial class Monster : MonoBehaviour
 
             // Loudness both passes the audibility threshold and scales the range inside which a
             // single sound fully enrages. A wall between them halves both.
-            float heard = loudness, reach = S("enrage_per_loudness", 18f) * loudness;
+            float loud = loudness, reach = S("enrage_per_loudness", 18f) * loudness;
             if (Physics.Linecast(transform.position + Vector3.up, pos + Vector3.up, SightMask, QueryTriggerInteraction.Ignore))
             {
-                heard /= 2;
+                loud /= 2;
                 reach /= 2;
             }
 
-            if (heard < S("min_loudness", 0.25f))
+            if (loud < S("min_loudness", 0.25f))
             {
                 continue;
             }

@@ -304,7 +304,7 @@ public partial class Monster : MonoBehaviour
 
     private readonly Dictionary<object, float> _bbIgnore = new();
 
-    // bosses
+    // bosses, the coil-head and the synced target
 
     private bool _bShown = true;
     private float _coilBorn = -1f;

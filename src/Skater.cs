@@ -64,8 +64,8 @@ namespace CWRepoMonsters
         class Ride
         {
             public Player Player;
-            public readonly Vector3[] Joints = new Vector3[26];
-            public readonly Vector3[] PrevJoints = new Vector3[26];   // scratch for blending clips
+            public readonly Vector3[] Joints = new Vector3[BodyPose.Count];
+            public readonly Vector3[] PrevJoints = new Vector3[BodyPose.Count];   // scratch for blending clips
             public float T;                          // clip time
             public string Clip = "idle";
             public bool Loop = true;
