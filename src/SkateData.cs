@@ -27,7 +27,7 @@ public class SkateData
         public string Role, Name;
         public int Frames;
         public float Fps, Length;
-        public Vector3[] P, Up;
+        public Vector3[] Positions, Up;
 
         /// <summary>Blend between the two neighbouring keyframes.</summary>
         public void Sample(float t, bool loop, Vector3[] joints, out Vector3 up)
@@ -41,10 +41,10 @@ public class SkateData
             var a = Mathf.Min((int)f, Frames - 1);
             var b = Mathf.Min(a + 1, Frames - 1);
             var u = f - a;
-            // P is frame-major. Frame a, joint i sits at a * jointCount + i, and the caller's
+            // Positions is frame-major. Frame a, joint i sits at a * jointCount + i, and the caller's
             // array length is taken as the joint count.
             for (int j = joints.Length, i = 0; i < j; i++)
-                joints[i] = Vector3.LerpUnclamped(P[a * j + i], P[b * j + i], u);
+                joints[i] = Vector3.LerpUnclamped(Positions[a * j + i], Positions[b * j + i], u);
             up = Vector3.Slerp(Up[a], Up[b], u);
         }
     }
@@ -69,12 +69,12 @@ public class SkateData
             var up = a["board_up"].Select(x => (float)x).ToArray();
             var clip = new Clip { Role = p.Name, Name = (string)a["name"], Frames = (int)a["frames"],
                 Fps = (float)a["fps"], Length = (float)a["length"] };
-            clip.P = new Vector3[pos.Length / 3];
-            for (var i = 0; i < clip.P.Length; i++) clip.P[i] = new Vector3(pos[i * 3], pos[i * 3 + 1], pos[i * 3 + 2]);
+            clip.Positions = new Vector3[pos.Length / 3];
+            for (var i = 0; i < clip.Positions.Length; i++) clip.Positions[i] = new Vector3(pos[i * 3], pos[i * 3 + 1], pos[i * 3 + 2]);
             clip.Up = new Vector3[up.Length / 3];
             for (var i = 0; i < clip.Up.Length; i++) clip.Up[i] = new Vector3(up[i * 3], up[i * 3 + 1], up[i * 3 + 2]);
             // Clips whose position count does not equal Frames times joints are silently dropped.
-            if (clip.P.Length == clip.Frames * jc) data.Clips[p.Name] = clip;
+            if (clip.Positions.Length == clip.Frames * jc) data.Clips[p.Name] = clip;
         }
         var bj = JObject.Parse(File.ReadAllText(Path.Combine(dir, "board.json")));
         foreach (JObject part in bj["meshes"])

@@ -38,14 +38,14 @@ namespace CWRepoMonsters
                     Length = (float)o["length"]
                 };
                 // A trailing remainder of one or two floats is dropped; 79 floats give 26 vectors.
-                clip.P = new Vector3[flat.Length / 3];
-                for (int i = 0; i < clip.P.Length; i++)
-                    clip.P[i] = new Vector3(flat[i * 3], flat[i * 3 + 1], flat[i * 3 + 2]);
+                clip.Positions = new Vector3[flat.Length / 3];
+                for (int i = 0; i < clip.Positions.Length; i++)
+                    clip.Positions[i] = new Vector3(flat[i * 3], flat[i * 3 + 1], flat[i * 3 + 2]);
                 // The rig records no up vectors, so every frame uses world up.
                 clip.Up = Enumerable.Repeat(Vector3.up, clip.Frames).ToArray();
                 // A clip whose position count is not frames times joints is skipped; for 26 joints
                 // and 30 frames that is 780 vectors, or 2340 floats.
-                if (clip.P.Length != clip.Frames * jointCount)
+                if (clip.Positions.Length != clip.Frames * jointCount)
                     continue;
                 v.Clips[p.Name] = clip;
                 if ((bool?)o["loop"] == true)
